@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+
+namespace FensaRex.Commands
+{
+    public class FilterCalendarFocusCommand : CommandBase
+    {
+        /// <summary>
+        /// Opens the DatePicker passed as the parameter.
+        /// </summary>
+        public override void Execute(object parameter)
+        {
+            var calendarView = (DatePicker)parameter;
+            calendarView.Focus();
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using System;
+
+namespace FensaRex.Commands
+{
+    public class LogoutCommand : CommandBase
+    {
+        public override void Execute(object parameter)
+        {
+            // The stopwatch flag is cleared so that later commands are not blocked after logout.
+            App.IsActiviyTimeStopClockRunning = false;
+            isExecuting = true;
+            var activityLastSyncTime = FensaRex.Helpers.CommonHelper.GetDateTimeValueFromAppProperties("LastSyncronizedTime");
+            if (activityLastSyncTime != null)
+            {
+                // The last sync time read from properties is written back unchanged.
+                FensaRex.Helpers.CommonHelper.PutDateTimeValueToAppProperties("LastSyncronizedTime",  (DateTime)activityLastSyncTime);
+            }
+            Application.Current.MainPage.Navigation.InsertPageBefore(new Views.LoginPage(), Application.Current.MainPage.Navigation.NavigationStack[0]);
+            Application.Current.MainPage.Navigation.PopToRootAsync();
+            Application.Current.SavePropertiesAsync();
+
+            // Clearing this name turns off offline login until the next online login. It is set
+            // after SavePropertiesAsync, so it is persisted only by a later save.
+            FensaRex.Helpers.CommonHelper.PutStringToAppProperties("LastLoggedInDbName", string.Empty);
+
+            isExecuting = false;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using FensaRex.Views.TimeTracking;
+using FensaRex.DataContext.ViewModels;
+using Xamarin.Forms;
+
+namespace FensaRex.Commands
+{
+    /// <summary>
+    /// Opens the time tracking calendar page with a fresh view model each time it runs.
+    /// </summary>
+    public class TimeTrackingCommand : CommandBase
+    {
+        public override async void Execute(object parameter)
+        {
+            var model = new TimeTrackingViewModel();
+            FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage timetackingCalenderViewPage = new FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
+            timetackingCalenderViewPage.BindingContext = model;
+
+            await Application.Current.MainPage.Navigation.PushAsync(timetackingCalenderViewPage);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using SQLite;
+
+namespace FensaRex.DataContext.Models
+{
+    /// <summary>
+    /// Local SQLite row recording a field whose local and server values differ.
+    /// </summary>
+    public class Conflict
+    {
+        [PrimaryKey]
+        [AutoIncrement]
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string PrimaryCode { get; set; }
+        public object Value { get; set; }
+        public object OldValue { get; set; }
+        public bool IsMarkedForUpdate { get; set; }
+
+    }
+}

@@ -1,0 +1,17 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
+using FensaRex.Helpers;
+using SQLite;
+using Xamarin.Forms;
+
+namespace FensaRex.DataContext.Models
+{
+    /// <summary>
+    /// Document that belongs to a study, identified by StudyCode.
+    /// </summary>
+    public class StudyElectronicDocument : ElectronicDocument
+    {
+        [DataMember(Name = "StudyCode")]
+        public string StudyCode { get; set; }
+    }
+}

@@ -1,0 +1,46 @@
+using System.Net.Http;
+using FensaRex.Services;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+
+namespace FensaRex.Helpers
+{
+    public static class AndroidActvityHelper
+    {
+        /// <summary>
+        /// One shared client is created in the static constructor and used for every check.
+        /// </summary>
+        static ISCEWebClient iBELRAVELWebClient;
+
+        static AndroidActvityHelper()
+        {
+            iBELRAVELWebClient = new BELRAVELWebClient();
+        }
+        /// <summary>
+        /// Blocks the calling thread until the server answers. True only when the call succeeds and
+        /// the body reads as true; a null response or a non-success status gives false.
+        /// </summary>
+        public static bool NetworkCheckOnline()
+            {
+            HttpResponseMessage isConnectedToNetwork = iBELRAVELWebClient.GetDetails("api/user/isConnected").Result;
+            if (isConnectedToNetwork != null && isConnectedToNetwork.IsSuccessStatusCode)
+            {
+                // Reading the body also blocks via Result, so running this on the UI thread stalls
+                // it.
+                bool flag = isConnectedToNetwork.Content.ReadAsAsync<bool>().Result;
+                return flag;
+                
+            }
+            return false;
+            }
+
+        /// <summary>
+        /// Returns whatever unique id the platform IEnvironment service supplies.
+        /// </summary>
+        public static string GetIMEINumber()
+        {
+            var ienvironment = DependencyService.Get<FensaRex.Contracts.IEnvironment>();
+            return ienvironment.GetUniqueId();
+        }
+    }
+}
