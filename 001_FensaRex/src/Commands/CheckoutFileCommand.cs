@@ -173,7 +173,7 @@ namespace FensaRex.Commands
 					Content = documentContent
 				};
 
-				var updateStatus = App.Database.UpdateElectronicDocument(document);
+				App.Database.UpdateElectronicDocument(document);
 
 				// The activity is saved again and the file list reloaded so the new checkout state
 				// shows.

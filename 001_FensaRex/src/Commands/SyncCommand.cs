@@ -8,7 +8,6 @@ using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;
 using FensaRex.Services;
 using FensaRex.Services.Contexts;
-using FensaRex.ViewModels;
 using FensaRex.Views;
 using FensaRex.Views.TimeTracking;
 using System;
@@ -276,7 +275,7 @@ namespace FensaRex.Commands
                         // one failed log sends the whole batch down the error path.
                         if (result.SyncSuccess && result.SyncLogs != null && result.SyncLogs.All(a => a.IsSuccess))
                         {
-                            _ = DataProvider.GetActivitiesAndInsertIntoSqlite(TableName.Activity, result.Activities);
+                            DataProvider.GetActivitiesAndInsertIntoSqlite(TableName.Activity, result.Activities);
                             App.UpdateLastSynchronizedTime();
                             await DataProvider.InsertConflictedRecords(result.ConflictActivities);
                             await SyncSqliteDataTaskComplete(result, GetDeviationSyncLogsForGui(updateContext.DeviationContexts, deviationSyncResult), GetTimesheetSyncLogsForGui(updateContext.TimesheetActivitiesContexts, timesheetSyncResult));
@@ -455,7 +454,7 @@ namespace FensaRex.Commands
                             if (deviationSyncResult != null || timesheetSyncResult != null)
                             {
                                 var activities = await DataProvider.GetActivities(false);
-                                await DataProvider.InsertActivitiesIntoSqlite(activities, false);
+                                await DataProvider.InsertActivitiesIntoSqlite(activities, false, TableName.Activity);
                             }
                         }
 
@@ -1136,9 +1135,9 @@ namespace FensaRex.Commands
             return timeSheetActivities;
         }
 
-        IEnumerable<MemberContextModel> GetUpdatedFields(DataContext.Models.Activity activity)
+        IEnumerable<MemberContextDto> GetUpdatedFields(DataContext.Models.Activity activity)
         {
-            var updatedFields = new List<MemberContextModel>();
+            var updatedFields = new List<MemberContextDto>();
             var updatedAdditionalFields =
                 App.Database.GetDataActivityAdditionalFields(activity.ActivityIncId, activity.ActivitySqlId)
                     .Where(a => a.IsEdited);
@@ -1159,7 +1158,7 @@ namespace FensaRex.Commands
                         value = editedField.FieldValue;
                     }
 
-                    updatedFields.Add(new MemberContextModel
+                    updatedFields.Add(new MemberContextDto
                     {
                         DataSourceFieldCode = editedField.ExtractName,
                         Value = value,
@@ -1182,10 +1181,10 @@ namespace FensaRex.Commands
 
             if (elctronicDocuments != null)
             {
-                // Only files with content that are marked pending and have status Pending or
-                // Confilicted are uploaded.
+                // Only files with content that are marked pending and have status NotStarted or
+                // Failed are uploaded.
                 var filteredElectronicDocuments =
-                    elctronicDocuments.Where(a => a.Content != null && a.IsSyncPending && (a.FileUploadStatus == (int)FileUploadStatus.Pending || a.FileUploadStatus == (int)FileUploadStatus.Confilicted));
+                    elctronicDocuments.Where(a => a.Content != null && a.IsSyncPending && (a.FileUploadStatus == (int)FileUploadStatus.NotStarted || a.FileUploadStatus == (int)FileUploadStatus.Failed));
 
                 foreach (var electronicDocument in filteredElectronicDocuments)
                 {

@@ -1,7 +1,6 @@
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using FensaRex.Contracts;
-using FensaRex.DataContext.Enum;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;
@@ -185,7 +184,7 @@ namespace FensaRex.Commands
             string fileName = filePath.Substring(filePath.LastIndexOf(environment.FileSeperator) + 1);
             syncWithExtranet = viewModel.ShowInExtranet;
             comments = viewModel.Comments.GetModifiedCheckInComment(viewModel.PlotNo, viewModel.TrtNo);
-            ElectronicDocument electronicDoc = CommonHelper.CreateElectronicDocument(fileName, filePath, imageData, model.Activity, comments, syncWithExtranet);
+            ElectronicDocument electronicDoc = CommonHelper.CreateElectronicDocument(fileName, filePath, imageData, model.Activity, comments, syncWithExtranet, false);
 
             // The document is inserted before the activity is updated, and the list is refreshed
             // last so the new file appears.

@@ -1556,7 +1556,7 @@ namespace FensaRex.Database
 
                     // Only a successful upload clears IsSyncPending. Failed or in-progress
                     // statuses leave the file pending for the next sync.
-                    if (dataRow.FileUploadStatus == (int)FileUploadStatus.UploadSuccess)
+                    if (dataRow.FileUploadStatus == (int)FileUploadStatus.Uploaded)
                     {
                         dataRow.IsSyncPending = false;
                     }

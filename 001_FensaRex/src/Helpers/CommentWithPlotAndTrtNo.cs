@@ -6,7 +6,7 @@ namespace FensaRex.Helpers
         /// Prefixes each non-empty part: plot "3", treatment "7", comment "ok" gives "P3; T7; Cok".
         /// An empty part is left out entirely.
         /// </summary>
-        public static string GetModifiedCheckInComment(string comment, string plotNo, string trtNo)
+        public static string GetModifiedCheckInComment(this string comment, string plotNo, string trtNo)
         {
             // Only the empty string is tested, so a null part still gets its prefix.
             plotNo = plotNo != string.Empty ? string.Format("P{0}; ", plotNo) : string.Empty;

@@ -1,16 +1,12 @@
 using Plugin.Connectivity;
 using Rg.Plugins.Popup.Extensions;
 using FensaRex.Contracts;
-using FensaRex.CustomControls;
 using FensaRex.DataContext;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.DataContext.ViewModels;
-using FensaRex.Helpers.Enums;
-using FensaRex.Renderers;
 using FensaRex.Views;
-using FensaRex.Views.SQLite;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,7 +23,7 @@ namespace FensaRex.Helpers
     /// Static helpers shared across the app. User details and application settings are cached in
     /// static fields until one of the reset methods clears them.
     /// </summary>
-    public class CommonHelper
+    public static class CommonHelper
     {
         /// <summary>
         /// Filled lazily from Environment on first read. Null means not loaded yet, so a null
@@ -35,10 +31,6 @@ namespace FensaRex.Helpers
         /// </summary>
         private static User _UserDetails;
         private static IEnumerable<ApplicationSettingModel> _ApplicationSettingData;
-
-        public CommonHelper()
-        {
-        }
 
         /// <summary>
         /// Resolved once through DependencyService and then reused for the life of the process.
@@ -674,7 +666,7 @@ namespace FensaRex.Helpers
             return false;
         }
 
-        public static bool AreTimesheetTasksEqual(TimeSheetActivityTask timesheetTaskModelDroid1,
+        public static bool AreTimesheetTasksEqual(this TimeSheetActivityTask timesheetTaskModelDroid1,
          TimeSheetActivityTask timesheetTaskModelDroid2)
         {
             if (timesheetTaskModelDroid1.WorkingHours == timesheetTaskModelDroid2.WorkingHours
@@ -780,7 +772,7 @@ namespace FensaRex.Helpers
         /// Clones by a JSON round trip, so only members Newtonsoft.Json serializes are copied.
         /// Reference identity and cycles are not preserved.
         /// </summary>
-        internal static T DeepClone<T>(T objectToClone)
+        internal static T DeepClone<T>(this T objectToClone)
         {
             Guard.ArgumentNotNull(objectToClone, nameof(objectToClone));
 

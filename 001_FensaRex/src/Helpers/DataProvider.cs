@@ -342,18 +342,18 @@ namespace FensaRex.Helpers
                 {
                     switch (item.FileUploadStatus)
                     {
-                        // Init and Waiting are both shown as "Waiting". Any status value not
+                        // NotStarted and Waiting are both shown as "Waiting". Any status value not
                         // listed in this switch is left out of the list entirely.
-                        case (int)FileUploadStatusEnum.Init:
-                        case (int)FileUploadStatusEnum.Waiting:
+                        case (int)FileUploadStatus.NotStarted:
+                        case (int)FileUploadStatus.Waiting:
                             fileToBeSyncedModels.Add(new FileSyncStatusModel
                             {
                                 Id = item.Id,
                                 FileName = item.ElectronicDocumentName,
-                                FileUploadStatus = FileUploadStatusEnum.Waiting.ToString()
+                                FileUploadStatus = FileUploadStatus.Waiting.ToString()
                             });
                             break;
-                        case (int)FileUploadStatusEnum.Complete:
+                        case (int)FileUploadStatus.Uploaded:
                             fileToBeSyncedModels.Add(new FileSyncStatusModel
                             {
                                 Id = item.Id,
@@ -361,7 +361,7 @@ namespace FensaRex.Helpers
                                 FileUploadStatus = "Uploaded"
                             });
                             break;
-                        case (int)FileUploadStatusEnum.InProgress:
+                        case (int)FileUploadStatus.Uploading:
                             fileToBeSyncedModels.Add(new FileSyncStatusModel
                             {
                                 Id = item.Id,
@@ -369,7 +369,7 @@ namespace FensaRex.Helpers
                                 FileUploadStatus = "Uploading"
                             });
                             break;
-                        case (int)FileUploadStatusEnum.Error:
+                        case (int)FileUploadStatus.Failed:
                             fileToBeSyncedModels.Add(new FileSyncStatusModel
                             {
                                 Id = item.Id,
@@ -1514,7 +1514,7 @@ namespace FensaRex.Helpers
                     electronicDocument.ElectronicDocumentSqlId = electronicDocument.OwnerKey.SqlId;
                     // Every server document starts as Init and not pending, so
                     // GetFileToSyncOffline reports fresh documents as "Waiting".
-                    electronicDocument.FileUploadStatus = (int)FileUploadStatusEnum.Init;
+                    electronicDocument.FileUploadStatus = (int)FileUploadStatus.NotStarted;
 
                     electronicDocList.Add(electronicDocument);
                 }

@@ -19,4 +19,14 @@ namespace FensaRex.Helpers
         Uploaded = 3,
         Failed = 4
     }
+
+    /// <summary>
+    /// Application property keys, read by their names.
+    /// </summary>
+    public enum AppProperty
+    {
+        TokenId,
+        UserName,
+        ServerTokenExpiryTime
+    }
 }

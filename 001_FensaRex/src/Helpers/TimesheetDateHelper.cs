@@ -5,7 +5,7 @@ namespace FensaRex.Helpers
     using System.Linq;
     using FensaRex.DataContext;
 
-    internal class TimesheetDateHelper
+    internal static class TimesheetDateHelper
     {
         #region Methods For Week Dates
 
@@ -283,7 +283,7 @@ namespace FensaRex.Helpers
         /// Returns 24 minus the travel and working hours of every other activity stored for that
         /// day, rounded to two places.
         /// </summary>
-        internal static double GetAvailableHoursForTheDay(TimeSheetActivityTask activityTask)
+        internal static double GetAvailableHoursForTheDay(this TimeSheetActivityTask activityTask)
         {
             Guard.ArgumentNotNull(activityTask, nameof(activityTask));
             double availableHourForDay = 24;

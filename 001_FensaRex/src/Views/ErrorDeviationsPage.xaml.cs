@@ -1,4 +1,3 @@
-using FensaRex.ViewModels.Base;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

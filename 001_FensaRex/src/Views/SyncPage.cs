@@ -1,6 +1,4 @@
 using FensaRex.Helpers;
-using FensaRex.ViewModel.Base;
-using FensaRex.Views.Base;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using FensaRex.BusinessLogic.Composers;
 using FensaRex.Commands;
 using FensaRex.Helpers;
 using FensaRex.Services;
@@ -17,7 +16,7 @@ namespace FensaRex.DataContext.Models
         [DataMember(Name = "AC")]
         public string ActivityCode { get; set; }
         [DataMember(Name = "UMCD")]
-        public IEnumerable<MemberContextModel> UpdateMemberContextDtos { get; set; }
+        public IEnumerable<MemberContextDto> UpdateMemberContextDtos { get; set; }
         [DataMember(Name = "UC")]
         public IEnumerable<FileUploadContext> FileUploadContexts { get; set; }
         [DataMember(Name = "IAEA")]

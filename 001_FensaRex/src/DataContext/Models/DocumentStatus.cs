@@ -11,5 +11,6 @@ namespace FensaRex.DataContext.Models
         CheckedIn = 0,
         CheckedOut = 1,
         NotSynced = 2,
+        Changed = 3,
     }
 }

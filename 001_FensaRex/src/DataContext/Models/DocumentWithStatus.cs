@@ -2,12 +2,6 @@ using System;
 
 namespace FensaRex.DataContext.Models
 {
-    public enum DocumentStatus
-    {
-        CheckedIn,
-        CheckedOut,
-        NotSynced
-    }
     public class DocumentWithStatus
     {
         public ElectronicDocument Document { get; set; }

@@ -7,7 +7,7 @@ namespace FensaRex.DataContext.Models
     /// what the device last saw.
     /// </summary>
     [DataContract()]
-    public class MemberContextModel
+    public class MemberContextDto
     {
         [DataMember(Name = "Va")]
         public object Value { get; set; }
@@ -21,5 +21,11 @@ namespace FensaRex.DataContext.Models
         public string TypeOfValue { get; set; }
         [DataMember(Name = "OV")]
         public object OldValue { get; set; }
+
+        // Shown on the conflict page; not part of the wire contract.
+        public string Name { get; set; }
+        public string PrimaryCode { get; set; }
+        public string SelectionData { get; set; }
+        public bool IsEdited { get; set; }
     }
 }

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using System.Windows.Input;
-using Xamarin.CommunityToolkit.Helpers;
 using Xamarin.Forms;
 
 namespace FensaRex.DataContext.ViewModels

@@ -1,4 +1,5 @@
 using FensaRex.DataContext;
+using FensaRex.DataContext.Models;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

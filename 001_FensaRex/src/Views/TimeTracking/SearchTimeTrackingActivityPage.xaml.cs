@@ -1,4 +1,3 @@
-using FensaRex.DataContext.HelperModels.ActiveDirectoryModels;
 using FensaRex.DataContext.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

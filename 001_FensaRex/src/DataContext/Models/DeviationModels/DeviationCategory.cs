@@ -2,7 +2,6 @@ using FensaRex.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FensaRex.Services.Contexts;
-using FensaRex.Services.Contexts.Helpers;
 using Xamarin.Forms; 
 using System.Runtime.Serialization;
 using SQLite;

@@ -1,9 +1,5 @@
 using Newtonsoft.Json;
-using FensaRex.Applications.AppShell;
-using FensaRex.DataContext.Models.TimeTrackingModel;
 using FensaRex.Helpers;
-using FensaRex.Services.Contexts.Helpers;
-using FensaRex.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

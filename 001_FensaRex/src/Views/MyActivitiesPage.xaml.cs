@@ -1,0 +1,15 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace FensaRex.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MyActivitiesPage : CommonToolBarPage
+    {
+        public MyActivitiesPage()
+        {
+            InitializeComponent();
+            AddToolBar(contentGrid, false, true);
+        }
+    }
+}
