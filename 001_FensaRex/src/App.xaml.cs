@@ -194,6 +194,11 @@ namespace FensaRex
             return Device.InvokeOnMainThreadAsync(() => Current.MainPage.DisplayToastAsync(message, durationInMilliseconds));
         }
 
+        protected override void OnStart()
+        {
+            IsAppInForeGround = true;
+        }
+
         protected override void OnSleep()
         {
             IsAppInForeGround = false;

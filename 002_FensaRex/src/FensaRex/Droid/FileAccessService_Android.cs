@@ -267,6 +267,22 @@ namespace FensaRex.Droid
             return "WriteFailed";
         }
 
+        public async Task<Tuple<string, byte[]>> GetSelectedFileData()
+        {
+            // The picked file's path and content; null when the picker is cancelled.
+            FileResult picked = await FilePicker.PickAsync();
+            if (picked == null)
+            {
+                return null;
+            }
+            using (Stream stream = await picked.OpenReadAsync())
+            using (var memoryStream = new MemoryStream())
+            {
+                await stream.CopyToAsync(memoryStream);
+                return new Tuple<string, byte[]>(picked.FullPath, memoryStream.ToArray());
+            }
+        }
+
         public bool IsDevice24HourFormat()
         {
             try

@@ -5,6 +5,12 @@ using Android.Widget;
 using global::Xamarin.Forms;
 using FensaRex.Droid;
 using Xamarin.Forms.Platform.Android;
+// Both Android.Views and Xamarin.Forms have a View; the listener below means Android's.
+using View = Android.Views.View;
+
+// Resolved by the shared code as Effect.Resolve("FensaRex.ShowHidePassEffect").
+[assembly: ResolutionGroupName("FensaRex")]
+[assembly: ExportEffect(typeof(ShowHidePassEx.Droid.Effects.ShowHidePassEffect), "ShowHidePassEffect")]
 
 namespace ShowHidePassEx.Droid.Effects
 {

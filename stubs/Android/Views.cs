@@ -1,0 +1,132 @@
+// Stand-in for the Android views the ShowHidePass effect calls (Android.Views, Android.Widget,
+// Android.Text.Method, Android.Graphics). No renderer exists here, so no effect is ever attached
+// to a native control; these types only hold the state the effect sets.
+using System.Collections.Generic;
+using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+
+namespace Android.Graphics
+{
+    public class Rect : Java.Lang.Object
+    {
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+
+        public int Width() => Right - Left;
+
+        public int Height() => Bottom - Top;
+    }
+}
+
+namespace Android.Graphics.Drawables
+{
+    public class Drawable : Java.Lang.Object
+    {
+        internal Drawable(int resourceId)
+        {
+            ResourceId = resourceId;
+        }
+
+        internal int ResourceId { get; }
+
+        public Rect Bounds { get; } = new Rect();
+    }
+}
+
+namespace Android.Views
+{
+    public enum MotionEventActions
+    {
+        Down = 0,
+        Up = 1,
+        Move = 2,
+        Cancel = 3,
+    }
+
+    public class MotionEvent : Java.Lang.Object
+    {
+        public MotionEventActions Action { get; set; }
+
+        public float RawX { get; set; }
+    }
+
+    public class View : Java.Lang.Object
+    {
+        private IOnTouchListener touchListener;
+
+        public View(Context context)
+        {
+        }
+
+        public interface IOnTouchListener
+        {
+            bool OnTouch(View v, MotionEvent e);
+        }
+
+        public int Right { get; set; }
+
+        public void SetOnTouchListener(IOnTouchListener listener)
+        {
+            touchListener = listener;
+        }
+    }
+
+    public class ViewGroup : View
+    {
+        public ViewGroup(Context context) : base(context)
+        {
+        }
+    }
+}
+
+namespace Android.Text.Method
+{
+    public interface ITransformationMethod
+    {
+    }
+
+    public class PasswordTransformationMethod : Java.Lang.Object, ITransformationMethod
+    {
+        public static PasswordTransformationMethod Instance { get; } = new PasswordTransformationMethod();
+    }
+}
+
+namespace Android.Widget
+{
+    using Android.Text.Method;
+    using Android.Views;
+
+    public class TextView : View
+    {
+        private readonly List<Drawable> compoundDrawables = new List<Drawable> { null, null, null, null };
+
+        public TextView(Context context) : base(context)
+        {
+        }
+
+        public ITransformationMethod TransformationMethod { get; set; }
+
+        /// <summary>Drawables by resource id (0 = none): start, top, end, bottom.</summary>
+        public void SetCompoundDrawablesRelativeWithIntrinsicBounds(int start, int top, int end, int bottom)
+        {
+            var ids = new[] { start, top, end, bottom };
+            for (int i = 0; i < ids.Length; i++)
+            {
+                compoundDrawables[i] = ids[i] == 0 ? null : new Drawable(ids[i]);
+            }
+        }
+
+        /// <summary>Left, top, right, bottom.</summary>
+        public Drawable[] GetCompoundDrawables() => compoundDrawables.ToArray();
+    }
+
+    public class EditText : TextView
+    {
+        public EditText(Context context) : base(context)
+        {
+        }
+    }
+}
