@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+using FensaRex.AndroidHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FensaRex.Tests
+{
+    /// <summary>
+    /// One app run per test: a fresh stub server on the settings file's address, a fresh device
+    /// folder, and the app started on the text screen as the Android host starts it.
+    /// </summary>
+    public abstract class AppSession : IAsyncLifetime
+    {
+        protected const string User = "fielduser";
+        protected const string Password = "Passw0rd!";
+        protected const string TempUser = "tempuser";
+        protected const string TempPassword = "Temp0rary!";
+
+        private static readonly string[] DeviceVariables =
+        {
+            "FENSAREX_OFFLINE", "FENSAREX_GPS", "FENSAREX_CAMERA_IMAGE", "FENSAREX_PICK_FILE", "FENSAREX_DENY_PERMISSIONS"
+        };
+
+        protected TextScreen Screen { get; } = new TextScreen();
+
+        protected EsmServer.StubServerHandle Server { get; private set; }
+
+        protected string DeviceDir { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            foreach (var variable in DeviceVariables)
+            {
+                Environment.SetEnvironmentVariable(variable, null);
+            }
+            DeviceDir = NewDeviceDir();
+            Server = await EsmServer.StubServer.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            Screen.Stop();
+            await Server.DisposeAsync();
+        }
+
+        protected static string NewDeviceDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "fensarex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("FENSAREX_DEVICE_DIR", dir);
+            return dir;
+        }
+
+        /// <summary>Starts the app on the current device folder and returns the first screen.</summary>
+        protected string Start()
+        {
+            return Screen.Start();
+        }
+
+        /// <summary>Ends the app and starts it again, as a new process would.</summary>
+        protected string Restart()
+        {
+            Screen.Stop();
+            return Screen.Start();
+        }
+
+        /// <summary>Sends each line in turn and returns everything they printed.</summary>
+        protected string Send(params string[] lines)
+        {
+            var output = new StringBuilder();
+            foreach (var line in lines)
+            {
+                output.Append(Screen.Send(line));
+            }
+            return output.ToString();
+        }
+
+        protected string Login(string user = User, string password = Password, string zone = "EU")
+        {
+            return Send($"type userNameEntry {user}", $"type passwordEntry {password}", $"pick zonePicker {zone}", "tap Login", "wait");
+        }
+
+        /// <summary>Starts the app, logs in online and runs the first sync.</summary>
+        protected string StartLoggedInAndSynced(string user = User, string password = Password)
+        {
+            return Start() + Login(user, password) + Send("tap Sync", "wait");
+        }
+
+        /// <summary>The last screen in an output: from its last "== Page" line on.</summary>
+        protected static string LastScreen(string output)
+        {
+            var start = output.LastIndexOf("== ", StringComparison.Ordinal);
+            return start < 0 ? output : output.Substring(start);
+        }
+    }
+}

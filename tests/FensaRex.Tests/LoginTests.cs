@@ -1,0 +1,74 @@
+using System;
+using Xunit;
+
+namespace FensaRex.Tests
+{
+    /// <summary>Start, login per zone, offline login, logout and the session on two devices.</summary>
+    public class LoginTests : AppSession
+    {
+        [Fact]
+        public void OnlineLoginOpensHomeAndATemporaryUserGetsTheCalendar()
+        {
+            var screen = Start();
+            Assert.Contains("== LoginPage", screen);
+
+            Assert.Contains("== HomePage", LastScreen(Login()));
+
+            Send("tap Logout");
+            Assert.Contains("== TimeTrackingCalenderViewAndroidPage", LastScreen(Login(TempUser, TempPassword)));
+        }
+
+        [Fact]
+        public void RejectedLoginsShowTheirMessagesOnTheLoginPage()
+        {
+            Start();
+            var output = Login(password: "wrong");
+            Assert.Contains("== LoginPage", LastScreen(output));
+            Assert.Contains("[Label] * ", LastScreen(output));
+
+            output = Send("type passwordEntry Passw0rd!", "tap Login");
+            Assert.Contains("[Label] Please enter username and password", LastScreen(output));
+        }
+
+        [Fact]
+        public void AStartAfterALoginGoesStraightToHomeUntilLogout()
+        {
+            Start();
+            Login();
+
+            Assert.Contains("== HomePage", LastScreen(Restart()));
+
+            Assert.Contains("== LoginPage", LastScreen(Send("tap Logout")));
+            Assert.Contains("== LoginPage", LastScreen(Restart()));
+        }
+
+        [Fact]
+        public void ForgotPasswordOpensTheZonesAddressOnlyOnceAZoneIsChosen()
+        {
+            Start();
+            Assert.Contains("!! ALERT Alert | Please select a zone.", Send("tap Forgot password"));
+
+            var output = Send("pick zonePicker NA", "tap Forgot password");
+            Assert.Contains("!! OPEN http://127.0.0.1:5080/account/forgotpassword?zone=NA", output);
+        }
+
+        [Fact]
+        public void ALoginOnAnotherDeviceEndsTheFirstDevicesSession()
+        {
+            Start();
+            Login();
+            Screen.Stop();
+
+            NewDeviceDir();
+            Start();
+            Login();
+            Screen.Stop();
+
+            Environment.SetEnvironmentVariable("FENSAREX_DEVICE_DIR", DeviceDir);
+            Start();
+            var output = Send("tap Sync", "wait");
+            Assert.Contains("You're logged-in to another device. You'll be logged out now.", output);
+            Assert.Contains("== LoginPage", LastScreen(output));
+        }
+    }
+}
