@@ -736,9 +736,9 @@ namespace FensaRex.Helpers
                     App.Database.DeleteAllData<ActivityCategory>();
                     App.Database.DeleteAllData<TypeOfActivity>();
 
-                    List<TimeTrackingCategory> timeTrackingCategories = timeTrackingLookupContext.TimeTrackingCategories;
-                    List<ActivityCategory> activityCategories = timeTrackingLookupContext.ActivityCategories;
-                    List<TypeOfActivity> typeOfActivities = timeTrackingLookupContext.TypeOfActivities;
+                    IEnumerable<TimeTrackingCategory> timeTrackingCategories = timeTrackingLookupContext.TimeTrackingCategories;
+                    IEnumerable<ActivityCategory> activityCategories = timeTrackingLookupContext.ActivityCategories;
+                    IEnumerable<TypeOfActivity> typeOfActivities = timeTrackingLookupContext.TypeOfActivities;
 
                     App.Database.InsertDataIntoTable(timeTrackingCategories);
                     App.Database.InsertDataIntoTable(activityCategories);
