@@ -541,7 +541,7 @@ namespace FensaRex.DataContext.ViewModels
                     if (totalWorkingHoursForTimeSheetTask > availableWorkingHoursForDate)
                     {
                         TimeSpan ts = TimeSpan.FromHours(availableWorkingHoursForDate);
-                        sb.AppendLine(string.Format("Effort for {0} exceeds 24 hours. Available effort is {1}.", timeSheetTask.Date.Value.ToString("dd MMM, ddd"), ts.ToString(@"hh\:mm")));
+                        sb.AppendLine(string.Format("Effort for {0} exceeds 24 hours. Available effort is {1}.", timeSheetTask.Date.Value.ToString("dd MMM, ddd"), string.Format("{0:00}:{1:mm}", (int)ts.TotalHours, ts)));
                     }
                 }
 
