@@ -140,6 +140,15 @@ namespace EsmServer
             }
         }
 
+        /// <summary>Withdraws an item from a deviation master list (as an eSM administrator would).</summary>
+        public void RemoveDeviationLookup(string list, string code)
+        {
+            lock (sync)
+            {
+                foreach (var item in ((JArray)deviationLookups[list]).Where(i => IC.Equals((string)i["Code"], code)).ToList()) item.Remove();
+            }
+        }
+
         public IReadOnlyList<DeviationDto> GetDeviations()
         {
             lock (sync) return deviations.Select(d => d.Clone()).ToList();

@@ -1,3 +1,4 @@
+using FensaRex.DataContext.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -10,6 +11,12 @@ namespace FensaRex.Views
         {
             InitializeComponent();
             AddToolBar(contentGrid, false, true);
+        }
+
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            await ((DeviationViewModel)BindingContext).LoadDeviationData();
         }
     }
 }

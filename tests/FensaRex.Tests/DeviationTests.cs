@@ -1,0 +1,160 @@
+using System.Linq;
+using Xunit;
+
+namespace FensaRex.Tests
+{
+    /// <summary>A trial's deviations: list, add, edit, sync and the error deviations page.</summary>
+    public class DeviationTests : AppSession
+    {
+        private const string Trial = "S16-02411-02";
+
+        /// <summary>Waits until the page is on top (a sync shows and hides the busy indicator more than once).</summary>
+        private string WaitFor(string page, string output)
+        {
+            for (var i = 0; i < 20 && !LastScreen(output).Contains("== " + page); i++)
+            {
+                output += Send("wait");
+            }
+            return output;
+        }
+
+        private string OpenDeviations()
+        {
+            return Send("tap expand.png", "tap " + Trial, "wait", "tap Deviations", "wait");
+        }
+
+        /// <summary>Fills a new deviation (Application / Wrong application rate) and saves it.</summary>
+        private string AddDeviation(string referenceType = "Protocol", string timing = "Before spraying", string category = "Application",
+            string description = "Wrong application rate", params string[] more)
+        {
+            return Send(new[] { "tap Add", "wait", "pick referenceTypePicker " + referenceType, "type timingEditor " + timing,
+                "pick categoryPicker " + category, "pick descriptionPicker " + description, "pick reasonPicker Equipment failure" }
+                .Concat(more).Concat(new[] { "tap Save", "wait" }).ToArray());
+        }
+
+        [Fact]
+        public void ATrialsDeviationsListShowsTheSeededOnes()
+        {
+            StartLoggedInAndSynced();
+            var screen = LastScreen(OpenDeviations());
+            Assert.Contains("== DeviationsPage", screen);
+            Assert.Contains("[Tap] S16-02411-02-D01", screen);
+            Assert.DoesNotContain("S16-02411-01-D01", screen);
+        }
+
+        [Fact]
+        public void ANewDeviationIsListedAsPendingOnlyOnceEveryMandatoryFieldIsFilled()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+
+            var screen = LastScreen(AddDeviation("SOP"));
+            Assert.Contains("== DeviationDetailPage", screen);
+            Assert.Contains("[Label] Please fill missing fields.", screen);
+            Assert.DoesNotContain("[Tap] Pending", LastScreen(Send("tap Cancel", "wait")));
+
+            screen = LastScreen(AddDeviation("SOP", more: "type referenceEntry SOP-7"));
+            Assert.Contains("== DeviationsPage", screen);
+            Assert.Contains("[Tap] Pending", screen);
+            Assert.Contains("[Label] APP", screen);
+        }
+
+        [Fact]
+        public void APendingDeviationCanBeEditedAndASyncedOneIsReadOnly()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+
+            var screen = LastScreen(Send("tap Pending", "wait"));
+            Assert.Contains("[Editor timingEditor] Before spraying", screen);
+            Send("type timingEditor After spraying", "tap Save", "wait");
+            screen = LastScreen(Send("tap Pending", "wait"));
+            Assert.Contains("[Editor timingEditor] After spraying", screen);
+            Assert.Contains("[Editor reasonDetailsEditor] Equipment broke down or was unavailable.", screen);
+
+            Send("tap Cancel", "wait");
+            screen = LastScreen(Send("tap S16-02411-02-D01", "wait"));
+            Assert.Contains("[Label] Data cannot be modified.", screen);
+            Assert.Contains("!! DISABLED: [Button] Save", Send("tap Save"));
+        }
+
+        [Fact]
+        public void ASyncGivesANewDeviationItsNumberFromTheServer()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation(timing: "Found late");
+
+            WaitFor("SyncPage", Send("tap Sync", "wait"));
+            Send("tap Home", "wait");
+            var screen = LastScreen(OpenDeviations());
+            Assert.Contains("[Tap] S16-02411-02-D02", screen);
+            Assert.DoesNotContain("Pending", screen);
+            Assert.Equal("Found late", Server.Store.GetDeviations().Single(d => d.DeviationCode == "S16-02411-02-D02").Timing);
+        }
+
+        [Fact]
+        public void AnInvalidPendingDeviationStopsTheSyncUntilItIsDeleted()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+
+            var screen = LastScreen(WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait")));
+            Assert.Contains("== ErrorDeviationsPage", screen);
+            Assert.Contains("[Label] Application", screen);
+            Assert.Contains("[CheckBox IsChecked] off", screen);
+            Assert.Contains("[Tap] Pending", LastScreen(Send("tap Cancel", "wait")));
+
+            WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"));
+            Assert.Contains("Please select deviations for deleting.", Send("tap trash.png", "wait"));
+            var output = Send("toggle IsChecked", "tap trash.png", "wait");
+            Assert.Contains("Are you sure you want to delete selected deviations permanently?", output);
+            Assert.DoesNotContain("[CheckBox", LastScreen(output));
+
+            WaitFor("HomePage", Send("tap Skip and Proceed", "wait"));
+            Assert.DoesNotContain("Pending", LastScreen(OpenDeviations()));
+            Assert.Equal(3, Server.Store.GetDeviations().Count);
+        }
+
+        [Fact]
+        public void SkipAndProceedSyncsTheValidDeviationsAndKeepsTheInvalidOnesPending()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            AddDeviation(timing: "At site visit", category: "Trial site", description: "Plots damaged");
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+
+            Assert.Contains("== ErrorDeviationsPage", LastScreen(WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"))));
+            WaitFor("SyncPage", Send("tap Skip and Proceed", "wait"));
+            Send("tap Home", "wait");
+
+            var screen = LastScreen(OpenDeviations());
+            Assert.Contains("[Tap] S16-02411-02-D02", screen);
+            Assert.Contains("[Tap] Pending", screen);
+            Assert.Equal("At site visit", Server.Store.GetDeviations().Single(d => d.DeviationCode == "S16-02411-02-D02").Timing);
+        }
+
+        [Fact]
+        public void AnInvalidDeviationCorrectedFromTheErrorPageIsSynced()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"));
+
+            var screen = LastScreen(Send("tap Application", "wait"));
+            Assert.Contains("[Picker descriptionPicker] \n", screen);
+            screen = LastScreen(Send("pick descriptionPicker Sprayer not calibrated", "tap Save", "wait"));
+            Assert.Contains("== ErrorDeviationsPage", screen);
+            Assert.DoesNotContain("[CheckBox", screen);
+
+            WaitFor("SyncPage", Send("tap Skip and Proceed", "wait"));
+            Assert.Equal("APP-03", Server.Store.GetDeviations().Single(d => d.DeviationCode == "S16-02411-02-D02").DescriptionCode);
+        }
+    }
+}
