@@ -8,10 +8,20 @@ namespace FensaRex.Tests
     {
         private const string Trial = "S16-02411-02";
 
-        /// <summary>Waits until the page is on top (a sync shows and hides the busy indicator more than once).</summary>
-        private string WaitFor(string page, string output)
+        /// <summary>The first sync can outlast its wait (it hides the busy indicator between its steps):
+        /// it has ended once home lists the user's two trials.</summary>
+        private void StartSynced()
         {
-            for (var i = 0; i < 20 && !LastScreen(output).Contains("== " + page); i++)
+            StartLoggedInAndSynced();
+            Until("Trials (2)", "wait");
+        }
+
+        /// <summary>Sends the lines, then waits until they have printed the text (commands that
+        /// finish off the main thread, e.g. a sync, can outlast a plain wait).</summary>
+        private string Until(string text, params string[] lines)
+        {
+            var output = Send(lines);
+            for (var i = 0; i < 20 && !output.Contains(text); i++)
             {
                 output += Send("wait");
             }
@@ -20,14 +30,17 @@ namespace FensaRex.Tests
 
         private string OpenDeviations()
         {
-            return Send("tap expand.png", "tap " + Trial, "wait", "tap Deviations", "wait");
+            Until("[Tap] " + Trial, "tap expand.png");
+            Until("== TrialDetailPage", "tap " + Trial);
+            return Until("[Tap] S16-02411-02-D01", "tap Deviations");
         }
 
         /// <summary>Fills a new deviation (Application / Wrong application rate) and saves it.</summary>
         private string AddDeviation(string referenceType = "Protocol", string timing = "Before spraying", string category = "Application",
             string description = "Wrong application rate", params string[] more)
         {
-            return Send(new[] { "tap Add", "wait", "pick referenceTypePicker " + referenceType, "type timingEditor " + timing,
+            Until("== DeviationDetailPage", "tap Add");
+            return Send(new[] { "pick referenceTypePicker " + referenceType, "type timingEditor " + timing,
                 "pick categoryPicker " + category, "pick descriptionPicker " + description, "pick reasonPicker Equipment failure" }
                 .Concat(more).Concat(new[] { "tap Save", "wait" }).ToArray());
         }
@@ -35,7 +48,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ATrialsDeviationsListShowsTheSeededOnes()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             var screen = LastScreen(OpenDeviations());
             Assert.Contains("== DeviationsPage", screen);
             Assert.Contains("[Tap] S16-02411-02-D01", screen);
@@ -45,7 +58,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ANewDeviationIsListedAsPendingOnlyOnceEveryMandatoryFieldIsFilled()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
 
             var screen = LastScreen(AddDeviation("SOP"));
@@ -62,19 +75,19 @@ namespace FensaRex.Tests
         [Fact]
         public void APendingDeviationCanBeEditedAndASyncedOneIsReadOnly()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
             AddDeviation();
 
-            var screen = LastScreen(Send("tap Pending", "wait"));
+            var screen = LastScreen(Until("== DeviationDetailPage", "tap Pending"));
             Assert.Contains("[Editor timingEditor] Before spraying", screen);
             Send("type timingEditor After spraying", "tap Save", "wait");
-            screen = LastScreen(Send("tap Pending", "wait"));
+            screen = LastScreen(Until("== DeviationDetailPage", "tap Pending"));
             Assert.Contains("[Editor timingEditor] After spraying", screen);
             Assert.Contains("[Editor reasonDetailsEditor] Equipment broke down or was unavailable.", screen);
 
             Send("tap Cancel", "wait");
-            screen = LastScreen(Send("tap S16-02411-02-D01", "wait"));
+            screen = LastScreen(Until("== DeviationDetailPage", "tap S16-02411-02-D01"));
             Assert.Contains("[Label] Data cannot be modified.", screen);
             Assert.Contains("!! DISABLED: [Button] Save", Send("tap Save"));
         }
@@ -82,12 +95,12 @@ namespace FensaRex.Tests
         [Fact]
         public void ASyncGivesANewDeviationItsNumberFromTheServer()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
             AddDeviation(timing: "Found late");
 
-            WaitFor("SyncPage", Send("tap Sync", "wait"));
-            Send("tap Home", "wait");
+            Until("== SyncPage", "tap Sync", "wait");
+            Until("== HomePage", "tap Home");
             var screen = LastScreen(OpenDeviations());
             Assert.Contains("[Tap] S16-02411-02-D02", screen);
             Assert.DoesNotContain("Pending", screen);
@@ -97,24 +110,24 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidPendingDeviationStopsTheSyncUntilItIsDeleted()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
             AddDeviation();
             Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
 
-            var screen = LastScreen(WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait")));
+            var screen = LastScreen(Until("== ErrorDeviationsPage", "tap Sync", "wait"));
             Assert.Contains("== ErrorDeviationsPage", screen);
             Assert.Contains("[Label] Application", screen);
             Assert.Contains("[CheckBox IsChecked] off", screen);
             Assert.Contains("[Tap] Pending", LastScreen(Send("tap Cancel", "wait")));
 
-            WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"));
+            Until("== ErrorDeviationsPage", "tap Sync", "wait");
             Assert.Contains("Please select deviations for deleting.", Send("tap trash.png", "wait"));
             var output = Send("toggle IsChecked", "tap trash.png", "wait");
             Assert.Contains("Are you sure you want to delete selected deviations permanently?", output);
             Assert.DoesNotContain("[CheckBox", LastScreen(output));
 
-            WaitFor("HomePage", Send("tap Skip and Proceed", "wait"));
+            Until("== HomePage", "tap Skip and Proceed", "wait");
             Assert.DoesNotContain("Pending", LastScreen(OpenDeviations()));
             Assert.Equal(3, Server.Store.GetDeviations().Count);
         }
@@ -122,15 +135,15 @@ namespace FensaRex.Tests
         [Fact]
         public void SkipAndProceedSyncsTheValidDeviationsAndKeepsTheInvalidOnesPending()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
             AddDeviation();
             AddDeviation(timing: "At site visit", category: "Trial site", description: "Plots damaged");
             Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
 
-            Assert.Contains("== ErrorDeviationsPage", LastScreen(WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"))));
-            WaitFor("SyncPage", Send("tap Skip and Proceed", "wait"));
-            Send("tap Home", "wait");
+            Assert.Contains("== ErrorDeviationsPage", LastScreen(Until("== ErrorDeviationsPage", "tap Sync", "wait")));
+            Until("== SyncPage", "tap Skip and Proceed", "wait");
+            Until("== HomePage", "tap Home");
 
             var screen = LastScreen(OpenDeviations());
             Assert.Contains("[Tap] S16-02411-02-D02", screen);
@@ -141,19 +154,19 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidDeviationCorrectedFromTheErrorPageIsSynced()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenDeviations();
             AddDeviation();
             Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
-            WaitFor("ErrorDeviationsPage", Send("tap Sync", "wait"));
+            Until("== ErrorDeviationsPage", "tap Sync", "wait");
 
-            var screen = LastScreen(Send("tap Application", "wait"));
+            var screen = LastScreen(Until("== DeviationDetailPage", "tap Application"));
             Assert.Contains("[Picker descriptionPicker] \n", screen);
             screen = LastScreen(Send("pick descriptionPicker Sprayer not calibrated", "tap Save", "wait"));
             Assert.Contains("== ErrorDeviationsPage", screen);
             Assert.DoesNotContain("[CheckBox", screen);
 
-            WaitFor("SyncPage", Send("tap Skip and Proceed", "wait"));
+            Until("== SyncPage", "tap Skip and Proceed", "wait");
             Assert.Equal("APP-03", Server.Store.GetDeviations().Single(d => d.DeviationCode == "S16-02411-02-D02").DescriptionCode);
         }
     }

@@ -10,16 +10,28 @@ namespace FensaRex.Tests
     {
         private const string Trial = "S16-02411-01";
 
+        private const string CheckedOut = "[Label] S16-02411-01 protocol.txt\n[Label] CheckedOut";
+
         private string StudyFolder => Path.Combine(DeviceDir, "storage", "eSM Mobile", "S16-02411");
 
         private string TrialFolder => Path.Combine(StudyFolder, Trial);
 
         private byte[] ServerBytes(string code) => Server.Store.GetDocuments().Single(d => d.Code == code).Content;
 
-        /// <summary>Waits until the page is on top (a sync shows and hides the busy indicator more than once).</summary>
-        private string WaitFor(string page, string output)
+        /// <summary>The first sync can outlast its wait (it hides the busy indicator between its steps):
+        /// it has ended once home lists the user's two trials.</summary>
+        private void StartSynced()
         {
-            for (var i = 0; i < 20 && !LastScreen(output).Contains("== " + page); i++)
+            StartLoggedInAndSynced();
+            Until("Trials (2)", "wait");
+        }
+
+        /// <summary>Sends the lines, then waits until they have printed the text (commands that
+        /// finish off the main thread, e.g. a download or a sync, can outlast a plain wait).</summary>
+        private string Until(string text, params string[] lines)
+        {
+            var output = Send(lines);
+            for (var i = 0; i < 20 && !output.Contains(text); i++)
             {
                 output += Send("wait");
             }
@@ -28,7 +40,9 @@ namespace FensaRex.Tests
 
         private string OpenFiles()
         {
-            return Send("tap expand.png", "tap " + Trial, "wait", "tap Files", "wait");
+            Until("[Tap] " + Trial, "tap expand.png");
+            Until("== TrialDetailPage", "tap " + Trial);
+            return Until("== FilesPage", "tap Files");
         }
 
         private string WriteFile(string name, int size)
@@ -41,10 +55,10 @@ namespace FensaRex.Tests
         [Fact]
         public void AStudyFileIsDownloadedIntoTheStudyFolder()
         {
-            StartLoggedInAndSynced();
-            Assert.Contains("== StudyFilesPage", LastScreen(Send("tap S16-02411 #2", "wait")));
+            StartSynced();
+            Assert.Contains("== StudyFilesPage", LastScreen(Until("== StudyFilesPage", "tap S16-02411 #2")));
 
-            var output = Send("tap S16-02411 study plan.txt", "wait");
+            var output = Until("File downloaded", "tap S16-02411 study plan.txt");
             Assert.Contains("Do you want to download this file?", output);
             Assert.Contains("File downloaded successfully", output);
             Assert.Equal(ServerBytes("ED-00004"), File.ReadAllBytes(Path.Combine(StudyFolder, "S16-02411 study plan.txt")));
@@ -53,17 +67,17 @@ namespace FensaRex.Tests
         [Fact]
         public void TrialFilesAreDownloadedReadOnlyOrCheckedOutIntoTheTrialFolder()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
 
-            var output = Send("tap S16-02411-01 plot plan.csv", "wait");
+            var output = Until("File downloaded", "tap S16-02411-01 plot plan.csv");
             Assert.Contains("File is already checked out to labuser. You're not allowed to modify it | Download as Read Only", output);
             Assert.Equal(ServerBytes("ED-00002"), File.ReadAllBytes(Path.Combine(TrialFolder, "S16-02411-01 plot plan.csv")));
             Assert.Equal("labuser", Server.Store.GetDocuments().Single(d => d.Code == "ED-00002").CheckOutBy);
 
-            output = Send("answer Check out", "tap S16-02411-01 protocol.txt", "wait");
+            output = Until(CheckedOut, "answer Check out", "tap S16-02411-01 protocol.txt");
             Assert.Contains("File checked out successfully", output);
-            Assert.Contains("[Label] S16-02411-01 protocol.txt\n[Label] CheckedOut", LastScreen(output));
+            Assert.Contains(CheckedOut, LastScreen(output));
             Assert.Equal(ServerBytes("ED-00001"), File.ReadAllBytes(Path.Combine(TrialFolder, "S16-02411-01 protocol.txt")));
             Assert.Equal("fielduser", Server.Store.GetDocuments().Single(d => d.Code == "ED-00001").CheckOutBy);
         }
@@ -71,11 +85,11 @@ namespace FensaRex.Tests
         [Fact]
         public void ACheckoutTheServerRefusesWritesNothing()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
             Server.Store.CheckOutDocument("ED-00001", "labuser");
 
-            var output = Send("answer Check out", "tap S16-02411-01 protocol.txt", "wait");
+            var output = Until("Forbidden!", "answer Check out", "tap S16-02411-01 protocol.txt");
             Assert.Contains("Forbidden! As the file might already be checked-out by other user. Please sync and retry.", output);
             Assert.False(File.Exists(Path.Combine(TrialFolder, "S16-02411-01 protocol.txt")));
         }
@@ -84,14 +98,15 @@ namespace FensaRex.Tests
         public void AnUploadedFileWaitsForTheSyncThatSendsItToTheServer()
         {
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 300));
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
 
-            var output = Send("tap Upload", "wait", "type Comments Field notes", "type PlotNo 3", "type TrtNo 2", "tap Ok", "wait");
+            Until("== UploadCommentsPage", "tap Upload");
+            var output = Until("notes.csv\n[Label] Waiting", "type Comments Field notes", "type PlotNo 3", "type TrtNo 2", "tap Ok");
             Assert.Contains("File uploaded successfully.", output);
             Assert.Contains("[Label] S16-02411-01 notes.csv\n[Label] Waiting", LastScreen(output));
 
-            WaitFor("SyncPage", Send("tap Sync", "wait"));
+            Until("== SyncPage", "tap Sync", "wait");
             var uploaded = Server.Store.GetDocuments().Single(d => d.Name == "S16-02411-01 notes.csv");
             Assert.Equal(Trial, uploaded.OwnerCode);
             Assert.Equal("P3; T2; CField notes", uploaded.CheckInComments);
@@ -99,9 +114,29 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void AServerFileIsUploadedOnlyWhenCheckedOutByTheUserAndTheSyncChecksItIn()
+        {
+            StartSynced();
+            OpenFiles();
+
+            Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 plot plan.csv", 20));
+            Assert.Contains("This file is already checked out to labuser", Until("checked out to labuser", "tap Upload", "wait", "tap Ok"));
+
+            Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 protocol.txt", 40));
+            Assert.Contains("You must check out the file before proceeding file upload.", Until("You must check out", "tap Upload", "wait", "tap Ok"));
+
+            Until(CheckedOut, "answer Check out", "tap S16-02411-01 protocol.txt");
+            Assert.Contains("File uploaded successfully.", Until("File uploaded", "tap Upload", "wait", "tap Ok"));
+            Until("== SyncPage", "tap Sync", "wait");
+            var document = Server.Store.GetDocuments().Single(d => d.Code == "ED-00001");
+            Assert.Null(document.CheckOutBy);
+            Assert.Equal(40, document.Content.Length);
+        }
+
+        [Fact]
         public void AFileOverFiveMegabytesOrWithoutAnExtensionOrWithoutCommentsIsNotQueued()
         {
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
 
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 10));
@@ -119,16 +154,17 @@ namespace FensaRex.Tests
         public void APhotoIsSavedInTheTrialFolderAndUploadedAtTheNextSync()
         {
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", WriteFile("camera.jpg", 120));
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
 
-            var output = Send("tap Take Photo", "wait", "type Comments Plot photo", "type PlotNo 3", "type TrtNo 2", "tap Ok", "wait");
+            Until("== UploadCommentsPage", "tap Take Photo");
+            var output = Until(".jpg\n[Label] Waiting", "type Comments Plot photo", "type PlotNo 3", "type TrtNo 2", "tap Ok");
             Assert.Contains("File added successfully", output);
             var photo = Path.GetFileName(Directory.GetFiles(TrialFolder).Single());
             Assert.Matches(@"^S16-02411-01_P3_T2_\d{8}_\d{6}\.jpg$", photo);
             Assert.Contains($"[Label] {photo}\n[Label] Waiting", LastScreen(output));
 
-            WaitFor("SyncPage", Send("tap Sync", "wait"));
+            Until("== SyncPage", "tap Sync", "wait");
             Assert.Equal(120, Server.Store.GetDocuments().Single(d => d.Name == photo).Content.Length);
         }
 
@@ -136,9 +172,9 @@ namespace FensaRex.Tests
         public void ALocalFileNotYetSyncedCanBeDeleted()
         {
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 30));
-            StartLoggedInAndSynced();
+            StartSynced();
             OpenFiles();
-            Send("tap Upload", "wait", "tap Ok", "wait");
+            Until("[Label] Waiting", "tap Upload", "wait", "tap Ok");
 
             var output = Send("tap Delete", "wait");
             Assert.Contains("Do you want to delete the file?", output);
