@@ -199,7 +199,13 @@ namespace FensaRex.AndroidHost
                 case ImageButton imageButton:
                     Add("Button", null, FileName(imageButton.Source), imageButton, imageButton.SendClicked);
                     return true;
-                case Image _:
+                case Image image:
+                    var file = FileName(image.Source);
+                    if (!string.IsNullOrEmpty(file))
+                    {
+                        Add("Image", null, file, image);
+                    }
+                    return true;
                 case BoxView _:
                     return true;
                 case ListView listView:

@@ -158,14 +158,20 @@ namespace FensaRex.AndroidHost
             return capture.Drain() + screen;
         }
 
-        /// <summary>Waits until the main thread has been quiet for QuietPeriod and no busy indicator shows.</summary>
+        /// <summary>Waits until the main thread has been quiet for QuietPeriod, no busy indicator shows
+        /// and no background work (Task.Run) has waited for a pool thread during QuietPeriod.</summary>
         private bool WaitIdle(TimeSpan maximum)
         {
             var deadline = DateTime.UtcNow + maximum;
+            var lastPending = DateTime.MinValue;
             while (DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(20);
-                if (mainThread.IsQuietFor(QuietPeriod) && !IsBusy())
+                if (ThreadPool.PendingWorkItemCount > 0)
+                {
+                    lastPending = DateTime.UtcNow;
+                }
+                if (mainThread.IsQuietFor(QuietPeriod) && !IsBusy() && DateTime.UtcNow - lastPending >= QuietPeriod)
                 {
                     return true;
                 }
