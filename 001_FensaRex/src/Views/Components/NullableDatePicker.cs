@@ -10,7 +10,7 @@ namespace FensaRex.Views.Components
     {
         public static readonly BindableProperty NullableDateProperty =
             BindableProperty.Create(nameof(NullableDate), typeof(DateTime?), typeof(NullableDatePicker), null, BindingMode.TwoWay,
-                propertyChanged: (bindable, oldValue, newValue) => ((NullableDatePicker)bindable).Date = ((DateTime?)newValue) ?? DateTime.Today);
+                propertyChanged: OnNullableDateChanged);
 
         public static readonly BindableProperty CanBorderVisibleProperty =
             BindableProperty.Create(nameof(CanBorderVisible), typeof(bool), typeof(NullableDatePicker), true);
@@ -21,6 +21,17 @@ namespace FensaRex.Views.Components
         public NullableDatePicker()
         {
             DateSelected += (sender, e) => NullableDate = e.NewDate;
+        }
+
+        /// <summary>
+        /// An empty date leaves the picker's own date as it is, so clearing it selects no date.
+        /// </summary>
+        private static void OnNullableDateChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            if (newValue is DateTime date)
+            {
+                ((NullableDatePicker)bindable).Date = date;
+            }
         }
 
         public DateTime? NullableDate
