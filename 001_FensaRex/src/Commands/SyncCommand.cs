@@ -900,14 +900,12 @@ namespace FensaRex.Commands
                     else
                     {
                         await App.HideBusyIndicator();
-                        // The SyncViewModel made here is never bound, so the page opens with its
-                        // default binding context.
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             var syncViewModel = new SyncViewModel();
 
                             var currentNavigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
-                            currentNavigation.InsertPageBefore(new SyncPage(), currentNavigation.NavigationStack[0]);
+                            currentNavigation.InsertPageBefore(new SyncPage { BindingContext = syncViewModel }, currentNavigation.NavigationStack[0]);
                             currentNavigation.PopToRootAsync();
                         });
                     }

@@ -7,7 +7,7 @@ namespace FensaRex.DataContext.Models
     /// what the device last saw.
     /// </summary>
     [DataContract()]
-    public class MemberContextDto
+    public class MemberContextDto : ModelBase
     {
         [DataMember(Name = "Va")]
         public object Value { get; set; }
@@ -25,7 +25,12 @@ namespace FensaRex.DataContext.Models
         // Shown on the conflict page; not part of the wire contract.
         public string Name { get; set; }
         public string PrimaryCode { get; set; }
-        public string SelectionData { get; set; }
+        private string selectionData;
+        public string SelectionData
+        {
+            get { return selectionData; }
+            set { selectionData = value; NotifyPropertyChanged(); }
+        }
         public bool IsEdited { get; set; }
     }
 }
