@@ -14,17 +14,34 @@ namespace FensaRex.Tests
         private const string Child = "S16-02411-02/002";
         private static readonly DateTime Today = DateTime.Today;
 
+        /// <summary>Logs in and runs the first sync to its end (Home lists the trials).</summary>
+        private string Synced() => Start() + Login() + Until(o => LastScreen(o).Contains("[Label] Trials (2)"), "tap Sync", "wait");
+
         private string OpenTrial() => Send("tap expand.png", $"tap {Trial}", "wait");
 
         /// <summary>The device dates the child done today, eSM meanwhile two days ago; the sync
         /// returns the conflict.</summary>
         private string SyncAConflictOnTheDoneDate()
         {
-            StartLoggedInAndSynced();
+            Synced();
             Server.Store.SetActivityField(Child, "activityenddate", Today.AddDays(-2).ToString("dd-MM-yyyy"));
             OpenTrial();
-            return Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "tap Save", "wait", "tap Sync", "wait");
+            return Until("ConflictPage", $"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "tap Save", "wait", "tap Sync", "wait");
         }
+
+        /// <summary>Sends the lines, then waits while the sync works off the main thread
+        /// (uploads show no busy indicator) until the output is done.</summary>
+        private string Until(Func<string, bool> done, params string[] lines)
+        {
+            var output = Send(lines);
+            for (var i = 0; i < 50 && !done(output); i++)
+            {
+                output += Send("wait");
+            }
+            return output;
+        }
+
+        private string Until(string page, params string[] lines) => Until(o => LastScreen(o).StartsWith("== " + page), lines);
 
         private long Count(string table)
         {
@@ -37,7 +54,7 @@ namespace FensaRex.Tests
         [Fact]
         public void TheFirstSyncStoresTheServersDataAndHomeShowsItWithTheTime()
         {
-            var home = LastScreen(StartLoggedInAndSynced());
+            var home = LastScreen(Synced());
             Assert.Contains("[Label] Trials (2)", home);
             Assert.Contains("[Tap] S16-02411", home);
             Assert.Contains($"[Label] Last synchronized on : {DateTime.Now:dd MMM yyyy}", home);
@@ -51,12 +68,12 @@ namespace FensaRex.Tests
             var image = Path.Combine(DeviceDir, "photo.jpg");
             File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 });
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            StartLoggedInAndSynced();
+            Synced();
             OpenTrial();
             Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "type todayWorkingHoursEntry 02:00", "tap Save", "wait",
                 "tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
 
-            var log = LastScreen(Send("tap Sync", "wait"));
+            var log = LastScreen(Until(o => LastScreen(o).Contains("Uploaded"), "tap Sync", "wait"));
             Assert.Contains("== SyncPage", log);
             Assert.Contains($"[Label] {Child}\n[Label] Updated", log);
             Assert.Matches(@"\[Label\] S16-02411-02_\d{8}_\d{6}\.jpg\n\[Label\] Uploaded", log);
@@ -68,6 +85,19 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void SyncOnAPageWithUnsavedEditsThatTheUserDoesNotSaveSendsNothing()
+        {
+            Synced();
+            OpenTrial();
+            Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "answer No");
+            var output = Send("tap Sync", "wait");
+            Assert.Contains("You have unsaved changes, do you want to save and continue?", output);
+            Assert.DoesNotContain("Would you like to sync now?", output);
+            Assert.Contains("== TrialDetailPage", LastScreen(output));
+            Assert.Equal("", Server.Store.GetActivityField(Child, "activityenddate"));
+        }
+
+        [Fact]
         public void AConflictShowsBothValuesAndKeepingMobileSendsTheMobileValue()
         {
             var conflict = LastScreen(SyncAConflictOnTheDoneDate());
@@ -76,7 +106,7 @@ namespace FensaRex.Tests
 
             Assert.Contains("[Label] Keep eSM Version", LastScreen(Send("tap Done date #2")));
             Assert.Contains("[Label] Keep Mobile Version", LastScreen(Send("tap Done date #2")));
-            Assert.Contains("== SyncPage", LastScreen(Send("tap Save", "wait")));
+            Assert.Contains("== SyncPage", LastScreen(Until("SyncPage", "tap Save", "wait")));
             Assert.Equal(Today.ToString("dd-MM-yyyy"), Server.Store.GetActivityField(Child, "activityenddate"));
         }
 
@@ -84,7 +114,7 @@ namespace FensaRex.Tests
         public void KeepingTheESMValueOfAConflictMakesItTheLocalValue()
         {
             SyncAConflictOnTheDoneDate();
-            Send("tap Done date #2", "tap Save", "wait");
+            Until("HomePage", "tap Done date #2", "tap Save", "wait");
 
             Assert.Equal(Today.AddDays(-2).ToString("dd-MM-yyyy"), Server.Store.GetActivityField(Child, "activityenddate"));
             Assert.Contains($"[DatePicker ActivityEndDate] {Today.AddDays(-2):yyyy-MM-dd}", LastScreen(Send("tap Home", "wait", "tap expand.png", $"tap {Trial}", "wait")));
@@ -98,35 +128,38 @@ namespace FensaRex.Tests
         }
 
         [Fact]
-        public void AnUnreadablePendingFileOpensTheFaultyFilesPageWhereItIsRetriedOrDeleted()
+        public void AnUnreadablePendingFileOpensTheFaultyFilesPageWhereItIsRetriedLeftOrDeleted()
         {
             var image = Path.Combine(DeviceDir, "empty.jpg");
             File.WriteAllBytes(image, new byte[0]);
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            StartLoggedInAndSynced();
+            Synced();
             OpenTrial();
             Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
 
-            var output = Send("tap Sync", "wait");
+            var output = Until("FaultyFilesPage", "tap Sync", "wait");
             Assert.Contains("no content.", output);
             Assert.Contains("== FaultyFilesPage", LastScreen(output));
 
-            output = Send("tap Proceed", "wait");
-            Assert.Contains("no content.", output);
-            Assert.Contains("== FaultyFilesPage", LastScreen(output));
+            Assert.Contains("no content.", Until(o => o.Contains("no content."), "tap Proceed", "wait"));
+            Assert.Contains("== FaultyFilesPage", LastScreen(Until("FaultyFilesPage", "wait")));
 
+            Assert.Matches(@"(?s)== SyncPage.*\.jpg\n\[Label\] Failed", LastScreen(Send("tap Cancel", "wait")));
+            Assert.Contains("== FaultyFilesPage", LastScreen(Until("FaultyFilesPage", "tap Sync", "wait")));
             Send("toggle Document.IsChecked");
-            Assert.DoesNotContain(".jpg", LastScreen(Send("tap Delete", "wait")));
-            Assert.Contains("== HomePage", LastScreen(Send("tap Proceed", "wait")));
+            Assert.DoesNotContain(".jpg", LastScreen(Until(o => !LastScreen(o).Contains(".jpg"), "tap Delete", "wait")));
+            Assert.Contains("== HomePage", LastScreen(Until("HomePage", "tap Proceed", "wait")));
             Assert.DoesNotContain(Server.Store.GetDocuments(), d => d.Name.EndsWith(".jpg"));
         }
 
         [Fact]
         public void ASyncWhileOfflineAsksForTheNetwork()
         {
-            StartLoggedInAndSynced();
+            Synced();
             Environment.SetEnvironmentVariable("FENSAREX_OFFLINE", "1");
-            Assert.Contains("Kindly connect to network and try again.", Send("tap Sync", "wait"));
+            var output = Send("tap Sync", "wait");
+            Assert.Contains("Kindly connect to network and try again.", output);
+            Assert.Contains("Sync failed. Please try again", output);
         }
 
         [Fact]
@@ -136,7 +169,7 @@ namespace FensaRex.Tests
             Login();
             Assert.Contains("== HelpPage", LastScreen(Send("tap Help")));
 
-            Assert.Contains("Error log updated successfully.", Send("tap Send error log", "wait"));
+            Assert.Contains("Error log updated successfully.", Until(o => o.Contains("Error log updated"), "tap Send error log", "wait"));
             Assert.Contains(Server.Store.GetErrorLogs(), log => log.UserName == User);
 
             Assert.Contains("== HomePage", LastScreen(Send("tap Back", "wait")));
@@ -167,13 +200,16 @@ namespace FensaRex.Tests
             var output = Send("tap Sync", "wait");
             Assert.Contains("Your session has expired. Please login again.", output);
             Assert.Contains("== LoginPage", LastScreen(output));
-            Assert.Contains("[Label] Trials (2)", LastScreen(Login() + Send("tap Sync", "wait")));
+            Login();
+            output = Until(o => LastScreen(o).Contains("Trials (2)"), "tap Sync", "wait");
+            Assert.Contains("Would you like to sync now?", output);
+            Assert.DoesNotContain("Your session has expired.", output);
         }
 
         [Fact]
         public void TheRunningStopWatchHoldsSyncHelpAndBackUntilStopped()
         {
-            StartLoggedInAndSynced();
+            Synced();
             OpenTrial();
             Send("tap Start");
             const string stop = "Kindly stop the stop watch to proceed further.";
