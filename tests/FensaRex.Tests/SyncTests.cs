@@ -82,6 +82,8 @@ namespace FensaRex.Tests
 
             Assert.Equal(Today.ToString("dd-MM-yyyy"), Server.Store.GetActivityField(Child, "activityenddate"));
             Assert.Contains(Server.Store.GetDocuments(), d => d.OwnerCode == Trial && d.Name.EndsWith(".jpg"));
+            Assert.Contains(Server.Store.GetTimesheets(User).Where(t => t.ActivityCode == Trial).SelectMany(t => t.Tasks),
+                task => task.Date == Today && task.WorkingHours == 2);
         }
 
         [Fact]
