@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using FensaRex.AndroidHost;
 using Xunit;
@@ -84,10 +85,28 @@ namespace FensaRex.Tests
             return Send($"type userNameEntry {user}", $"type passwordEntry {password}", $"pick zonePicker {zone}", "tap Login", "wait");
         }
 
-        /// <summary>Starts the app, logs in online and runs the first sync.</summary>
+        /// <summary>Starts the app, logs in online and runs the first sync to its end (the sync
+        /// hides the busy indicator between its steps, so a plain wait can end early).</summary>
         protected string StartLoggedInAndSynced(string user = User, string password = Password)
         {
-            return Start() + Login(user, password) + Send("tap Sync", "wait");
+            return Start() + Login(user, password) + Until(output => Regex.IsMatch(output, @"Last synchronized on : \d"), "tap Sync", "wait");
+        }
+
+        /// <summary>Sends the lines, then waits until the output is done: commands that finish
+        /// off the main thread (a sync, an upload, a download) can outlast a plain wait.</summary>
+        protected string Until(Func<string, bool> done, params string[] lines)
+        {
+            var output = Send(lines);
+            for (var i = 0; i < 50 && !done(output); i++)
+            {
+                output += Send("wait");
+            }
+            return output;
+        }
+
+        protected string Until(string text, params string[] lines)
+        {
+            return Until(output => output.Contains(text), lines);
         }
 
         /// <summary>The last screen in an output: from its last "== Page" line on.</summary>

@@ -8,26 +8,6 @@ namespace FensaRex.Tests
     {
         private const string Trial = "S16-02411-02";
 
-        /// <summary>The first sync can outlast its wait (it hides the busy indicator between its steps):
-        /// it has ended once home lists the user's two trials.</summary>
-        private void StartSynced()
-        {
-            StartLoggedInAndSynced();
-            Until("Trials (2)", "wait");
-        }
-
-        /// <summary>Sends the lines, then waits until they have printed the text (commands that
-        /// finish off the main thread, e.g. a sync, can outlast a plain wait).</summary>
-        private string Until(string text, params string[] lines)
-        {
-            var output = Send(lines);
-            for (var i = 0; i < 20 && !output.Contains(text); i++)
-            {
-                output += Send("wait");
-            }
-            return output;
-        }
-
         private string OpenDeviations()
         {
             Until("[Tap] " + Trial, "tap expand.png");
@@ -48,7 +28,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ATrialsDeviationsListShowsTheSeededOnes()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             var screen = LastScreen(OpenDeviations());
             Assert.Contains("== DeviationsPage", screen);
             Assert.Contains("[Tap] S16-02411-02-D01", screen);
@@ -58,7 +38,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ANewDeviationIsListedAsPendingOnlyOnceEveryMandatoryFieldIsFilled()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
 
             var screen = LastScreen(AddDeviation("SOP"));
@@ -75,7 +55,7 @@ namespace FensaRex.Tests
         [Fact]
         public void APendingDeviationCanBeEditedAndASyncedOneIsReadOnly()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
             AddDeviation();
 
@@ -95,7 +75,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ASyncGivesANewDeviationItsNumberFromTheServer()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
             AddDeviation(timing: "Found late");
 
@@ -110,7 +90,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidPendingDeviationStopsTheSyncUntilItIsDeleted()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
             AddDeviation();
             Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
@@ -135,7 +115,7 @@ namespace FensaRex.Tests
         [Fact]
         public void SkipAndProceedSyncsTheValidDeviationsAndKeepsTheInvalidOnesPending()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
             AddDeviation();
             AddDeviation(timing: "At site visit", category: "Trial site", description: "Plots damaged");
@@ -154,7 +134,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidDeviationCorrectedFromTheErrorPageIsSynced()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenDeviations();
             AddDeviation();
             Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");

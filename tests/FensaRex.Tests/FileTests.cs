@@ -18,26 +18,6 @@ namespace FensaRex.Tests
 
         private byte[] ServerBytes(string code) => Server.Store.GetDocuments().Single(d => d.Code == code).Content;
 
-        /// <summary>The first sync can outlast its wait (it hides the busy indicator between its steps):
-        /// it has ended once home lists the user's two trials.</summary>
-        private void StartSynced()
-        {
-            StartLoggedInAndSynced();
-            Until("Trials (2)", "wait");
-        }
-
-        /// <summary>Sends the lines, then waits until they have printed the text (commands that
-        /// finish off the main thread, e.g. a download or a sync, can outlast a plain wait).</summary>
-        private string Until(string text, params string[] lines)
-        {
-            var output = Send(lines);
-            for (var i = 0; i < 20 && !output.Contains(text); i++)
-            {
-                output += Send("wait");
-            }
-            return output;
-        }
-
         private string OpenFiles()
         {
             Until("[Tap] " + Trial, "tap expand.png");
@@ -55,7 +35,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AStudyFileIsDownloadedIntoTheStudyFolder()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             Assert.Contains("== StudyFilesPage", LastScreen(Until("== StudyFilesPage", "tap S16-02411 #2")));
 
             var output = Until("File downloaded", "tap S16-02411 study plan.txt");
@@ -67,7 +47,7 @@ namespace FensaRex.Tests
         [Fact]
         public void TrialFilesAreDownloadedReadOnlyOrCheckedOutIntoTheTrialFolder()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
 
             var output = Until("File downloaded", "tap S16-02411-01 plot plan.csv");
@@ -85,7 +65,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ACheckoutTheServerRefusesWritesNothing()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
             Server.Store.CheckOutDocument("ED-00001", "labuser");
 
@@ -98,7 +78,7 @@ namespace FensaRex.Tests
         public void AnUploadedFileWaitsForTheSyncThatSendsItToTheServer()
         {
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 300));
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
 
             Until("== UploadCommentsPage", "tap Upload");
@@ -116,7 +96,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AServerFileIsUploadedOnlyWhenCheckedOutByTheUserAndTheSyncChecksItIn()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
 
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 plot plan.csv", 20));
@@ -136,7 +116,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AFileOverFiveMegabytesOrWithoutAnExtensionOrWithoutCommentsIsNotQueued()
         {
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
 
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 10));
@@ -154,7 +134,7 @@ namespace FensaRex.Tests
         public void APhotoIsSavedInTheTrialFolderAndUploadedAtTheNextSync()
         {
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", WriteFile("camera.jpg", 120));
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
 
             Until("== UploadCommentsPage", "tap Take Photo");
@@ -172,7 +152,7 @@ namespace FensaRex.Tests
         public void ALocalFileNotYetSyncedCanBeDeleted()
         {
             Environment.SetEnvironmentVariable("FENSAREX_PICK_FILE", WriteFile("S16-02411-01 notes.csv", 30));
-            StartSynced();
+            StartLoggedInAndSynced();
             OpenFiles();
             Until("[Label] Waiting", "tap Upload", "wait", "tap Ok");
 

@@ -14,34 +14,19 @@ namespace FensaRex.Tests
         private const string Child = "S16-02411-02/002";
         private static readonly DateTime Today = DateTime.Today;
 
-        /// <summary>Logs in and runs the first sync to its end (Home lists the trials).</summary>
-        private string Synced() => Start() + Login() + Until(o => LastScreen(o).Contains("[Label] Trials (2)"), "tap Sync", "wait");
-
         private string OpenTrial() => Send("tap expand.png", $"tap {Trial}", "wait");
 
         /// <summary>The device dates the child done today, eSM meanwhile two days ago; the sync
         /// returns the conflict.</summary>
         private string SyncAConflictOnTheDoneDate()
         {
-            Synced();
+            StartLoggedInAndSynced();
             Server.Store.SetActivityField(Child, "activityenddate", Today.AddDays(-2).ToString("dd-MM-yyyy"));
             OpenTrial();
-            return Until("ConflictPage", $"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "tap Save", "wait", "tap Sync", "wait");
+            return UntilPage("ConflictPage", $"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "tap Save", "wait", "tap Sync", "wait");
         }
 
-        /// <summary>Sends the lines, then waits while the sync works off the main thread
-        /// (uploads show no busy indicator) until the output is done.</summary>
-        private string Until(Func<string, bool> done, params string[] lines)
-        {
-            var output = Send(lines);
-            for (var i = 0; i < 50 && !done(output); i++)
-            {
-                output += Send("wait");
-            }
-            return output;
-        }
-
-        private string Until(string page, params string[] lines) => Until(o => LastScreen(o).StartsWith("== " + page), lines);
+        private string UntilPage(string page, params string[] lines) => Until(o => LastScreen(o).StartsWith("== " + page), lines);
 
         private long Count(string table)
         {
@@ -54,7 +39,7 @@ namespace FensaRex.Tests
         [Fact]
         public void TheFirstSyncStoresTheServersDataAndHomeShowsItWithTheTime()
         {
-            var home = LastScreen(Synced());
+            var home = LastScreen(StartLoggedInAndSynced());
             Assert.Contains("[Label] Trials (2)", home);
             Assert.Contains("[Tap] S16-02411", home);
             Assert.Contains($"[Label] Last synchronized on : {DateTime.Now:dd MMM yyyy}", home);
@@ -68,7 +53,7 @@ namespace FensaRex.Tests
             var image = Path.Combine(DeviceDir, "photo.jpg");
             File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 });
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            Synced();
+            StartLoggedInAndSynced();
             OpenTrial();
             Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "type todayWorkingHoursEntry 02:00", "tap Save", "wait",
                 "tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
@@ -89,7 +74,7 @@ namespace FensaRex.Tests
         [Fact]
         public void SyncOnAPageWithUnsavedEditsThatTheUserDoesNotSaveSendsNothing()
         {
-            Synced();
+            StartLoggedInAndSynced();
             OpenTrial();
             Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "answer No");
             var output = Send("tap Sync", "wait");
@@ -108,7 +93,7 @@ namespace FensaRex.Tests
 
             Assert.Contains("[Label] Keep eSM Version", LastScreen(Send("tap Done date #2")));
             Assert.Contains("[Label] Keep Mobile Version", LastScreen(Send("tap Done date #2")));
-            Assert.Contains("== SyncPage", LastScreen(Until("SyncPage", "tap Save", "wait")));
+            Assert.Contains("== SyncPage", LastScreen(UntilPage("SyncPage", "tap Save", "wait")));
             Assert.Equal(Today.ToString("dd-MM-yyyy"), Server.Store.GetActivityField(Child, "activityenddate"));
         }
 
@@ -116,7 +101,7 @@ namespace FensaRex.Tests
         public void KeepingTheESMValueOfAConflictMakesItTheLocalValue()
         {
             SyncAConflictOnTheDoneDate();
-            Until("HomePage", "tap Done date #2", "tap Save", "wait");
+            UntilPage("HomePage", "tap Done date #2", "tap Save", "wait");
 
             Assert.Equal(Today.AddDays(-2).ToString("dd-MM-yyyy"), Server.Store.GetActivityField(Child, "activityenddate"));
             Assert.Contains($"[DatePicker ActivityEndDate] {Today.AddDays(-2):yyyy-MM-dd}", LastScreen(Send("tap Home", "wait", "tap expand.png", $"tap {Trial}", "wait")));
@@ -135,29 +120,29 @@ namespace FensaRex.Tests
             var image = Path.Combine(DeviceDir, "empty.jpg");
             File.WriteAllBytes(image, new byte[0]);
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            Synced();
+            StartLoggedInAndSynced();
             OpenTrial();
             Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
 
-            var output = Until("FaultyFilesPage", "tap Sync", "wait");
+            var output = UntilPage("FaultyFilesPage", "tap Sync", "wait");
             Assert.Contains("no content.", output);
             Assert.Contains("== FaultyFilesPage", LastScreen(output));
 
             Assert.Contains("no content.", Until(o => o.Contains("no content."), "tap Proceed", "wait"));
-            Assert.Contains("== FaultyFilesPage", LastScreen(Until("FaultyFilesPage", "wait")));
+            Assert.Contains("== FaultyFilesPage", LastScreen(UntilPage("FaultyFilesPage", "wait")));
 
             Assert.Matches(@"(?s)== SyncPage.*\.jpg\n\[Label\] Failed", LastScreen(Send("tap Cancel", "wait")));
-            Assert.Contains("== FaultyFilesPage", LastScreen(Until("FaultyFilesPage", "tap Sync", "wait")));
+            Assert.Contains("== FaultyFilesPage", LastScreen(UntilPage("FaultyFilesPage", "tap Sync", "wait")));
             Send("toggle Document.IsChecked");
             Assert.DoesNotContain(".jpg", LastScreen(Until(o => !LastScreen(o).Contains(".jpg"), "tap Delete", "wait")));
-            Assert.Contains("== HomePage", LastScreen(Until("HomePage", "tap Proceed", "wait")));
+            Assert.Contains("== HomePage", LastScreen(UntilPage("HomePage", "tap Proceed", "wait")));
             Assert.DoesNotContain(Server.Store.GetDocuments(), d => d.Name.EndsWith(".jpg"));
         }
 
         [Fact]
         public void ASyncWhileOfflineAsksForTheNetwork()
         {
-            Synced();
+            StartLoggedInAndSynced();
             Environment.SetEnvironmentVariable("FENSAREX_OFFLINE", "1");
             var output = Send("tap Sync", "wait");
             Assert.Contains("Kindly connect to network and try again.", output);
@@ -211,7 +196,7 @@ namespace FensaRex.Tests
         [Fact]
         public void TheRunningStopWatchHoldsSyncHelpAndBackUntilStopped()
         {
-            Synced();
+            StartLoggedInAndSynced();
             OpenTrial();
             Send("tap Start");
             const string stop = "Kindly stop the stop watch to proceed further.";
