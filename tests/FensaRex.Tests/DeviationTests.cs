@@ -79,7 +79,8 @@ namespace FensaRex.Tests
             OpenDeviations();
             AddDeviation(timing: "Found late");
 
-            Until("== SyncPage", "tap Sync", "wait");
+            var log = LastScreen(Until("== SyncPage", "tap Sync", "wait"));
+            Assert.Matches(@"Deviation Sync Log\n(.*\n)*\[Label\] S16-02411-02\n\[Label\] Updated", log);
             Until("== HomePage", "tap Home");
             var screen = LastScreen(OpenDeviations());
             Assert.Contains("[Tap] S16-02411-02-D02", screen);
