@@ -274,9 +274,6 @@ namespace Xamarin.Forms.Platform.Android
     {
         private readonly FormsLifecycle lifecycle = new FormsLifecycle();
 
-        /// <summary>The application given to LoadApplication (for the host).</summary>
-        public Xamarin.Forms.Application LoadedApplication => lifecycle.Application;
-
         protected void LoadApplication(Xamarin.Forms.Application application) => lifecycle.Load(application);
 
         protected override void OnStart()
@@ -292,25 +289,9 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    public class FormsApplicationActivity : Activity
+    /// <summary>The older Forms activity; here it works as FormsAppCompatActivity does.</summary>
+    public class FormsApplicationActivity : FormsAppCompatActivity
     {
-        private readonly FormsLifecycle lifecycle = new FormsLifecycle();
-
-        public Xamarin.Forms.Application LoadedApplication => lifecycle.Application;
-
-        protected void LoadApplication(Xamarin.Forms.Application application) => lifecycle.Load(application);
-
-        protected override void OnStart()
-        {
-            base.OnStart();
-            lifecycle.Started();
-        }
-
-        protected override void OnStop()
-        {
-            base.OnStop();
-            lifecycle.Stopped();
-        }
     }
 
     /// <summary>The application's life cycle as the activity reports it: first start, sleep, resume.</summary>
