@@ -109,6 +109,16 @@ namespace FensaRex.Tests
             return Until(output => output.Contains(text), lines);
         }
 
+        /// <summary>From Home (study expanded or not) opens the trial's page; returns what it printed.</summary>
+        protected string OpenTrial(string code)
+        {
+            if (!Send("wait").Contains($"[Tap] {code}\n"))
+            {
+                Until($"[Tap] {code}\n", "tap expand.png");
+            }
+            return Until("== TrialDetailPage", $"tap {code}", "wait");
+        }
+
         /// <summary>The last screen in an output: from its last "== Page" line on.</summary>
         protected static string LastScreen(string output)
         {

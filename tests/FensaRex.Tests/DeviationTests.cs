@@ -10,8 +10,7 @@ namespace FensaRex.Tests
 
         private string OpenDeviations()
         {
-            Until("[Tap] " + Trial, "tap expand.png");
-            Until("== TrialDetailPage", "tap " + Trial);
+            OpenTrial(Trial);
             return Until("[Tap] S16-02411-02-D01", "tap Deviations");
         }
 

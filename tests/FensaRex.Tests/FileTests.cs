@@ -20,8 +20,7 @@ namespace FensaRex.Tests
 
         private string OpenFiles()
         {
-            Until("[Tap] " + Trial, "tap expand.png");
-            Until("== TrialDetailPage", "tap " + Trial);
+            OpenTrial(Trial);
             return Until("== FilesPage", "tap Files");
         }
 

@@ -14,15 +14,13 @@ namespace FensaRex.Tests
         private const string Child = "S16-02411-02/002";
         private static readonly DateTime Today = DateTime.Today;
 
-        private string OpenTrial() => Send("tap expand.png", $"tap {Trial}", "wait");
-
         /// <summary>The device dates the child done today, eSM meanwhile two days ago; the sync
         /// returns the conflict.</summary>
         private string SyncAConflictOnTheDoneDate()
         {
             StartLoggedInAndSynced();
             Server.Store.SetActivityField(Child, "activityenddate", Today.AddDays(-2).ToString("dd-MM-yyyy"));
-            OpenTrial();
+            OpenTrial(Trial);
             return UntilPage("ConflictPage", $"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "tap Save", "wait", "tap Sync", "wait");
         }
 
@@ -54,7 +52,7 @@ namespace FensaRex.Tests
             File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 });
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "type todayWorkingHoursEntry 02:00", "tap Save", "wait",
                 "tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
 
@@ -75,7 +73,7 @@ namespace FensaRex.Tests
         public void SyncOnAPageWithUnsavedEditsThatTheUserDoesNotSaveSendsNothing()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Send($"date ActivityEndDate #2 {Today:yyyy-MM-dd}", "answer No");
             var output = Send("tap Sync", "wait");
             Assert.Contains("You have unsaved changes, do you want to save and continue?", output);
@@ -121,7 +119,7 @@ namespace FensaRex.Tests
             File.WriteAllBytes(image, new byte[0]);
             Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
 
             var output = UntilPage("FaultyFilesPage", "tap Sync", "wait");
@@ -197,7 +195,7 @@ namespace FensaRex.Tests
         public void TheRunningStopWatchHoldsSyncHelpAndBackUntilStopped()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Send("tap Start");
             const string stop = "Kindly stop the stop watch to proceed further.";
             Assert.Contains(stop, Send("tap Sync", "wait"));

@@ -14,16 +14,6 @@ namespace FensaRex.Tests
         private const string TrialWithoutLocation = "S16-02411-02";
         private const string StopTheStopWatch = "Kindly stop the stop watch to proceed further.";
 
-        /// <summary>From Home (study expanded or not) taps the trial; returns what it printed.</summary>
-        private string OpenTrial(string code = Trial)
-        {
-            if (!Send("wait").Contains($"[Tap] {code}\n"))
-            {
-                Send("tap expand.png");
-            }
-            return Send($"tap {code}", "wait");
-        }
-
         private static TimeSpan StopWatch(string screen)
         {
             return TimeSpan.Parse(Regex.Match(screen, @"\[Label\] (\d\d:\d\d:\d\d)\n\[Button\] St").Groups[1].Value, CultureInfo.InvariantCulture);
@@ -34,7 +24,7 @@ namespace FensaRex.Tests
         {
             StartLoggedInAndSynced();
 
-            var screen = LastScreen(OpenTrial());
+            var screen = LastScreen(OpenTrial(Trial));
             Assert.Contains("== TrialDetailPage", screen);
             Assert.Contains("[Label] S16-02411-01\n[Label] Efficacy trial winter wheat, site A\n[Label] Farmer: J. Miller\n[Label] Crop: Winter wheat\n[Label] Target: Septoria leaf blotch\n[Entry townEntry] Cambridge\n[Label] GPS: 52.2053,0.1218\n[Label] 3 words: index.home.raft", screen);
             Assert.Contains("[Switch locatedSwitch] on", screen);
@@ -46,14 +36,14 @@ namespace FensaRex.Tests
         public void SavedEditsStayOnTheDeviceAndReachTheServerOnSync()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             var today = DateTime.Today;
 
             var output = Send("type townEntry Ely", $"date ActivityEndDate {today:yyyy-MM-dd}", "tap Save", "wait");
             Assert.Contains("!! TOAST Saved successfully.", output);
 
             Send("tap Home", "wait");
-            var screen = LastScreen(OpenTrial());
+            var screen = LastScreen(OpenTrial(Trial));
             Assert.Contains("[Entry townEntry] Ely", screen);
             Assert.Contains($"[Label] Application A1\n[DatePicker ActivityEndDate] {today:yyyy-MM-dd}\n", screen);
 
@@ -68,7 +58,7 @@ namespace FensaRex.Tests
         public void TheStopwatchAddsToTodaysHoursAndHoldsThePageWhileItRuns()
         {
             StartLoggedInAndSynced();
-            var before = StopWatch(LastScreen(OpenTrial()));
+            var before = StopWatch(LastScreen(OpenTrial(Trial)));
 
             Send("tap Start");
             Assert.Contains(StopTheStopWatch, Send("tap Home", "wait"));
@@ -80,14 +70,14 @@ namespace FensaRex.Tests
             Assert.Contains("!! TOAST Saved successfully.", Send("tap Stop", "tap Save", "wait"));
 
             Send("tap Home", "wait");
-            Assert.True(StopWatch(LastScreen(OpenTrial())) >= before.Add(TimeSpan.FromSeconds(1)));
+            Assert.True(StopWatch(LastScreen(OpenTrial(Trial))) >= before.Add(TimeSpan.FromSeconds(1)));
         }
 
         [Fact]
         public void EffortForTodayAndAPastDayIsSavedAndSynced()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             // Monday (or 1 January) starts the week: then there is no past day in it.
             var hasPastDay = LastScreen(Send("tap Past days")).Contains("[Entry HH:MM]");
 
@@ -113,14 +103,14 @@ namespace FensaRex.Tests
         public void ADayOverItsAvailableHoursIsRefusedAndNothingIsSaved()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
 
             var output = Send("type todayWorkingHoursEntry 20:00", "type todayTravelTimeEntry 5:00", "tap Save", "wait");
             Assert.Contains($"!! ALERT Alert | Effort for {DateTime.Today:dd MMM, ddd} exceeds 24 hours. Available effort is 24:00.", output);
             Assert.DoesNotContain("TOAST", output);
 
             Send("tap Cancel", "wait");
-            var screen = LastScreen(OpenTrial());
+            var screen = LastScreen(OpenTrial(Trial));
             Assert.DoesNotContain("[Entry todayWorkingHoursEntry] 20:00", screen);
             Assert.Contains("[Entry todayTravelTimeEntry] \n", screen);
         }
@@ -168,7 +158,7 @@ namespace FensaRex.Tests
         public void NavigateOpensTheThreeWordsAddressOrSaysItIsInvalid()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Assert.Matches(@"!! OPEN w3w://show/?\?threewords=index\.home\.raft\n", Send("tap Navigate", "wait"));
 
             Send("tap Home", "wait");
@@ -180,7 +170,7 @@ namespace FensaRex.Tests
         public void LeavingWithUnsavedChangesAsksToSave()
         {
             StartLoggedInAndSynced();
-            OpenTrial();
+            OpenTrial(Trial);
             Send("type townEntry Ely");
             const string Prompt = "!! ALERT Alert | You have unsaved changes, do you want to save and continue? | Yes, No";
 
@@ -192,7 +182,7 @@ namespace FensaRex.Tests
             Assert.Contains(Prompt + " => Yes", output);
             Assert.Contains("!! TOAST Saved successfully.", output);
             Assert.Contains("== HomePage", LastScreen(output));
-            Assert.Contains("[Entry townEntry] Ely", LastScreen(OpenTrial()));
+            Assert.Contains("[Entry townEntry] Ely", LastScreen(OpenTrial(Trial)));
         }
     }
 }
