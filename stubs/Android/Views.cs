@@ -1,6 +1,6 @@
 // Stand-in for the Android views the ShowHidePass effect calls (Android.Views, Android.Widget,
-// Android.Text.Method, Android.Graphics). No renderer exists here, so no effect is ever attached
-// to a native control; these types only hold the state the effect sets.
+// Android.Text.Method, Android.Graphics): they hold the state the effect sets, and a view hands a
+// touch to its touch listener. The host's EntryControl gives the effect its EditText.
 using System.Collections.Generic;
 using Android.Content;
 using Android.Graphics;
@@ -72,6 +72,9 @@ namespace Android.Views
         {
             touchListener = listener;
         }
+
+        /// <summary>The touch goes to the touch listener; true when it consumed it.</summary>
+        public virtual bool DispatchTouchEvent(MotionEvent e) => touchListener != null && touchListener.OnTouch(this, e);
     }
 
     public class ViewGroup : View

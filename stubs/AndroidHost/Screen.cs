@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Android.Text.Method;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -166,7 +167,10 @@ namespace FensaRex.AndroidHost
                     }
                     return true;
                 case Entry entry:
-                    Add("Entry", NameOf(entry, entry.Placeholder, Entry.TextProperty), entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text, entry);
+                    // With effects, the control they configure decides whether the text is masked.
+                    var control = EntryControl.Of(entry);
+                    var masked = control != null ? control.TransformationMethod is PasswordTransformationMethod : entry.IsPassword;
+                    Add("Entry", NameOf(entry, entry.Placeholder, Entry.TextProperty), masked ? new string('*', entry.Text?.Length ?? 0) : entry.Text, entry);
                     return true;
                 case Editor editor:
                     Add("Editor", NameOf(editor, editor.Placeholder, Editor.TextProperty), editor.Text, editor);

@@ -1,4 +1,4 @@
-// Part of the text-screen host: the input lines (tap, type, pick, toggle, date, time, back, wait),
+// Part of the text-screen host: the input lines (tap, type, touch, pick, toggle, date, time, back, wait),
 // performed on the main thread against the screen as it is at that moment.
 using System;
 using System.Collections.Generic;
@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Android.Views;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
@@ -29,6 +30,9 @@ namespace FensaRex.AndroidHost
                     return;
                 case "type":
                     WithElement(line, rest, new[] { "Entry", "Editor", "SearchBar" }, (target, text) => TypeInto(target, text));
+                    return;
+                case "touch":
+                    WithElement(line, rest, new[] { "Entry" }, (target, text) => TouchEndIcon(target));
                     return;
                 case "pick":
                     WithElement(line, rest, new[] { "Picker" }, (target, text) => Pick(line, (Picker)target.Element, text));
@@ -205,6 +209,18 @@ namespace FensaRex.AndroidHost
                     entryCell.SendCompleted();
                     break;
             }
+        }
+
+        /// <summary>A finger lifted at the right edge of an entry's control, where an effect's end icon is.</summary>
+        private static void TouchEndIcon(ScreenLine target)
+        {
+            var control = target.Element is Entry entry ? EntryControl.Of(entry) : null;
+            if (control == null)
+            {
+                Console.Out.WriteLine($"!! NO ICON TO TOUCH: {target}");
+                return;
+            }
+            control.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up, RawX = control.Right });
         }
 
         private static void Pick(string line, Picker picker, string item)

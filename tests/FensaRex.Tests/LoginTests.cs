@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FensaRex.Tests
 {
-    /// <summary>Start, login per zone, offline login, logout and the session on two devices.</summary>
+    /// <summary>Start, login per zone, the password icon, offline login, logout and the session on two devices.</summary>
     public class LoginTests : AppSession
     {
         [Fact]
@@ -28,6 +28,16 @@ namespace FensaRex.Tests
 
             output = Send("type passwordEntry Passw0rd!", "tap Login");
             Assert.Contains("[Label] Please enter username and password", LastScreen(output));
+        }
+
+        [Fact]
+        public void TouchingThePasswordIconShowsThePasswordAndTouchingAgainMasksIt()
+        {
+            Start();
+            Assert.Contains("[Entry passwordEntry] *********", LastScreen(Send("type passwordEntry Passw0rd!")));
+
+            Assert.Contains("[Entry passwordEntry] Passw0rd!", LastScreen(Send("touch passwordEntry")));
+            Assert.Contains("[Entry passwordEntry] *********", LastScreen(Send("touch passwordEntry")));
         }
 
         [Fact]
