@@ -50,7 +50,10 @@ namespace Android.Views
     {
         public MotionEventActions Action { get; set; }
 
-        public float RawX { get; set; }
+        public float X { get; set; }
+
+        /// <summary>X in the touched view's own coordinates.</summary>
+        public float GetX() => X;
     }
 
     public class View : Java.Lang.Object
@@ -67,6 +70,9 @@ namespace Android.Views
         }
 
         public int Right { get; set; }
+
+        /// <summary>The host lays each view from its parent's left edge, so its width is its Right.</summary>
+        public int Width => Right;
 
         public void SetOnTouchListener(IOnTouchListener listener)
         {

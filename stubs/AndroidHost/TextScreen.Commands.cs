@@ -220,7 +220,7 @@ namespace FensaRex.AndroidHost
                 Console.Out.WriteLine($"!! NO ICON TO TOUCH: {target}");
                 return;
             }
-            control.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up, RawX = control.Right });
+            control.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up, X = control.Width });
         }
 
         private static void Pick(string line, Picker picker, string item)

@@ -53,10 +53,9 @@ namespace ShowHidePassEx.Droid.Effects
             {
                 EditText editText = (EditText)v;
 
-                // RawX is in screen coordinates while Right is relative to the parent, so the hit
-                // test assumes the field starts near the screen's left edge. Index 2 is the right
-                // drawable, which throws if none is set.
-                if (e.RawX >= (editText.Right - editText.GetCompoundDrawables()[2].Bounds.Width()))
+                // GetX and Width are both in the field's own coordinates, wherever it is laid out.
+                // Index 2 is the right drawable, which throws if none is set.
+                if (e.GetX() >= (editText.Width - editText.GetCompoundDrawables()[2].Bounds.Width()))
                 {
                     // A null transformation means the text is shown, so the tap masks it again and
                     // swaps the icon back.
