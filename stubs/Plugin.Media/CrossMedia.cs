@@ -89,7 +89,7 @@ namespace Plugin.Media.Abstractions
         public bool AllowCropping { get; set; }
     }
 
-    public sealed class MediaFile
+    public sealed class MediaFile : IDisposable
     {
         internal MediaFile(string path)
         {
@@ -99,5 +99,9 @@ namespace Plugin.Media.Abstractions
         public string Path { get; }
 
         public Stream GetStream() => File.OpenRead(Path);
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -51,7 +51,7 @@ namespace FensaRex.Commands
                     fileName = string.IsNullOrEmpty(selectFileResult.FileName) ? System.IO.Path.GetFileName(filePath) : selectFileResult.FileName;
                     // Result blocks until the stream opens, and any failure is caught by the
                     // handler below.
-                    var stream = selectFileResult.OpenReadAsync().Result;
+                    using (var stream = selectFileResult.OpenReadAsync().Result)
                     using (var memoryStream = new System.IO.MemoryStream())
                     {
                         stream.CopyTo(memoryStream);

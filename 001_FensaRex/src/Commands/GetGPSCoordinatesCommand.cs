@@ -64,7 +64,7 @@ namespace FensaRex.Commands
                 {
                     // This call is not awaited, and the finally block hides the indicator again.
                     App.HideBusyIndicator();
-                    await App.ShowAlert(Messages.TurnOnLocation, "mobile/tablet");
+                    await App.ShowAlert(string.Format(Messages.TurnOnLocation, "mobile/tablet"));
                     return;
                 }
                 IEnumerable<Placemark> placemarks;

@@ -74,13 +74,16 @@ namespace FensaRex.Commands
             var takePicTask = await GetMediaFile(mediaPicker, model.Activity.PrimaryCode);
             if (takePicTask == null) return;
 
-            await SaveMedia(takePicTask, model);
+            using (takePicTask)
+            {
+                await SaveMedia(takePicTask, model);
+            }
         }
 
 
         /// <summary>
-        /// Returns null on cancel, on error or on a platform other than Android and UWP. Only a
-        /// disk-full IOException produces an alert, and other errors are silently ignored.
+        /// Returns null on cancel, on error or on a platform other than Android and UWP. A
+        /// disk-full IOException produces the no-space alert, and any other error the failure alert.
         /// </summary>
         private async Task<MediaFile> GetMediaFile(IMedia mediaPicker, string activityCode)
         {
@@ -108,6 +111,10 @@ namespace FensaRex.Commands
                     {
                         await App.ShowAlert(Messages.NotEnoughSpace);
                     }
+                    else
+                    {
+                        await App.ShowAlert(Messages.PictureFailed);
+                    }
                 }
                 return takePicTask;
             }
@@ -126,9 +133,11 @@ namespace FensaRex.Commands
                     if (exception is IOException && !String.IsNullOrEmpty(exception.Message)
                         && exception.Message.Contains_InvariantCultureIgnoreCase("Disk full"))
                     {
-                        // This blocks on the alert with .Result instead of awaiting it as the
-                        // Android branch does.
-                        var showAlert = App.ShowAlert(Messages.NotEnoughSpace).Result;
+                        await App.ShowAlert(Messages.NotEnoughSpace);
+                    }
+                    else
+                    {
+                        await App.ShowAlert(Messages.PictureFailed);
                     }
                 }
             }
@@ -151,8 +160,8 @@ namespace FensaRex.Commands
             // Plot and treatment numbers are merged into the comment text.
             var comments = viewModel.Comments.GetModifiedCheckInComment(viewModel.PlotNo, viewModel.TrtNo);
 
-            var stream = takePicTask.GetStream();
             byte[] imageData = null;
+            using (var stream = takePicTask.GetStream())
             using (var ms = new MemoryStream())
             {
                 stream.CopyTo(ms);

@@ -14,8 +14,8 @@ namespace FensaRex.DataContext.Models
             {
                 if (Document != null)
                 {
-                    // A document that is neither pending sync nor checked out maps to NotSynced.
-                    if (!Document.IsSyncPending && !Document.IsFileCheckOut)
+                    // A document that is pending sync and not checked out maps to NotSynced.
+                    if (Document.IsSyncPending && !Document.IsFileCheckOut)
                     {
                         return DocumentStatus.NotSynced;
                     }

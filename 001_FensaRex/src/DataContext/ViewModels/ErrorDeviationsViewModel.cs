@@ -21,6 +21,7 @@ namespace FensaRex.DataContext.ViewModels
         /// </summary>
         public Task<bool> PageClosedTask { get { return this.pageClosedTaskCompletionSource.Task; } }
         private TaskCompletionSource<bool> pageClosedTaskCompletionSource { get; set; }
+        private bool isClosing;
         public ICommand ProceedCommand { get; private set; }
         public ICommand CancelCommand { get; private set; }
         public ICommand DeleteCommand { get; private set; }
@@ -72,10 +73,14 @@ namespace FensaRex.DataContext.ViewModels
 
         /// <summary>
         /// The page is popped before the result is set, so awaiting callers resume only after
-        /// navigation ends; a second close would throw because SetResult accepts one result only.
+        /// navigation ends; a second close (a double tap) is ignored, so one page is popped and
+        /// one result set.
         /// </summary>
         private async Task CloseTask(bool result)
         {
+            if (isClosing)
+                return;
+            isClosing = true;
             await Application.Current.MainPage.Navigation.PopAsync();
 
             this.pageClosedTaskCompletionSource.SetResult(result);

@@ -26,6 +26,7 @@ namespace FensaRex.DataContext.ViewModels
         /// </summary>
         public Task<bool> PageClosedTask { get { return this.pageClosedTaskCompletionSource.Task; } }
         private TaskCompletionSource<bool> pageClosedTaskCompletionSource { get; set; }
+        private bool isClosing;
         public ICommand ProceedCommand { get; private set; }
         public ICommand CancelCommand { get; private set; }
         public ICommand DeleteCommand { get; private set; }
@@ -127,11 +128,14 @@ namespace FensaRex.DataContext.ViewModels
         }
 
         /// <summary>
-        /// The page is popped before the result is set; a second close would throw because
-        /// SetResult accepts one result only.
+        /// The page is popped before the result is set; a second close (a double tap) is ignored,
+        /// so one page is popped and one result set.
         /// </summary>
         private async Task CloseTask(bool result)
         {
+            if (isClosing)
+                return;
+            isClosing = true;
             await Application.Current.MainPage.Navigation.PopAsync();
 
             this.pageClosedTaskCompletionSource.SetResult(result);

@@ -16,6 +16,7 @@ namespace FensaRex.DataContext.ViewModels
         private string comments = string.Empty;
         private string plotNo = string.Empty;
         private string trtNo = string.Empty;
+        private bool isClosing;
         public UploadCommentsViewModel()
         {
             // Both commands end in CloseTask, which pops the popup before completing the task.
@@ -130,12 +131,16 @@ namespace FensaRex.DataContext.ViewModels
 
         private async Task CloseTask(bool result)
         {
+            // A second OK or Cancel (a double tap) is ignored, so one popup is popped and one
+            // result set.
+            if (isClosing)
+                return;
+            isClosing = true;
+
             // The popup is popped before the result is set, so code awaiting PageClosedTask runs
             // only after the popup has gone.
             await PopupNavigation.PopAsync(true);
 
-            // SetResult throws if the task is already completed, so a second OK or Cancel on the
-            // same instance would fault this call.
             this.PageClosedTaskCompletionSource.SetResult(result);
         }
     }
