@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -13,6 +15,20 @@ namespace FensaRex.Tests
 
             Assert.Contains("[Label] Trials (2)\n[Tap] S16-02411\n", home);
             Assert.Matches(@"\[Label\] Last synchronized on : \d\d \w{3} \d{4} \d\d:\d\d", home);
+        }
+
+        [Fact]
+        public async Task ATrialIsListedOnlyUnderItsOwnStudyWhenAnotherStudysCodeHoldsItsCode()
+        {
+            // The second trial becomes XS16-02411-02, of study XS16-02411, which holds "S16-02411".
+            var seed = Path.Combine(DeviceDir, "seed.json");
+            File.WriteAllText(seed, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")).Replace("S16-02411-02", "XS16-02411-02"));
+            await Server.StopAsync();
+            await using var server = await EsmServer.StubServer.StartAsync(seedPath: seed);
+
+            var home = LastScreen(StartLoggedInAndSynced());
+            Assert.Contains("[Label] Trials (2)\n[Tap] S16-02411\n", home);
+            Assert.Contains("[Tap] XS16-02411\n", home);
         }
 
         [Fact]

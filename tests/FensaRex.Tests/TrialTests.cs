@@ -167,6 +167,24 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void ATrialWhoseLocatedFlagIsLowercaseOrEmptyLeavesWithoutAskingToSave()
+        {
+            Server.Store.SetActivityField(Trial, "islocated", "true");
+            Server.Store.SetActivityField(TrialWithoutLocation, "islocated", "");
+            StartLoggedInAndSynced();
+
+            Assert.Contains("[Switch locatedSwitch] on", LastScreen(OpenTrial(Trial)));
+            var output = Send("tap Home", "wait");
+            Assert.DoesNotContain("unsaved changes", output);
+            Assert.Contains("== HomePage", LastScreen(output));
+
+            Assert.Contains("[Switch locatedSwitch] off", LastScreen(OpenTrial(TrialWithoutLocation)));
+            output = Send("tap Home", "wait");
+            Assert.DoesNotContain("unsaved changes", output);
+            Assert.Contains("== HomePage", LastScreen(output));
+        }
+
+        [Fact]
         public void LeavingWithUnsavedChangesAsksToSave()
         {
             StartLoggedInAndSynced();

@@ -12,8 +12,8 @@ namespace FensaRex.DataContext.Models
         public int Id { get; set; }
         public string Name { get; set; }
         public string PrimaryCode { get; set; }
-        public object Value { get; set; }
-        public object OldValue { get; set; }
+        public string Value { get; set; }
+        public string OldValue { get; set; }
         public bool IsMarkedForUpdate { get; set; }
 
     }

@@ -87,9 +87,9 @@ namespace FensaRex.DataContext.ViewModels
         {
             // Restoring the stored date fires the property handler, which also puts the status
             // back to match it.
-            if (this.ActivityEndDate != Activity.ActivityEndDate)
+            if (this.ActivityEndDate != Activity?.ActivityEndDate)
             {
-                this.ActivityEndDate = Activity.ActivityEndDate;
+                this.ActivityEndDate = Activity?.ActivityEndDate;
             }
 
             Application.Current.MainPage.Navigation.PopAsync();
@@ -111,7 +111,7 @@ namespace FensaRex.DataContext.ViewModels
         {
             // Only the end date counts as an unsaved change, because the status is derived from
             // it.
-            return!(this.ActivityEndDate == this.Activity.ActivityEndDate);
+            return!(this.ActivityEndDate == this.Activity?.ActivityEndDate);
         }
 
         public override bool ExecuteSave()

@@ -118,7 +118,7 @@ namespace FensaRex.DataContext.ViewModels
             // The modal is popped before the database writes, which run on the calling thread
             // while the page is closing.
             Application.Current.MainPage.Navigation.PopModalAsync();
-            var memberContexts = _fieldConflicts.SelectMany(a => a.Value);
+            var memberContexts = _fieldConflicts.Where(a => a.Value != null).SelectMany(a => a.Value);
             if (memberContexts != null && memberContexts.Any())
             {
                 foreach (var memberContext in memberContexts)
@@ -214,11 +214,12 @@ namespace FensaRex.DataContext.ViewModels
             {
                 var activityAdditionalField = App.Database.GetDataActivitiesAdditionalField(
                    memberContextDto.DataSourceFieldCode, localActivity.ActivityIncId, localActivity.ActivitySqlId);
+                // A field without its stored row has nowhere to keep the choice, so it stays as is.
+                if (activityAdditionalField == null)
+                    return;
                 if (memberContextDto.SelectionData.Contains("eSM"))
                 {
                     memberContextDto.SelectionData = "Keep Mobile Version";
-                    // The additional field is read from the database without a null check, so a
-                    // missing row throws here.
                     activityAdditionalField.FieldValue = Convert.ToString(memberContextDto.Value);
                     activityAdditionalField.OldValue = Convert.ToString(memberContextDto.OldValue);
                     memberContextDto.IgnoreConflict = true;
@@ -261,7 +262,7 @@ namespace FensaRex.DataContext.ViewModels
         {
             // Throws KeyNotFoundException if the tapped entry's PrimaryCode is not a key in the
             // conflict dictionary.
-            var statusAndEndDates = _fieldConflicts[memberContextDto.PrimaryCode];
+            var statusAndEndDates = _fieldConflicts[memberContextDto.PrimaryCode].Where(item => item.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("activitystatusname") || item.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("activityenddate"));
             foreach (var item in statusAndEndDates)
             {
                 ConflictReslover(item);

@@ -140,9 +140,8 @@ namespace FensaRex.DataContext.ViewModels
             //Add studies to collection and initialize trials
             foreach (var studyCode in activities.Select(a => a.PrimaryCode.Substring(0, a.PrimaryCode.LastIndexOf('-'))).Distinct().OrderBy(sc => sc))
             {
-                // Contains is a substring match, so a study code that appears inside another code
-                // also picks up that code's trials.
-                foreach (var trialActivity in activities.Where(a => a.PrimaryCode.Contains(studyCode) && !a.PrimaryCode.Contains("/")).OrderBy(t => t.DisplayOrder))
+                // A trial belongs to the study whose code is exactly its own study code.
+                foreach (var trialActivity in activities.Where(a => a.PrimaryCode.Substring(0, a.PrimaryCode.LastIndexOf('-')) == studyCode && !a.PrimaryCode.Contains("/")).OrderBy(t => t.DisplayOrder))
                 {
                     // The IncId check keeps a trial from being listed as its own child.
                     var childActivities = activities.Where(a => a.ParentActivityCode == trialActivity.PrimaryCode && trialActivity.Key.IncId != a.Key.IncId);
@@ -207,9 +206,9 @@ namespace FensaRex.DataContext.ViewModels
         public override void Dispose()
         {
             base.Dispose();
-            // Only the SaveActivityDetailCommand sender is unsubscribed for "ActivitySaved".
             MessagingCenter.Unsubscribe<Application>(this, "RefreshHome");
             MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved");
+            MessagingCenter.Unsubscribe<SaveTrialCommand, ActivityModel>(this, "ActivitySaved");
             MessagingCenter.Unsubscribe<Application>(this, "RefreshLastSynchronizedTime");
         }
 

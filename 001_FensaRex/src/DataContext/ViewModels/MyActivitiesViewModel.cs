@@ -17,7 +17,7 @@ namespace FensaRex.DataContext.ViewModels
     /// </summary>
     public class MyActivitiesViewModel : ViewModelBase
     {
-        List<ActivityModel> activities;
+        List<ActivityModel> activities = new List<ActivityModel>();
         ObservableCollection<ActivityModel> filteredActivities;
         DateTime filterDate;
         string selectedFilterOption;
@@ -167,9 +167,8 @@ namespace FensaRex.DataContext.ViewModels
                 // themselves.
                 Activities = DataProvider.GetActivitiesDataOffline().Where(a => a.PrimaryCode.Contains("/")).ToList();
 
-                // The initial load skips the role filter, which is correct only because the
-                // default option is "All".
-                var filteredActivityIds = Activities.Where(a => IsFallsOnFilteredDate(a));
+                // The load applies the role and date chosen while it ran.
+                var filteredActivityIds = GetActivitiesFilteredByRole().Where(a => IsFallsOnFilteredDate(a));
 
                 FilteredActivities = new ObservableCollection<ActivityModel>(SortActivities(filteredActivityIds));
             });

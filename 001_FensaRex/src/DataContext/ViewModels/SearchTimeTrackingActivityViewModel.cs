@@ -449,7 +449,8 @@ namespace FensaRex.DataContext.ViewModels
             }
             catch (Exception e)
             {
-                throw e;
+                await App.HideBusyIndicator();
+                ErrorMessageDialog.ShowError(e);
             }
         }    
     }

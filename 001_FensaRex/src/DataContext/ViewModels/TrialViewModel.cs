@@ -431,25 +431,26 @@ namespace FensaRex.DataContext.ViewModels
             }
 
             // When a field is missing, a change counts only if the local value is non-blank. When
-            // the field is present, its text must equal the local value exactly.
+            // the field is present, its text must equal the local value, a null local value
+            // counting as empty; the located flag compares as a boolean, ignoring case.
             if (this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("TrialLocationTown")) != null ?
-                 Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("TrialLocationTown")).Value) != this.TrialLocationTown : string.IsNullOrWhiteSpace(this.TrialLocationTown) == false)
+                 Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("TrialLocationTown")).Value) != (this.TrialLocationTown ?? string.Empty) : string.IsNullOrWhiteSpace(this.TrialLocationTown) == false)
             {
                 return true;
             }
 
             if (this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("gpscoordinates")) != null ?
-                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("gpscoordinates")).Value) != this.GPSCoordinates : string.IsNullOrWhiteSpace(this.GPSCoordinates) == false)
+                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("gpscoordinates")).Value) != (this.GPSCoordinates ?? string.Empty) : string.IsNullOrWhiteSpace(this.GPSCoordinates) == false)
             {
                 return true;
             }
             if (this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("What3Words")) != null ?
-                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("What3Words")).Value) != this.ThreeWordsLocation : string.IsNullOrWhiteSpace(this.ThreeWordsLocation) == false)
+                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("What3Words")).Value) != (this.ThreeWordsLocation ?? string.Empty) : string.IsNullOrWhiteSpace(this.ThreeWordsLocation) == false)
             {
                 return true;
             }
             if (this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("islocated")) != null ?
-                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("islocated")).Value) != this.Located.ToString() : (this.Located != false))
+                Convert.ToString(this.TrialActivity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("islocated")).Value).Equals_InvariantCultureIgnoreCase(Boolean.TrueString) != this.Located : (this.Located != false))
             {
                 return true;
             }
@@ -545,9 +546,11 @@ namespace FensaRex.DataContext.ViewModels
                     }
                 }
 
+                // The alert is not awaited: ExecuteSave blocks its thread, which may be the main
+                // thread the alert needs, on this result.
                 if (!string.IsNullOrWhiteSpace(sb.ToString()))
                 {
-                    await App.ShowAlert(sb.ToString());
+                    _ = App.ShowAlert(sb.ToString());
                     return false;
                 }
             }
@@ -670,6 +673,7 @@ namespace FensaRex.DataContext.ViewModels
                 {
                     elapsedSeconds = 0;
                 }
+                elapasedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
                 IsStopClockRunning = false;
                 activityTimer.Stop();
             }
