@@ -1099,11 +1099,17 @@ namespace FensaRex.Database
                         continue;
                     }
 
-                    // Uses the one-argument lookup by ActivityCode. If no activity matches,
-                    // reading IsTrialRelatedToGEP throws and the whole call returns null rather
-                    // than marking that deviation invalid.
-                    var isTrialTypeRelatedToGEP = GetDataActivity(pendingDeviation.ActivityCode)
-                                                .IsTrialRelatedToGEP;
+                    // Uses the one-argument lookup by ActivityCode. A deviation whose activity is
+                    // not stored is marked invalid.
+                    var deviationActivity = GetDataActivity(pendingDeviation.ActivityCode);
+
+                    if (deviationActivity == null)
+                    {
+                        disabledPendingDeviations.Add(pendingDeviation);
+                        continue;
+                    }
+
+                    var isTrialTypeRelatedToGEP = deviationActivity.IsTrialRelatedToGEP;
 
                     // A description only counts as valid if it is visible for this activity's
                     // trial type. A code that exists only for the other type makes the deviation
@@ -1580,7 +1586,8 @@ namespace FensaRex.Database
         {
             try
             {
-                return database.Table<ActivitiesAdditionalFields>().FirstOrDefault(a => a.ActivityIncId == activityIncId && activitySqlId == a.ActivitySqlId && a.ExtractName.Equals(fieldCode, StringComparison.OrdinalIgnoreCase));
+                // Lower-cased on both sides, which SQL can run, so the code matches ignoring case.
+                return database.Table<ActivitiesAdditionalFields>().FirstOrDefault(a => a.ActivityIncId == activityIncId && activitySqlId == a.ActivitySqlId && a.ExtractName.ToLower() == fieldCode.ToLower());
             }
             catch (Exception ex)
             {

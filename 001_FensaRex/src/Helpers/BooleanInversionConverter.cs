@@ -13,7 +13,7 @@ namespace FensaRex.Helpers
         
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return value;
+            return !(bool)value; // the source gets the opposite of the view's value, as in Convert
         }
     }
 }

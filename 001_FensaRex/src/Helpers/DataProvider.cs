@@ -74,7 +74,7 @@ namespace FensaRex.Helpers
                 if (activities != null)
                 {
                     // Fetch and insert electronic documents only if activities fetch is successful.
-                    Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> edocs = GetElectronicDocuments();
+                    Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> edocs = GetElectronicDocuments(activities);
 
                     // edocs is null only when either document call reported an invalid token. Any
                     // other failure yields empty lists, which still count as success below.
@@ -396,10 +396,6 @@ namespace FensaRex.Helpers
             //Get Invalid Deviations
             IEnumerable<Deviation> invalidDeviations = App.Database.GetPendingDeviationsToSync(true);
 
-            // The invalid pending deviations must be read before this delete. They exist only
-            // locally, so reading them afterwards would lose them for good.
-            DeleteDeviationsFromLocal();
-            
             if (esmSyncedDeviations == null)
             {
                 deviations = GetActivityDeviationsFromEsm();
@@ -408,9 +404,19 @@ namespace FensaRex.Helpers
             {
                 deviations = esmSyncedDeviations;
             }
-           
+
+            // A failed or rejected fetch gives null, and the local deviations are then kept.
+            if (deviations == null)
+            {
+                return;
+            }
+
+            // The invalid pending deviations must be read before this delete. They exist only
+            // locally, so reading them afterwards would lose them for good.
+            DeleteDeviationsFromLocal();
+
             // Server deviations are inserted before the preserved invalid ones. A null or empty
-            // set from either source is skipped without error.
+            // set of invalid ones is skipped without error.
             await InsertActivityDeviationsIntoSqlite(deviations);
             await InsertActivityDeviationsIntoSqlite(invalidDeviations);
         }
@@ -428,11 +434,12 @@ namespace FensaRex.Helpers
             await Task.Run(async () =>
             {
                 DeviationLookupItems deviationLookupValues = GetDeviationSelectionItems();
-                if (deviationLookupValues != null)
+                if (deviationLookupValues != null && deviationLookupValues.DeviationCategories != null
+                    && deviationLookupValues.DeviationDescriptions != null && deviationLookupValues.DeviationReasons != null
+                    && deviationLookupValues.DeviationReferenceTypes != null)
                 {
-                    // The delete runs whenever the mapped items are non-null. A null server
-                    // response still maps to an empty, non-null item set, so the tables are
-                    // cleared in that case too.
+                    // The delete runs only when all four lists came back. A failed or empty server
+                    // response maps to an item set without lists, and the tables are then kept.
                     App.Database.DeleteAllData<DeviationCategory>();
                     App.Database.DeleteAllData<DeviationDescription>();
                     App.Database.DeleteAllData<DeviationReason>();
@@ -577,10 +584,9 @@ namespace FensaRex.Helpers
                 //Find activity start date within the timesheet dates
                 if (timesheetActivityModel.ActivityStartDate.HasValue)
                 {
-                    // Contains matches the full DateTime including its time of day. A start date
-                    // with a time part is treated as "not in the period", and the span then falls
-                    // back to the period's first day.
-                    if (timesheetDates.Contains(timesheetActivityModel.ActivityStartDate.Value))
+                    // Contains matches the start's date, so a start date with a time part is still
+                    // found in the period.
+                    if (timesheetDates.Contains(timesheetActivityModel.ActivityStartDate.Value.Date))
                     {
                         var startDate = timesheetDates.Where(x => x.Date == timesheetActivityModel.ActivityStartDate.Value.Date).FirstOrDefault();
                         // The index is only used below as a found or not-found flag.
@@ -591,7 +597,7 @@ namespace FensaRex.Helpers
                 //Find activity end date within the timesheet dates
                 if (timesheetActivityModel.ActivityEndDate.HasValue)
                 {
-                    if (timesheetDates.Contains(timesheetActivityModel.ActivityEndDate.Value))
+                    if (timesheetDates.Contains(timesheetActivityModel.ActivityEndDate.Value.Date))
                     {
                         var endDate = timesheetDates.Where(x => x.Date == timesheetActivityModel.ActivityEndDate.Value.Date).FirstOrDefault();
                         activityEndDateIndex = Array.IndexOf(timesheetDates.ToArray(), endDate);
@@ -603,12 +609,12 @@ namespace FensaRex.Helpers
                 {
                     // Example: period Mon–Sun, start Wed and end Fri found, gives the tasks Wed,
                     // Thu, Fri. Start only gives Wed–Sun. Neither found gives the whole period.
-                    spanDates = timesheetDates.Where(x => x.Date >= timesheetActivityModel.ActivityStartDate.Value
+                    spanDates = timesheetDates.Where(x => x.Date >= timesheetActivityModel.ActivityStartDate.Value.Date
                     && x.Date <= timesheetActivityModel.ActivityEndDate.Value).ToList();
                 }
                 else if (activityStartDateIndex >= 0 && activityEndDateIndex < 0)
                 {
-                    spanDates = timesheetDates.Where(x => x.Date >= timesheetActivityModel.ActivityStartDate.Value).ToList();
+                    spanDates = timesheetDates.Where(x => x.Date >= timesheetActivityModel.ActivityStartDate.Value.Date).ToList();
                 }
                 else if (activityStartDateIndex < 0 && activityEndDateIndex >= 0)
                 {
@@ -1112,14 +1118,14 @@ namespace FensaRex.Helpers
         /// gets the electronic docs for the activities.
         /// </summary>
         /// <returns>returns Tuple: Item1: ElectronicDocument, Item2: StudyElectronicDocument</returns>
-        private static Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> GetElectronicDocuments()
+        private static Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> GetElectronicDocuments(IEnumerable<ActivityModel> activities)
         {
             string username = CommonHelper.GetStringValueFromAppProperties("UserName");
             string tokenId = CommonHelper.GetStringValueFromAppProperties("TokenId");
 
             SearchContext searchContext = new SearchContext(username, App.DeviceId, new Guid(tokenId));
 
-            searchContext.ActivityCodes = new string[] { "S16 - 02411 - 02" };
+            searchContext.ActivityCodes = activities.Select(a => a.PrimaryCode).ToArray();
                   
             var dataToPost = new JArray
             {
@@ -1202,9 +1208,8 @@ namespace FensaRex.Helpers
         }
 
         /// <summary>
-        /// Returns null only for a rejected token. No settings, or any other failure, gives an
-        /// empty list. SyncActivityDeviations inserts a null result as nothing, after the local
-        /// deviations have already been cleared.
+        /// Returns null for a rejected token or any other failure; no settings gives an empty list.
+        /// SyncActivityDeviations keeps the local deviations on a null result.
         /// </summary>
         public static IEnumerable<Deviation> GetActivityDeviationsFromEsm()
         {
@@ -1248,7 +1253,7 @@ namespace FensaRex.Helpers
                 ErrorMessageDialog.ShowMessage(errorMessage.ToString());
             }
 
-            return new List<Deviation>();
+            return null;
         }
 
 
@@ -1463,7 +1468,7 @@ namespace FensaRex.Helpers
                 //fetch edocs from server
                 await Task.Run(() =>
             {
-                Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> edocs = GetElectronicDocuments();
+                Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> edocs = GetElectronicDocuments(activities);
 
                 if (edocs != null)
                 {

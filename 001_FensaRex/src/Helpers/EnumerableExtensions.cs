@@ -19,15 +19,16 @@ namespace FensaRex.Helpers
             // zero-based position is returned.
             int indx = -1;
 
+            // A fresh enumerator already starts before the first element, so it needs no Reset
+            // (which iterator blocks and LINQ queries do not support).
             IEnumerator enumerator = self.GetEnumerator();
-            enumerator.Reset();
             int i = 0;
 
             while (enumerator.MoveNext())
             {
-                // Compares by reference, so equal strings or boxed values that are separate
-                // objects are never found.
-                if (enumerator.Current == obj)
+                // Compares with Equals, so equal strings or boxed values that are separate
+                // objects are found too.
+                if (Equals(enumerator.Current, obj))
                 {
                     indx = i;
                     break;

@@ -104,8 +104,9 @@ namespace FensaRex.Helpers
             // to its Monday.
             startOfWeek = firstDayOfYear.AddDays((7 * (week + week0)));
 
-            // if start date for the week is of the next year there is no such week
-            if (startOfWeek.Year > year)
+            // if the Monday of that week is in the next year there is no such week; an estimate past
+            // 31 December whose Monday is still in this year is the week holding 31 December
+            if (startOfWeek.AddDays(-(((int)startOfWeek.DayOfWeek + 6) % 7)).Year > year)
             {
                 // A week number past the year's end gives default dates.
                 startOfWeek = default;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using FensaRex.DataContext;
 using FensaRex.DataContext.Models.TimeTrackingModels;
@@ -11,8 +12,8 @@ namespace FensaRex.Services
     {
         /// <summary>
         /// Builds one task row per task of every activity, each carrying the lookup items of its
-        /// activity's category list. The save flag is never read, and any exception stops the loop
-        /// and returns the rows built so far.
+        /// activity's category list. With the save flag the rows are saved as well. Any exception
+        /// stops the loop and returns the rows built so far.
         /// </summary>
         public List<TimesheetTaskModel_Droid> GetTimeSheetTasks(List<DataContext.TimeSheetActivity> models, bool saveGeneratedTasks)
         {
@@ -34,6 +35,12 @@ namespace FensaRex.Services
                         var taskitem = new TimesheetTaskModel_Droid(task, model, lookupitems, true, false);
                         taskslist.Add(taskitem);
                     }
+                }
+
+                if (saveGeneratedTasks)
+                {
+                    // Nothing is removed: the list of rows whose deletions are saved is empty.
+                    App.Database.SaveTimesheetDayWise(new ObservableCollection<TimesheetTaskModel_Droid>(taskslist), new List<TimesheetTaskModel_Droid>(), DateTime.Today);
                 }
             }
             catch (Exception ex)

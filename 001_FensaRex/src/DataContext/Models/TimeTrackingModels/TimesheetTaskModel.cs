@@ -349,12 +349,19 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
             {
                 // The category is written back only when it differs from the activity's own
                 // category, or, where the activity has none, from the stored timesheet category.
+                // Picking the activity's own category again clears a stored timesheet category,
+                // which would otherwise take precedence on reload.
                 // Category must be non-null when this runs.
                 if (!string.IsNullOrWhiteSpace(this.Model.ActivityCategoryCode) && this.Model.ActivityCategoryCode != CategoryCode ||
                     string.IsNullOrWhiteSpace(this.Model.ActivityCategoryCode) && this.Model.TimeSheetCategoryCode != CategoryCode)
                 {
                     this.Model.TimeSheetCategoryCode = CategoryCode;
                     this.Model.TimeSheetCategoryName = Category.Name;
+                }
+                else if (!string.IsNullOrWhiteSpace(this.Model.ActivityCategoryCode) && !string.IsNullOrEmpty(this.Model.TimeSheetCategoryCode))
+                {
+                    this.Model.TimeSheetCategoryCode = string.Empty;
+                    this.Model.TimeSheetCategoryName = string.Empty;
                 }
 
                 this.Model.ActivityStatus = ActivityStatusName;
@@ -371,12 +378,15 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
 
         /// <summary>
         /// The Task and Model copies are shallow, and the lookup list is copied so that inserts do
-        /// not affect the original. The clone also shares this object's PropertyChanged
-        /// subscribers, which are still bound to this instance.
+        /// not affect the original. The clone also shares this object's other PropertyChanged
+        /// subscribers; its own change handler replaces this instance's one, so edits to the copy
+        /// stay in the copy.
         /// </summary>
         public TimesheetTaskModel_Droid GetShallowCopy()
         {
             var copy = (TimesheetTaskModel_Droid)this.MemberwiseClone();
+            copy.PropertyChanged -= ActivityTask_PropertyChanged;
+            copy.PropertyChanged += copy.ActivityTask_PropertyChanged;
             copy.Task = this.Task.ShallowCopy();
             copy.Model = this.Model.ShallowCopy();
             copy.CategoryLookup = this.CategoryLookup.ToList();
