@@ -50,6 +50,8 @@ namespace EsmServer
 
         private readonly Dictionary<string, (Guid Token, string DeviceId)> sessions = new Dictionary<string, (Guid, string)>(IC);
 
+        private readonly HashSet<string> failing = new HashSet<string>(IC);
+
         private readonly Dictionary<string, HashSet<string>> adhoc = new Dictionary<string, HashSet<string>>(IC);
 
         private int lastDocumentId;
@@ -137,6 +139,27 @@ namespace EsmServer
             {
                 var d = documents.FirstOrDefault(x => IC.Equals(x.Code, documentCode)) ?? throw new KeyNotFoundException("No document " + documentCode);
                 d.CheckOutBy = userName;
+            }
+        }
+
+        /// <summary>Makes an endpoint (e.g. "api/dataSync/getDeviations") answer 500, as a failing server would.</summary>
+        public void FailEndpoint(string path)
+        {
+            lock (sync) failing.Add(path);
+        }
+
+        internal bool Fails(string path)
+        {
+            lock (sync) return failing.Contains(path);
+        }
+
+        /// <summary>Takes an activity away from a user (as an eSM planner would).</summary>
+        public void Unassign(string activityCode, string userName)
+        {
+            lock (sync)
+            {
+                var a = Find(activityCode) ?? throw new KeyNotFoundException("No activity " + activityCode);
+                foreach (var list in new[] { a.Users, a.PrincipalInvestigators, a.Operators }) list.RemoveAll(u => IC.Equals(u, userName));
             }
         }
 
@@ -368,11 +391,13 @@ namespace EsmServer
             return IC.Equals(code, EndDateField) && value.Trim().Length > 0 && !isDate ? $"'{value}' is not a date ({DateFormat})." : null;
         }
 
-        internal List<DocumentDto> GetActivityDocuments(EsmUser user)
+        /// <summary>The documents of the user's activities; with activityCodes, only of those activities.</summary>
+        internal List<DocumentDto> GetActivityDocuments(EsmUser user, string[] activityCodes = null)
         {
             lock (sync)
             {
-                return documents.Where(d => d.OwnerCode != null && Find(d.OwnerCode) is EsmActivity a && Visible(user, a))
+                return documents.Where(d => d.OwnerCode != null && Find(d.OwnerCode) is EsmActivity a && Visible(user, a)
+                                            && (activityCodes == null || activityCodes.Contains(a.Code, IC)))
                                 .Select(d => ToDto(d, Key(Find(d.OwnerCode)))).ToList();
             }
         }

@@ -84,6 +84,11 @@ namespace EsmServer
                     return;
                 }
 
+                if (store.Fails(path))
+                {
+                    throw new InvalidOperationException("the endpoint is down");
+                }
+
                 object result;
                 switch (path.ToLowerInvariant())
                 {
@@ -91,7 +96,7 @@ namespace EsmServer
                         result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Activities = store.GetActivities(user, search.FieldsToUpdate) };
                         break;
                     case "api/study/getelectronicdocuments":
-                        result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetActivityDocuments(user) };
+                        result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetActivityDocuments(user, search.ActivityCodes) };
                         break;
                     case "api/study/getstudieselectronicdocuments":
                         result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetStudyDocuments(user) };

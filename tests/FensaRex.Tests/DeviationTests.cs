@@ -132,6 +132,23 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void APendingDeviationWhoseActivityIsGoneIsListedAsInvalid()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            Server.Store.Unassign(Trial, User);
+            Until("== ErrorDeviationsPage", "tap Sync", "wait");
+            Until("== HomePage", "tap Skip and Proceed", "wait");
+
+            var output = Until("== ErrorDeviationsPage", "tap Sync", "wait");
+            Assert.Contains("== ErrorDeviationsPage", LastScreen(output));
+            Assert.Contains("[Label] Application", LastScreen(output));
+            Assert.DoesNotContain("Object reference", output);
+        }
+
+        [Fact]
         public void AnInvalidDeviationCorrectedFromTheErrorPageIsSynced()
         {
             StartLoggedInAndSynced();

@@ -1,3 +1,4 @@
+using System.Linq;
 using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.Helpers;
 using Xunit;
@@ -45,6 +46,14 @@ namespace FensaRex.Tests
             var longDetails = CompleteDeviation();
             longDetails.DescriptionDetails = new string('d', 1001);
             Assert.Equal("Description details field cannot exceed 1000 characters.", CommonHelper.IsValidDeviation(longDetails));
+        }
+
+        [Fact]
+        public void IndexOfWorksOnIteratorsAndQueries()
+        {
+            var items = new[] { "a", "b", "c" };
+            Assert.Equal(1, items.Select(item => item).IndexOf(items[1]));
+            Assert.Equal(-1, items.Where(item => item != "b").IndexOf(items[1]));
         }
 
         [Fact]

@@ -46,6 +46,29 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void TheSyncAsksForTheDocumentsOfTheUsersOwnActivities()
+        {
+            StartLoggedInAndSynced();
+            Assert.Equal(3, Count("ElectronicDocument"));
+        }
+
+        [Fact]
+        public void AFailingDeviationOrLookupCallKeepsTheStoredOnes()
+        {
+            StartLoggedInAndSynced();
+            var deviations = Count("Deviation");
+            Server.Store.FailEndpoint("api/dataSync/getDeviations");
+            Until(o => o.Contains("Last synchronized on : "), "tap Sync", "wait");
+            Assert.Equal(deviations, Count("Deviation"));
+
+            var categories = Count("DeviationCategory");
+            Server.Store.FailEndpoint("api/dataSync/getDeviationMasterData");
+            Assert.Contains("Sync failed. Please try again", Until("Sync failed.", "tap Sync", "wait"));
+            Assert.Equal(3, categories);
+            Assert.Equal(categories, Count("DeviationCategory"));
+        }
+
+        [Fact]
         public void ASyncSendsTheLocalEditsAndShowsTheLogPerActivityFileAndWeek()
         {
             var image = Path.Combine(DeviceDir, "photo.jpg");
