@@ -128,6 +128,19 @@ namespace FensaRex.Tests
         }
 
         [Fact]
+        public void AFailingServerKeepsTheSavedHoursThatWereNotSent()
+        {
+            StartLoggedInAndSynced();
+            Send("tap Time Tracking", "type Hours 05:00", "tap Save", "wait");
+            Server.Store.FailEndpoint("api/dataSync/syncTimesheetActivities");
+            Server.Store.FailEndpoint("api/dataSync/getTimeTrackingTimeSheets");
+            Until("== SyncPage", "tap Sync", "wait");
+            Until("== HomePage", "tap Home");
+
+            Assert.Contains("[Entry Hours] 05:00", LastScreen(Send("tap Time Tracking", "wait")));
+        }
+
+        [Fact]
         public void SyncSendsTheSavedPeriodsToTheServer()
         {
             StartLoggedInAndSynced();

@@ -717,8 +717,8 @@ namespace FensaRex.Helpers
 
         /// <summary>
         /// Refreshes the timesheet lookups and timesheets for the given number of weeks. Each part
-        /// is replaced only when its own fetch returned data. Returns true even when both fetches
-        /// came back null. Returns false only on an exception.
+        /// is replaced only when its own fetch returned its lists. Returns true even when both
+        /// fetches failed. Returns false only on an exception.
         /// </summary>
         public static async Task<bool> GetTimeSheetDataFromEsmToLocal(int numberOfWeeeks)
         {
@@ -736,7 +736,9 @@ namespace FensaRex.Helpers
                 TimeTrackingDataContext timeTrackingDataContext = timeTrackingDataContextTask.Result;
 
                 //Insert Lookup
-                if (timeTrackingLookupContext != null)
+                // Each part is replaced only when its lists came back; a failed call keeps it.
+                if (timeTrackingLookupContext != null && timeTrackingLookupContext.TimeTrackingCategories != null
+                    && timeTrackingLookupContext.ActivityCategories != null && timeTrackingLookupContext.TypeOfActivities != null)
                 {
                     App.Database.DeleteAllData<TimeTrackingCategory>();
                     App.Database.DeleteAllData<ActivityCategory>();
@@ -751,7 +753,7 @@ namespace FensaRex.Helpers
                     App.Database.InsertDataIntoTable(typeOfActivities);
                 }
                 //Insert Timesheet
-                if (timeTrackingDataContext != null)
+                if (timeTrackingDataContext != null && timeTrackingDataContext.TimeSheetActivities != null)
                 {
                     // All three timesheet tables are cleared together, so tasks never outlive
                     // their parent rows.
