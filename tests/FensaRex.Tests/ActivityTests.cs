@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -86,6 +87,22 @@ namespace FensaRex.Tests
 
             page = LastScreen(Send("pick filterPicker All"));
             Assert.Equal(5, page.Split("[Label] Status:").Length);
+        }
+
+        [Fact]
+        public void ASaveThatFailsSaysSoAndKeepsThePage()
+        {
+            StartLoggedInAndSynced();
+            // A second end-date field on S16-02411-01/001, its code differing only in case.
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
+            {
+                db.Execute("insert into ActivitiesAdditionalFields (ActivityIncId, ActivitySqlId, ExtractName, FieldValue, TypeOfValue) values (1002, 1, 'ActivityEndDate', '', 'Date')");
+            }
+            Send("tap expand.png", "tap expand.png", "tap S16-02411-01 #2", "wait", $"date endDatePicker {Day(-1)}");
+
+            var output = Send("tap Save", "wait");
+            Assert.Contains("!! ALERT Alert | Save failed.", output);
+            Assert.Contains("== ActivityDetailPage", LastScreen(output));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -159,6 +160,25 @@ namespace FensaRex.Tests
             Assert.Contains("Do you want to delete the file?", output);
             Assert.DoesNotContain("S16-02411-01 notes.csv", LastScreen(output));
             Assert.Contains("[Tap] S16-02411-01 protocol.txt", LastScreen(output));
+        }
+
+        [Fact]
+        public void ACheckoutWhoseDownloadFailsEndsWithTheBusyIndicatorHidden()
+        {
+            StartLoggedInAndSynced();
+            Screen.Stop();
+            var file = Path.Combine(DeviceDir, "app.properties");
+            var properties = JObject.Parse(File.ReadAllText(file));
+            properties["TokenId"] = new JArray("System.String", "");
+            File.WriteAllText(file, properties.ToString());
+            Start();
+            OpenFiles();
+
+            Screen.MaximumWait = TimeSpan.FromSeconds(10);
+            var output = Send("answer Check out", "tap S16-02411-01 protocol.txt", "wait");
+            Assert.DoesNotContain("STILL BUSY", output);
+            Assert.DoesNotContain("File checked out successfully", output);
+            Assert.Contains("== FilesPage", LastScreen(output));
         }
     }
 }

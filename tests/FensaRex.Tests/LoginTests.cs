@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -79,6 +80,23 @@ namespace FensaRex.Tests
             var output = Send("tap Sync", "wait");
             Assert.Contains("You're logged-in to another device. You'll be logged out now.", output);
             Assert.Contains("== LoginPage", LastScreen(output));
+        }
+
+        [Fact]
+        public void ALoginWhoseDatabaseSetupFailsEndsOnTheLoginPage()
+        {
+            Start();
+            // A database left by an older app version, whose login table lacks today's columns.
+            Directory.CreateDirectory(Path.Combine(DeviceDir, "databases"));
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
+            {
+                db.Execute("create table LoginResultContext (Token varchar)");
+            }
+            Screen.MaximumWait = TimeSpan.FromSeconds(10);
+
+            var output = Login();
+            Assert.DoesNotContain("STILL BUSY", output);
+            Assert.Contains("[Label] Login failed, Please try again.", LastScreen(output));
         }
     }
 }

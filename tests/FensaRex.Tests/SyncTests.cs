@@ -206,5 +206,17 @@ namespace FensaRex.Tests
 
             Assert.Contains("== HomePage", LastScreen(Send("tap Stop", "wait", "back", "wait")));
         }
+
+        [Fact]
+        public void ATemporaryUsersOfflineSyncOfATimesheetEndsWithoutAnError()
+        {
+            StartLoggedInAndSynced(TempUser, TempPassword);
+            Send("toggle IsToogled", "type Hours 02:30", "tap Save", "wait");
+            Environment.SetEnvironmentVariable("FENSAREX_OFFLINE", "1");
+
+            Assert.Contains("Kindly connect to network and try again.", Send("tap Sync", "wait"));
+            var log = Path.Combine(DeviceDir, "files", "ErrorLog.txt");
+            Assert.DoesNotContain("NullReferenceException", File.Exists(log) ? File.ReadAllText(log) : "");
+        }
     }
 }

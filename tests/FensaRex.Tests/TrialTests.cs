@@ -184,5 +184,23 @@ namespace FensaRex.Tests
             Assert.Contains("== HomePage", LastScreen(output));
             Assert.Contains("[Entry townEntry] Ely", LastScreen(OpenTrial(Trial)));
         }
+
+        [Fact]
+        public void ASaveThatFailsIsShownAndTheAppGoesOn()
+        {
+            StartLoggedInAndSynced();
+            // A second end-date field on the child S16-02411-01/001, its code differing only in case.
+            using (var db = new SQLite.SQLiteConnection(System.IO.Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
+            {
+                db.Execute("insert into ActivitiesAdditionalFields (ActivityIncId, ActivitySqlId, ExtractName, FieldValue, TypeOfValue) values (1002, 1, 'ActivityEndDate', '', 'Date')");
+            }
+            OpenTrial(Trial);
+
+            var output = Send($"date ActivityEndDate {DateTime.Today:yyyy-MM-dd}", "tap Save", "wait");
+            Assert.Contains("!! ALERT Error | ", output);
+            Assert.DoesNotContain("UNHANDLED EXCEPTION", output);
+            Assert.DoesNotContain("TOAST", output);
+            Assert.Contains("== TrialDetailPage", LastScreen(output));
+        }
     }
 }

@@ -126,13 +126,18 @@ namespace FensaRex.Commands
 
 		private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext, IFileAccessService dependencyServiceContext)
 		{
+			// The busy indicator is hidden on every path, including a null result and a faulted
+			// download; a fault is shown to the user instead of being rethrown here.
+			await App.HideBusyIndicator();
+			if (documentContentTask.IsFaulted)
+			{
+				ErrorMessageDialog.ShowError(documentContentTask.Exception.InnerException);
+				return;
+			}
+
 			byte[] documentContent = documentContentTask.Result;
-			// A null or empty result leaves the busy indicator alone, since any failure path
-			// already hid it.
 			if (documentContent != null && documentContent.Length > 0)
 			{
-				await App.HideBusyIndicator();
-
 				var documentToDownload = App.Database.GetDataElectronicDocument(documentContext);
 				if (documentToDownload == null)
 					return;				

@@ -53,12 +53,16 @@ namespace FensaRex.Commands
         }
 
         /// <summary>
-        /// If validation threw, reading Result rethrows it wrapped in an AggregateException, so the
-        /// busy indicator is not hidden on that path.
+        /// A validation that threw counts as a failed login, so the busy indicator is hidden on
+        /// that path too.
         /// </summary>
         void LoginTaskComplete(Task<LoginResultContext> loginTask, LoginViewModel loginViewModel)
         {
-            LoginResultContext validatedUser = loginTask.Result;
+            LoginResultContext validatedUser = loginTask.IsFaulted ? null : loginTask.Result;
+            if (loginTask.IsFaulted)
+            {
+                loginViewModel.ErrorMessage = Messages.LogInFailedMessage;
+            }
             // Only a response that carries application settings counts as a successful login, and
             // the same rule is used in ValidateUserCredentials.
             var isValidUser = validatedUser != null && validatedUser.ApplicationSettings != null;
@@ -114,7 +118,8 @@ namespace FensaRex.Commands
                 catch (Exception exception)
                 {
                     Logger.AddRecordToLog($"Error occurred in {nameof(LoginTaskComplete)}. Error: {exception}");
-                    throw;
+                    isValidUser = false;
+                    loginViewModel.ErrorMessage = Messages.LogInFailedMessage;
                 }
             }
             else

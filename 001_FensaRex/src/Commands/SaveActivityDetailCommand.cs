@@ -30,11 +30,17 @@ namespace FensaRex.Commands
 
             await App.ShowBusyIndicator();
             // The busy indicator is hidden in the continuation, which runs even if the save
-            // faulted; a true parameter also pops the page afterwards.
+            // faulted; a fault is logged and shown as a failed save and keeps the page, otherwise
+            // a true parameter also pops the page afterwards.
             await SaveActivityTask(this.activityViewModel).ContinueWith(task =>
             {
                 App.HideBusyIndicator();
-                if (parameter is bool && (bool)parameter)
+                if (task.IsFaulted)
+                {
+                    Logger.AddRecordToLog("Error occurred while saving activity details. Error: " + task.Exception);
+                    App.ShowAlert(Messages.SavedFailed);
+                }
+                else if (parameter is bool && (bool)parameter)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {

@@ -52,16 +52,15 @@ namespace FensaRex.Commands
                 trialViewModel.IsBusy = true;
 
                 // The busy indicator is hidden in the continuation, so it closes whether the save
-                // task succeeds or faults.
-                await SaveTrialTask(trialViewModel).ContinueWith((task) => { App.HideBusyIndicator(); });
+                // task succeeds or faults; a fault is then rethrown into the catch below.
+                await SaveTrialTask(trialViewModel).ContinueWith((task) => { App.HideBusyIndicator(); task.GetAwaiter().GetResult(); });
             }
             catch (Exception ex)
             {
                 Logger.AddRecordToLog("Error occurred while saving trial details. Error: " + ex?.ToString());
+                // The error is logged and shown; it is not rethrown, since an async void method
+                // would send it to the synchronization context and end the app.
                 await App.ShowAlert("Error", ex.Message);
-                // Rethrowing from an async void method sends the exception to the synchronization
-                // context, after the alert has been shown and the error logged.
-                throw;
             }
             finally
             {

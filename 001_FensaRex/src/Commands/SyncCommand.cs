@@ -157,6 +157,8 @@ namespace FensaRex.Commands
             }
             catch (Exception ex)
             {
+                // A failure before SyncSqliteData ends this run too, so later commands sync again.
+                isSyncOperationInProgress = false;
                 Logger.AddRecordToLog(ex.Message);
             }
             finally
@@ -228,9 +230,9 @@ namespace FensaRex.Commands
                         syncPageInstanceSyncViewModel.TimesheetSyncLogs = GetTimesheetSyncLogsForGui(updateContext.TimesheetActivitiesContexts, timesheetSyncResult);
                     }
 
-                    // This assumes the post returned a result. With no pending timesheets
-                    // SyncTimesheet returns null, and this line then throws into the catch below.
-                    if (timesheetSyncResult.SyncSuccess)
+                    // With no pending timesheets, or a failed post, SyncTimesheet returns null and
+                    // the reload is skipped.
+                    if (timesheetSyncResult != null && timesheetSyncResult.SyncSuccess)
                     {
                         await App.ShowBusyIndicator();
                         _ = await DataProvider.GetTimeSheetDataFromEsmToLocal(App.TimeTrackingPeriodInWeeks);
