@@ -127,7 +127,7 @@ namespace FensaRex.Commands
 		private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext, IFileAccessService dependencyServiceContext)
 		{
 			// The busy indicator is hidden on every path, including a null result and a faulted
-			// download; a fault is shown to the user instead of being rethrown here.
+			// download; a fault goes to ErrorMessageDialog (logged) instead of being rethrown here.
 			await App.HideBusyIndicator();
 			if (documentContentTask.IsFaulted)
 			{
