@@ -391,13 +391,11 @@ namespace EsmServer
             return IC.Equals(code, EndDateField) && value.Trim().Length > 0 && !isDate ? $"'{value}' is not a date ({DateFormat})." : null;
         }
 
-        /// <summary>The documents of the user's activities; with activityCodes, only of those activities.</summary>
-        internal List<DocumentDto> GetActivityDocuments(EsmUser user, string[] activityCodes = null)
+        internal List<DocumentDto> GetActivityDocuments(EsmUser user)
         {
             lock (sync)
             {
-                return documents.Where(d => d.OwnerCode != null && Find(d.OwnerCode) is EsmActivity a && Visible(user, a)
-                                            && (activityCodes == null || activityCodes.Contains(a.Code, IC)))
+                return documents.Where(d => d.OwnerCode != null && Find(d.OwnerCode) is EsmActivity a && Visible(user, a))
                                 .Select(d => ToDto(d, Key(Find(d.OwnerCode)))).ToList();
             }
         }

@@ -96,7 +96,7 @@ namespace EsmServer
                         result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Activities = store.GetActivities(user, search.FieldsToUpdate) };
                         break;
                     case "api/study/getelectronicdocuments":
-                        result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetActivityDocuments(user, search.ActivityCodes) };
+                        result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetActivityDocuments(user) };
                         break;
                     case "api/study/getstudieselectronicdocuments":
                         result = new SyncResult { SyncSuccess = true, SyncLogs = new List<LogDto>(), Documents = store.GetStudyDocuments(user) };

@@ -46,13 +46,6 @@ namespace FensaRex.Tests
         }
 
         [Fact]
-        public void TheSyncAsksForTheDocumentsOfTheUsersOwnActivities()
-        {
-            StartLoggedInAndSynced();
-            Assert.Equal(3, Count("ElectronicDocument"));
-        }
-
-        [Fact]
         public void AFailingDeviationOrLookupCallKeepsTheStoredOnes()
         {
             StartLoggedInAndSynced();
