@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -93,11 +92,7 @@ namespace FensaRex.Tests
         public void ASaveThatFailsSaysSoAndKeepsThePage()
         {
             StartLoggedInAndSynced();
-            // A second end-date field on S16-02411-01/001, its code differing only in case.
-            using (var db = new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
-            {
-                db.Execute("insert into ActivitiesAdditionalFields (ActivityIncId, ActivitySqlId, ExtractName, FieldValue, TypeOfValue) values (?, ?, ?, ?, ?)", 1002, 1, "ActivityEndDate", "", "Date");
-            }
+            AddASecondEndDateFieldToTheChild();
             Send("tap expand.png", "tap expand.png", "tap S16-02411-01 #2", "wait", $"date endDatePicker {Day(-1)}");
 
             var output = Send("tap Save", "wait");

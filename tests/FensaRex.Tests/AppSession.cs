@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Windows.Input;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -117,6 +119,44 @@ namespace FensaRex.Tests
                 Until($"[Tap] {code}\n", "tap expand.png");
             }
             return Until("== TrialDetailPage", $"tap {code}", "wait");
+        }
+
+        /// <summary>The logged-in field user's database on the device.</summary>
+        protected SQLite.SQLiteConnection OpenDatabase() => new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3"));
+
+        /// <summary>Makes the save of the child's end date fail: a second end-date field, its code
+        /// differing only in case.</summary>
+        protected void AddASecondEndDateFieldToTheChild()
+        {
+            using (var db = OpenDatabase())
+            {
+                db.Execute("insert into ActivitiesAdditionalFields (ActivityIncId, ActivitySqlId, ExtractName, FieldValue, TypeOfValue) values (?, ?, ?, ?, ?)", 1002, 1, "ActivityEndDate", "", "Date");
+            }
+        }
+
+        /// <summary>Logs in, syncs and takes a photo on the trial whose file the camera leaves
+        /// empty, so the next sync finds it unreadable.</summary>
+        protected void TakeAnUnreadablePhoto(string trial)
+        {
+            var image = Path.Combine(DeviceDir, "empty.jpg");
+            File.WriteAllBytes(image, new byte[0]);
+            Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
+            StartLoggedInAndSynced();
+            OpenTrial(trial);
+            Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
+        }
+
+        /// <summary>Taps the page's button twice on the main thread before the first tap's close
+        /// has finished, as a quick double tap does.</summary>
+        protected string DoubleTap<T>(Func<T, ICommand> command)
+        {
+            Android.OS.MainThread.Current.Post(() =>
+            {
+                var viewModel = (T)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Last().BindingContext;
+                command(viewModel).Execute(null);
+                command(viewModel).Execute(null);
+            });
+            return Send("wait");
         }
 
         /// <summary>The last screen in an output: from its last "== Page" line on.</summary>

@@ -1,4 +1,5 @@
 using System.Linq;
+using FensaRex.DataContext.ViewModels;
 using Xunit;
 
 namespace FensaRex.Tests
@@ -165,6 +166,20 @@ namespace FensaRex.Tests
 
             Until("== SyncPage", "tap Skip and Proceed", "wait");
             Assert.Equal("APP-03", Server.Store.GetDeviations().Single(d => d.DeviationCode == "S16-02411-02-D02").DescriptionCode);
+        }
+
+        [Fact]
+        public void ADoubleTapOnCancelOfTheErrorDeviationsPageClosesOnlyThatPage()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            Until("== ErrorDeviationsPage", "tap Sync", "wait");
+
+            var output = DoubleTap<ErrorDeviationsViewModel>(m => m.CancelCommand);
+            Assert.DoesNotContain("UNHANDLED EXCEPTION", output);
+            Assert.Matches(@"^== DeviationsPage(?s).*\[Tap\] Pending", LastScreen(output));
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Input;
 using FensaRex.DataContext.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -161,50 +160,15 @@ namespace FensaRex.Tests
             Assert.Contains("[Label] S16-02411-01 notes.csv\n[Label] Waiting\n[Label] NotSynced", screen);
         }
 
-        /// <summary>Taps the page's button twice on the main thread before the first tap's close
-        /// has finished, as a quick double tap does.</summary>
-        private string DoubleTap<T>(Func<T, ICommand> command)
-        {
-            Android.OS.MainThread.Current.Post(() =>
-            {
-                var viewModel = (T)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Last().BindingContext;
-                command(viewModel).Execute(null);
-                command(viewModel).Execute(null);
-            });
-            return Send("wait");
-        }
-
         [Fact]
         public void ADoubleTapOnCancelOfTheFaultyFilesPageClosesOnlyThatPage()
         {
-            var image = Path.Combine(DeviceDir, "empty.jpg");
-            File.WriteAllBytes(image, new byte[0]);
-            Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            StartLoggedInAndSynced();
-            OpenTrial("S16-02411-02");
-            Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
+            TakeAnUnreadablePhoto("S16-02411-02");
             Until(o => LastScreen(o).StartsWith("== FaultyFilesPage"), "tap Sync", "wait");
 
             var output = DoubleTap<FaultyFilesViewModel>(m => m.CancelCommand);
             Assert.DoesNotContain("UNHANDLED EXCEPTION", output);
             Assert.Matches(@"^== SyncPage(?s).*\.jpg\n\[Label\] Failed", LastScreen(output));
-        }
-
-        [Fact]
-        public void ADoubleTapOnCancelOfTheErrorDeviationsPageClosesOnlyThatPage()
-        {
-            StartLoggedInAndSynced();
-            OpenTrial("S16-02411-02");
-            Until("[Tap] S16-02411-02-D01", "tap Deviations");
-            Until("== DeviationDetailPage", "tap Add");
-            Send("pick referenceTypePicker Protocol", "type timingEditor Before spraying", "pick categoryPicker Application",
-                "pick descriptionPicker Wrong application rate", "pick reasonPicker Equipment failure", "tap Save", "wait");
-            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
-            Until("== ErrorDeviationsPage", "tap Sync", "wait");
-
-            var output = DoubleTap<ErrorDeviationsViewModel>(m => m.CancelCommand);
-            Assert.DoesNotContain("UNHANDLED EXCEPTION", output);
-            Assert.Matches(@"^== DeviationsPage(?s).*\[Tap\] Pending", LastScreen(output));
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace FensaRex.Tests
             Start();
             // A database left by an older app version, whose login table lacks today's columns.
             Directory.CreateDirectory(Path.Combine(DeviceDir, "databases"));
-            using (var db = new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
+            using (var db = OpenDatabase())
             {
                 db.Execute("create table LoginResultContext (Token varchar)");
             }

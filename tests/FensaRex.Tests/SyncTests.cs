@@ -28,7 +28,7 @@ namespace FensaRex.Tests
 
         private long Count(string table)
         {
-            using (var db = new SQLite.SQLiteConnection(Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
+            using (var db = OpenDatabase())
             {
                 return db.ExecuteScalar<long>($"select count(*) from {table}");
             }
@@ -131,12 +131,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AnUnreadablePendingFileOpensTheFaultyFilesPageWhereItIsRetriedLeftOrDeleted()
         {
-            var image = Path.Combine(DeviceDir, "empty.jpg");
-            File.WriteAllBytes(image, new byte[0]);
-            Environment.SetEnvironmentVariable("FENSAREX_CAMERA_IMAGE", image);
-            StartLoggedInAndSynced();
-            OpenTrial(Trial);
-            Send("tap Files", "wait", "tap Take Photo", "wait", "tap Ok", "wait");
+            TakeAnUnreadablePhoto(Trial);
 
             var output = UntilPage("FaultyFilesPage", "tap Sync", "wait");
             Assert.Contains("no content.", output);

@@ -207,11 +207,7 @@ namespace FensaRex.Tests
         public void ASaveThatFailsIsShownAndTheAppGoesOn()
         {
             StartLoggedInAndSynced();
-            // A second end-date field on the child S16-02411-01/001, its code differing only in case.
-            using (var db = new SQLite.SQLiteConnection(System.IO.Path.Combine(DeviceDir, "databases", "BELRAVELMobSQLite_fielduser_EU.db3")))
-            {
-                db.Execute("insert into ActivitiesAdditionalFields (ActivityIncId, ActivitySqlId, ExtractName, FieldValue, TypeOfValue) values (?, ?, ?, ?, ?)", 1002, 1, "ActivityEndDate", "", "Date");
-            }
+            AddASecondEndDateFieldToTheChild();
             OpenTrial(Trial);
 
             var output = Send($"date ActivityEndDate {DateTime.Today:yyyy-MM-dd}", "tap Save", "wait");
