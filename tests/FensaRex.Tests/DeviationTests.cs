@@ -25,6 +25,16 @@ namespace FensaRex.Tests
                 .Concat(more).Concat(new[] { "tap Save", "wait" }).ToArray());
         }
 
+        /// <summary>Logs in, syncs and adds a deviation whose description the server then
+        /// withdraws, so the next sync finds it invalid.</summary>
+        private void AddAnInvalidDeviation()
+        {
+            StartLoggedInAndSynced();
+            OpenDeviations();
+            AddDeviation();
+            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+        }
+
         [Fact]
         public void ATrialsDeviationsListShowsTheSeededOnes()
         {
@@ -91,10 +101,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidPendingDeviationStopsTheSyncUntilItIsDeleted()
         {
-            StartLoggedInAndSynced();
-            OpenDeviations();
-            AddDeviation();
-            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            AddAnInvalidDeviation();
 
             var screen = LastScreen(Until("== ErrorDeviationsPage", "tap Sync", "wait"));
             Assert.Contains("== ErrorDeviationsPage", screen);
@@ -135,10 +142,7 @@ namespace FensaRex.Tests
         [Fact]
         public void APendingDeviationWhoseActivityIsGoneIsListedAsInvalid()
         {
-            StartLoggedInAndSynced();
-            OpenDeviations();
-            AddDeviation();
-            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            AddAnInvalidDeviation();
             Server.Store.Unassign(Trial, User);
             Until("== ErrorDeviationsPage", "tap Sync", "wait");
             Until("== HomePage", "tap Skip and Proceed", "wait");
@@ -152,10 +156,7 @@ namespace FensaRex.Tests
         [Fact]
         public void AnInvalidDeviationCorrectedFromTheErrorPageIsSynced()
         {
-            StartLoggedInAndSynced();
-            OpenDeviations();
-            AddDeviation();
-            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            AddAnInvalidDeviation();
             Until("== ErrorDeviationsPage", "tap Sync", "wait");
 
             var screen = LastScreen(Until("== DeviationDetailPage", "tap Application"));
@@ -171,10 +172,7 @@ namespace FensaRex.Tests
         [Fact]
         public void ADoubleTapOnCancelOfTheErrorDeviationsPageClosesOnlyThatPage()
         {
-            StartLoggedInAndSynced();
-            OpenDeviations();
-            AddDeviation();
-            Server.Store.RemoveDeviationLookup("DeviationDescriptionLookupList", "APP-01");
+            AddAnInvalidDeviation();
             Until("== ErrorDeviationsPage", "tap Sync", "wait");
 
             var output = DoubleTap<ErrorDeviationsViewModel>(m => m.CancelCommand);
