@@ -1,7 +1,6 @@
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Views;
-using System;
 using Xamarin.Forms;
 
 namespace FensaRex.Commands

@@ -1,9 +1,3 @@
-using FensaRex.DataContext.Models;
-using FensaRex.DataContext.ViewModels;
-using System.Threading.Tasks;
-using FensaRex.Views;
-using Xamarin.Forms;
-
 namespace FensaRex.Commands
 {
 	/// <summary>

@@ -1,7 +1,4 @@
-using FensaRex.DataContext.Models;
-using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.ViewModels;
-using FensaRex.Services.Contexts;
 using FensaRex.Views;
 using System.Threading.Tasks;
 using Xamarin.Forms;

@@ -2,7 +2,6 @@ using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;
 using System.Linq;
-using Xamarin.Forms;
 
 namespace FensaRex.Commands
 {

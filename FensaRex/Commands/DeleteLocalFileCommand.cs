@@ -1,7 +1,5 @@
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
-using System;
-using Xamarin.Forms;
 
 namespace FensaRex.Commands
 {

@@ -1,8 +1,5 @@
-using FensaRex.DataContext.Models;
-using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Views;
-using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 namespace FensaRex.Commands

@@ -1,11 +1,5 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;
-using FensaRex.Services;
-using System;
-using System.Linq;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace FensaRex.Commands

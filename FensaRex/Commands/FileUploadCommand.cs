@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;

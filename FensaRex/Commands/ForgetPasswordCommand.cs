@@ -1,4 +1,3 @@
-using System;
 using FensaRex.Helpers;
 using Xamarin.Forms;
 

@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
 namespace FensaRex.Commands
 {

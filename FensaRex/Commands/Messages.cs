@@ -1,5 +1,3 @@
-using Plugin.Geolocator.Abstractions;
-
 namespace FensaRex.Commands
 {
     /// <summary>

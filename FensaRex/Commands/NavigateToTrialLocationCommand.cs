@@ -1,8 +1,5 @@
 using FensaRex.DataContext.ViewModels;
-using FensaRex.Helpers;
-using System;
 using System.Text.RegularExpressions;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 namespace FensaRex.Commands
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FensaRex.DataContext;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Helpers;

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
-using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
-using FensaRex.Helpers;
 using FensaRex.Views;
 using Xamarin.Forms;
 

@@ -1,6 +1,5 @@
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
-using FensaRex.Helpers;
 using FensaRex.Views;
 using Xamarin.Forms;
 

@@ -12,7 +12,6 @@ using FensaRex.Views;
 using FensaRex.Views.TimeTracking;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -9,8 +9,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 
 namespace FensaRex.Commands
 {

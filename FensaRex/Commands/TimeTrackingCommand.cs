@@ -1,4 +1,3 @@
-using FensaRex.Views.TimeTracking;
 using FensaRex.DataContext.ViewModels;
 using Xamarin.Forms;
 

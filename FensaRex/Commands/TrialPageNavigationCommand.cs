@@ -1,5 +1,4 @@
 using FensaRex.DataContext.ViewModels;
-using System;
 using System.Threading.Tasks;
 
 namespace FensaRex.Commands

@@ -2,7 +2,6 @@ using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Views;
 using System.Threading.Tasks;
-using FensaRex.Commands;
 using Xamarin.Forms;
 
 namespace FensaRex.Commands

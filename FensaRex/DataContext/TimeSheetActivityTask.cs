@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.Models.TimeTrackingModels;
-using FensaRex.Helpers;
 using SQLite;
 
 namespace FensaRex.DataContext

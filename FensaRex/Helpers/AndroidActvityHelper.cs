@@ -1,6 +1,5 @@
 using System.Net.Http;
 using FensaRex.Services;
-using Plugin.Connectivity;
 using Xamarin.Forms;
 
 namespace FensaRex.Helpers

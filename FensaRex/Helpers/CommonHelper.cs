@@ -1,4 +1,3 @@
-using Plugin.Connectivity;
 using Rg.Plugins.Popup.Extensions;
 using FensaRex.Contracts;
 using FensaRex.DataContext;
@@ -8,7 +7,6 @@ using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Views;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

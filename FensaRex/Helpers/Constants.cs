@@ -1,6 +1,3 @@
-using System;
-using FensaRex.DataContext.Models;
-
 namespace FensaRex.Helpers
 {
     /// <summary>

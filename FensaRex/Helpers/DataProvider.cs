@@ -16,7 +16,6 @@ using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.Services.Contexts;
 using FensaRex.Services;
-using App = FensaRex.App;
 using TimesheetActivity = FensaRex.DataContext.TimeSheetActivity;
 
 namespace FensaRex.Helpers

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FensaRex.DataContext;
-using FensaRex.DataContext.Models;
 using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.Helpers;
 

@@ -1,9 +1,6 @@
-using System;
 using FensaRex.DataContext.Models;
 using FensaRex.DataContext.ViewModels;
-using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace FensaRex.Views
 {

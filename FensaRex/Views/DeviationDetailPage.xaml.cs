@@ -1,5 +1,4 @@
 using FensaRex.DataContext.ViewModels;
-using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace FensaRex.Views

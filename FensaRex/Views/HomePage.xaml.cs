@@ -1,5 +1,4 @@
 using FensaRex.DataContext.ViewModels;
-using FensaRex.DataContext.Models;
 using FensaRex.Views.Behaviors;
 using FensaRex.Views.Components;
 using FensaRex.Views.Converters;
@@ -7,7 +6,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
-using System.Diagnostics;
 
 namespace FensaRex.Views
 {

@@ -1,5 +1,3 @@
-using FensaRex.DataContext.Models;
-using FensaRex.DataContext.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,3 @@
-using FensaRex.Views.Behaviors;
-using FensaRex.Views.Converters;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,4 @@
 using FensaRex.Helpers;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

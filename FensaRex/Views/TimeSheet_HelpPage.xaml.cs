@@ -1,4 +1,3 @@
-using FensaRex.DataContext.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

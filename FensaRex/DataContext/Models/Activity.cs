@@ -1,9 +1,6 @@
 using System;
-using FensaRex.Commands;
-using FensaRex.Helpers;
 using System.Runtime.Serialization;
 using SQLite;
-using Xamarin.Forms;
 
 namespace FensaRex.DataContext.Models
 {

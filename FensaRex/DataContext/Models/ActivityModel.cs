@@ -1,12 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-using System.Windows.Input;
-using Xamarin.Forms;
-using FensaRex.Commands;
 using FensaRex.Helpers;
-using FensaRex.Services;
-using FensaRex.Services.Contexts;
-using SQLite;
 
 namespace FensaRex.DataContext.Models
 {

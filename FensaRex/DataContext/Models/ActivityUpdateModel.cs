@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using FensaRex.Commands;
-using FensaRex.Helpers;
-using FensaRex.Services;
 using FensaRex.Services.Contexts;
 
 namespace FensaRex.DataContext.Models

@@ -1,6 +1,3 @@
-using FensaRex.DataContext.Models;
-using FensaRex.Helpers;
-
 namespace FensaRex.DataContext.Models
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace FensaRex.DataContext.Models
 {
     public class DocumentWithStatus

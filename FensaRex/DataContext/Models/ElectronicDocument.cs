@@ -1,9 +1,6 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using FensaRex.Helpers;
 using SQLite;
-using Xamarin.Forms;
 
 namespace FensaRex.DataContext.Models
 {

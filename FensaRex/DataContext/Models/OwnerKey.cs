@@ -1,4 +1,3 @@
-using FensaRex.Helpers;
 using System;
 
 namespace FensaRex.DataContext.Models

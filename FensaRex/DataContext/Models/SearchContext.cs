@@ -1,5 +1,4 @@
 using System;
-using Xamarin;
 using Xamarin.Forms;
 
 namespace FensaRex.DataContext.Models

@@ -1,8 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using FensaRex.Helpers;
-using SQLite;
-using Xamarin.Forms;
 
 namespace FensaRex.DataContext.Models
 {

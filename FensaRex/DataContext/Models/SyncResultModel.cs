@@ -1,5 +1,4 @@
 using FensaRex.DataContext.Models.DeviationModels;
-using FensaRex.DataContext.Models.TimeTrackingModels;
 using System.Collections.Generic;
 
 namespace FensaRex.DataContext.Models

@@ -1,7 +1,6 @@
 using FensaRex.Commands;
 using FensaRex.DataContext.Models.DeviationModels;
 
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

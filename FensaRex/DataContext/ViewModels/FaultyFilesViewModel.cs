@@ -2,7 +2,6 @@ using FensaRex.Commands;
 using FensaRex.DataContext.Models;
 using FensaRex.Helpers;
 
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -4,7 +4,6 @@ using FensaRex.Helpers;
 
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Windows.Input;
 
 namespace FensaRex.DataContext.ViewModels

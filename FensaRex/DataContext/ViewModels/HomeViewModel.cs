@@ -1,10 +1,8 @@
-using Newtonsoft.Json;
 using FensaRex.Commands;
 using FensaRex.DataContext.Models;
 using FensaRex.Helpers;
 using FensaRex.Services;
 using FensaRex.Views;
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,7 +1,6 @@
 using FensaRex.Commands;
 using FensaRex.DataContext.Models;
 using FensaRex.Helpers;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;

@@ -1,12 +1,8 @@
 using FensaRex.DataContext.Models;
 using FensaRex.Helpers;
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 
 namespace FensaRex.DataContext.ViewModels
 {

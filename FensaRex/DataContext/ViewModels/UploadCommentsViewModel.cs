@@ -1,6 +1,5 @@
 using Rg.Plugins.Popup.Services;
 using FensaRex.Commands;
-using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 

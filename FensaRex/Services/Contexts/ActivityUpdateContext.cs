@@ -1,4 +1,3 @@
-using FensaRex.DataContext;
 using FensaRex.DataContext.Models;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

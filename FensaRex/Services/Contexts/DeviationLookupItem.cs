@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using FensaRex.Helpers;
 
 namespace FensaRex.Services.Contexts

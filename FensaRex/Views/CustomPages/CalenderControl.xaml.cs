@@ -2,9 +2,6 @@ using System;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using FensaRex.DataContext.ViewModels;
-using FensaRex.Views.Components;
-using Rg.Plugins.Popup.Extensions;
 
 namespace FensaRex.Views.CustomPages
 {

@@ -1,7 +1,6 @@
 using System;
 using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.DataContext.ViewModels;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,8 +1,4 @@
-using FensaRex.Helpers;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using FensaRex.Services.Contexts;
-using Xamarin.Forms; 
 using System.Runtime.Serialization;
 using SQLite;
 

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using FensaRex.Services.Contexts;
 using SQLite;
 using System.Runtime.Serialization;

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using FensaRex.DataContext.ViewModels;
 using FensaRex.Services.Contexts;
 using SQLite;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using System.Windows.Input;
 using FensaRex.Helpers;
 using SQLite;
 

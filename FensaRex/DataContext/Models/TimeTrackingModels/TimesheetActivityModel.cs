@@ -1,20 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using Xamarin.Forms;
 using SQLite;
-using Newtonsoft.Json;
-using System.Timers;
-using System;
-using System.Reflection;
-using System.Linq;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Xamarin.Forms;
-using Newtonsoft.Json;
-using SQLite;
-using Xamarin.Forms;
 
 namespace FensaRex.DataContext.Models.TimeTrackingModels
 {

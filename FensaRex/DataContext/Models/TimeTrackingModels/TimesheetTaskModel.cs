@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using FensaRex.Helpers;
 using System;
 using System.Collections.Generic;
