@@ -68,7 +68,7 @@ namespace FensaRex
 
         public static string DeviceId => CommonHelper.Environment.GetUniqueId();
 
-        public static bool IsActiviyTimeStopClockRunning { get; set; }
+        public static bool IsActivityTimeStopClockRunning { get; set; }
 
         public static bool IsGPSSupported { get; set; }
 

@@ -17,7 +17,7 @@ namespace FensaRex.Commands
 		{
 			// The running stop clock blocks going back only from a trial view; other views go back
 			// as usual.
-			if (App.IsActiviyTimeStopClockRunning)
+			if (App.IsActivityTimeStopClockRunning)
 			{
 				if (parameter is TrialViewModel)
 				{

@@ -31,7 +31,7 @@ namespace FensaRex.Commands
 			// again.
 			if (!string.IsNullOrEmpty(documentWithStatus.Document.CheckOutBy))
 			{
-				await App.ShowAlert(string.Format(Messages.FlieAlreadyCheckedOut, documentWithStatus.Document.CheckOutBy));
+				await App.ShowAlert(string.Format(Messages.FileAlreadyCheckedOut, documentWithStatus.Document.CheckOutBy));
 				return;
 			}
 
@@ -190,7 +190,7 @@ namespace FensaRex.Commands
 
 		internal static class Messages
 		{
-			public const string FlieAlreadyCheckedOut =
+			public const string FileAlreadyCheckedOut =
 				"This file is already checked-out by {0}. You can only download the file.";
 
 			public const string FileCheckOutForbidden =

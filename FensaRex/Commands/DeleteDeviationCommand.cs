@@ -24,7 +24,7 @@ namespace FensaRex.Commands
             // An empty selection shows a prompt instead of deleting.
             if (errorDeviationsViewModel.DeviationsToDelete != null && errorDeviationsViewModel.DeviationsToDelete.Any())
             {
-                if (!await App.GetConfirmation("Confirmation", Message.DeletionConformation)) return;
+                if (!await App.GetConfirmation("Confirmation", Message.DeletionConfirmation)) return;
                 // Rows are deleted from the database first, then removed from the list one by one.
                 App.Database.DeleteDeviations(errorDeviationsViewModel.DeviationsToDelete);
 
@@ -40,7 +40,7 @@ namespace FensaRex.Commands
         }
         internal static class Message
         {
-            public const string DeletionConformation = "Are you sure you want to delete selected deviations permanently?";
+            public const string DeletionConfirmation = "Are you sure you want to delete selected deviations permanently?";
             public const string SelectDeviationToDelete = "Please select deviations for deleting.";
         }
     }

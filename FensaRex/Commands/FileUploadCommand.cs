@@ -104,7 +104,7 @@ namespace FensaRex.Commands
             // example 5,300,000 bytes gives 5175.8 KB, which is about 5.05 MB and is rejected.
             if ((Math.Round((fileData.Length / (double)1024), 1)) / 1024 > 5)
             {
-                await App.ShowAlert(Messages.MaxSixeExceeded);
+                await App.ShowAlert(Messages.MaxSizeExceeded);
                 return;
             }
             var isFileUploadSuccess = await IsUploadFileSuccess(fileName, filePath, fileData);
@@ -267,7 +267,7 @@ namespace FensaRex.Commands
         {
             public const string InvalidFilename = "Invalid file name.";
             public const string NoContentError = "No Content found, Invalid Document.";
-            public const string MaxSixeExceeded = "Maximum file size exceeded.";
+            public const string MaxSizeExceeded = "Maximum file size exceeded.";
             public const string UploadCancelled = "Upload Cancelled.";
             public const string FileAlreadyCheckOut = "This file is already checked out to {0}";
             public const string CheckOutBeforeUpload = "You must check out the file before proceeding file upload.";

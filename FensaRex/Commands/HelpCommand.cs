@@ -9,7 +9,7 @@ namespace FensaRex.Commands
         public override async void Execute(object parameter)
         {
             // Help cannot be opened while the activity stop watch is running.
-            if (App.IsActiviyTimeStopClockRunning)
+            if (App.IsActivityTimeStopClockRunning)
             {
                 await App.ShowAlert("Kindly stop the stop watch to proceed further.");
                 return;

@@ -24,7 +24,7 @@ namespace FensaRex.Commands
 
             // Leaving the page while the stopwatch runs is blocked outright, before any
             // unsaved-changes prompt.
-            if (App.IsActiviyTimeStopClockRunning)
+            if (App.IsActivityTimeStopClockRunning)
             {
                 await App.ShowAlert("Kindly stop the stop watch to proceed further.");
                 return;

@@ -8,7 +8,7 @@ namespace FensaRex.Commands
         public override void Execute(object parameter)
         {
             // The stopwatch flag is cleared so that later commands are not blocked after logout.
-            App.IsActiviyTimeStopClockRunning = false;
+            App.IsActivityTimeStopClockRunning = false;
             isExecuting = true;
             var activityLastSyncTime = FensaRex.Helpers.CommonHelper.GetDateTimeValueFromAppProperties("LastSyncronizedTime");
             if (activityLastSyncTime != null)

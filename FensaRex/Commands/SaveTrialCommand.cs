@@ -36,7 +36,7 @@ namespace FensaRex.Commands
             {
                 // A running stop clock would keep adding time that the saved timesheet would not
                 // include, so saving waits until it is stopped.
-                if (trialViewModel.CanCheckForStopClockRunning && App.IsActiviyTimeStopClockRunning)
+                if (trialViewModel.CanCheckForStopClockRunning && App.IsActivityTimeStopClockRunning)
                 {
                     await App.ShowAlert("Kindly stop the stop watch to proceed further.");
                     return;
@@ -98,7 +98,7 @@ namespace FensaRex.Commands
                     bool resultUpdateStatus = App.Database.UpdateActivityModel(activityDto);
 
                     var resultUpdateActivityDoneDates = true;
-                    if (trialViewModel.HasTrailActivitiesDoneDateChangesPresent())
+                    if (trialViewModel.HasTrialActivitiesDoneDateChangesPresent())
                     {
                         resultUpdateActivityDoneDates =
                             SaveActivityDoneDates(trialViewModel.ChildActivities.ToList());

@@ -39,7 +39,7 @@ namespace FensaRex.Commands
 
         public override async void Execute(object parameter)
         {
-            if (App.IsActiviyTimeStopClockRunning)
+            if (App.IsActivityTimeStopClockRunning)
             {
                 await App.ShowAlert("Kindly stop the stop watch to proceed further.");
                 return;
@@ -1237,7 +1237,7 @@ namespace FensaRex.Commands
                 return true;
             else
             {
-                var status = await CommonHelper.ShowErrorShowDeviationsPage(errorDeviations);
+                var status = await CommonHelper.ShowErrorDeviationsPage(errorDeviations);
                 return status;
             }
         }

@@ -79,7 +79,7 @@ namespace FensaRex.Commands
             files.Add(file);
             // The status is set to Uploading before the blocking call, so the view shows progress
             // while the request runs.
-            syncViewModel.SetCurrentFileStaus(file.Id, FileUploadStatus.Uploading);
+            syncViewModel.SetCurrentFileStatus(file.Id, FileUploadStatus.Uploading);
 
 
             JArray data = new JArray
@@ -102,12 +102,12 @@ namespace FensaRex.Commands
             if (syncResult != null && syncResult.SyncSuccess && syncResult.SyncLogs != null && syncResult.SyncLogs.All(a => a.IsSuccess))
             {
                 App.Database.UpdateFileSyncStatus(file.Id, FileUploadStatus.Uploaded);
-                syncViewModel.SetCurrentFileStaus(file.Id, FileUploadStatus.Uploaded);
+                syncViewModel.SetCurrentFileStatus(file.Id, FileUploadStatus.Uploaded);
             }
             else
             {
                 App.Database.UpdateFileSyncStatus(file.Id, FileUploadStatus.Failed);
-                syncViewModel.SetCurrentFileStaus(file.Id, FileUploadStatus.Failed);
+                syncViewModel.SetCurrentFileStatus(file.Id, FileUploadStatus.Failed);
                 // The message stays empty when there are no logs, e.g. when the response is null.
                 if (syncResult != null && syncResult.SyncLogs != null)
                 {

@@ -190,7 +190,7 @@ namespace FensaRex.Commands
 
             // The file name is the part after the last platform separator. If there is no
             // separator, IndexOf gives -1 and the whole path is used.
-            string fileName = filePath.Substring(filePath.LastIndexOf(environment.FileSeperator) + 1);
+            string fileName = filePath.Substring(filePath.LastIndexOf(environment.FileSeparator) + 1);
             syncWithExtranet = viewModel.ShowInExtranet;
             comments = viewModel.Comments.GetModifiedCheckInComment(viewModel.PlotNo, viewModel.TrtNo);
             ElectronicDocument electronicDoc = CommonHelper.CreateElectronicDocument(fileName, filePath, imageData, model.Activity, comments, syncWithExtranet, false);

@@ -17,7 +17,7 @@ namespace FensaRex.Contracts
         /// <summary>
         /// Used to split a file name from a saved path.
         /// </summary>
-        string FileSeperator { get; }
+        string FileSeparator { get; }
         string GetUniqueId();
         void ResetApplicationDataForMultiUserLogin();
     }

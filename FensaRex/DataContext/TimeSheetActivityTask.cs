@@ -112,7 +112,7 @@ namespace FensaRex.DataContext
 
 
         [IgnoreDataMember]
-        public TimesheetActivityModel ParenTimesheet
+        public TimesheetActivityModel ParentTimesheet
         {
             private get;
             set;
@@ -132,14 +132,14 @@ namespace FensaRex.DataContext
         /// </summary>
         public TimeSheetActivityTask(TimesheetActivityModel parentTimesheet, [CallerMemberName] string propertyName = null)
         {
-            ParenTimesheet = parentTimesheet;
+            ParentTimesheet = parentTimesheet;
             DayOfWeek = propertyName;
         }
 
         #endregion
 
         /// <summary>
-        /// MemberwiseClone copies field values only, so ParenTimesheet and other references are
+        /// MemberwiseClone copies field values only, so ParentTimesheet and other references are
         /// shared with the original.
         /// </summary>
         public TimeSheetActivityTask ShallowCopy()

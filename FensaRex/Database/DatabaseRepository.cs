@@ -733,7 +733,7 @@ namespace FensaRex.Database
             return null;
         }
 
-        public DeviationReason GetDeviationReasonName(string deviationReasonCode)
+        public DeviationReason GetDeviationReason(string deviationReasonCode)
         {
             try
             {
@@ -759,7 +759,7 @@ namespace FensaRex.Database
         /// <summary>
         /// Reads the user whose UserName matches the current session in CommonHelper.UserDetails.
         /// </summary>
-        public DateTime? GetLastSynronizationTimeOfLoggedInUser()
+        public DateTime? GetLastSynchronizationTimeOfLoggedInUser()
         {
             var loggedInUser = database.Table<User>().ToList().Where(x => x.UserName == CommonHelper.UserDetails.UserName).FirstOrDefault();
 
@@ -1856,7 +1856,7 @@ namespace FensaRex.Database
         /// A default argument means "now". The time is stored only when a user matches the session
         /// UserName, otherwise nothing changes.
         /// </summary>
-        public void UpdateLastSynronizationTimeOfLoggedInUser(DateTime dateTime = default)
+        public void UpdateLastSynchronizationTimeOfLoggedInUser(DateTime dateTime = default)
         {
             try
             {

@@ -244,7 +244,7 @@ namespace FensaRex.Helpers
         {
             if (key == "LastSyncronizedTime" && App.Database != null)
             {
-                App.Database.UpdateLastSynronizationTimeOfLoggedInUser(value);
+                App.Database.UpdateLastSynchronizationTimeOfLoggedInUser(value);
             }
             else
             {
@@ -263,7 +263,7 @@ namespace FensaRex.Helpers
         {
             if (key == "LastSyncronizedTime" && App.Database != null)
             {
-                return App.Database.GetLastSynronizationTimeOfLoggedInUser();
+                return App.Database.GetLastSynchronizationTimeOfLoggedInUser();
             }
 
             if (Xamarin.Forms.Application.Current.Properties.ContainsKey(key))
@@ -466,7 +466,7 @@ namespace FensaRex.Helpers
         /// The view model is built off the UI thread, and the page is pushed on the UI thread. The
         /// result blocks until the page reports how it was closed.
         /// </summary>
-        public static async Task<bool> ShowErrorShowDeviationsPage(IEnumerable<Deviation> faultedDeviations)
+        public static async Task<bool> ShowErrorDeviationsPage(IEnumerable<Deviation> faultedDeviations)
         {
             var tcs = new TaskCompletionSource<bool>();
 

@@ -123,7 +123,7 @@ namespace FensaRex.Helpers
             public const string Done = "DO";
             public const string OnHold = "OH";
             public const string Draft = "DR";
-            public const string Abandone = "AB";
+            public const string Abandoned = "AB";
             public const string Cancelled = "CA";
         }
         /// <summary>

@@ -109,7 +109,7 @@ namespace FensaRex.Helpers
 
                 // Because of ConfigureAwait(false), the code after these awaits may resume off the
                 // UI thread. Nothing after them here touches the UI.
-                await InsertElectronicDoucsIntoSqlite(electronicDocuments).ConfigureAwait(false);
+                await InsertElectronicDocsIntoSqlite(electronicDocuments).ConfigureAwait(false);
                 await InsertStudyElectronicDocsIntoSqlite(studyElectronicDocuments).ConfigureAwait(false);
                 // Passing true wipes additional fields before the insert, so stale field values
                 // from the previous sync do not linger.
@@ -1481,7 +1481,7 @@ namespace FensaRex.Helpers
             if (electronicDocuments != null)
             {
                 App.Database.DeleteAllData<ElectronicDocument>();
-                await InsertElectronicDoucsIntoSqlite(electronicDocuments).ConfigureAwait(false);
+                await InsertElectronicDocsIntoSqlite(electronicDocuments).ConfigureAwait(false);
             }
 
             if (studyElectronicDocuments != null)
@@ -1494,7 +1494,7 @@ namespace FensaRex.Helpers
         /// <summary>
         /// The input must be non-null, because Any() on null throws before the later check.
         /// </summary>
-        private static async Task InsertElectronicDoucsIntoSqlite(IEnumerable<ElectronicDocument> electronicDocuments)
+        private static async Task InsertElectronicDocsIntoSqlite(IEnumerable<ElectronicDocument> electronicDocuments)
         {
             if (!electronicDocuments.Any())
             {

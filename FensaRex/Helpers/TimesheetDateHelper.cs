@@ -20,7 +20,7 @@ namespace FensaRex.Helpers
 
             if (counter > 0)
             {
-                int weekNumber = GetsWeekNumberOfTheYear(inputDate);
+                int weekNumber = GetWeekNumberOfTheYear(inputDate);
 
                 for (int i = 0; i < counter; i++)
                 {
@@ -44,7 +44,7 @@ namespace FensaRex.Helpers
                         // Moves to 31 December of the previous year so its last week number is
                         // counted.
                         inputDate = new DateTime((inputDate.Year) - 1, 12, 31);
-                        weekNumber = GetsWeekNumberOfTheYear(inputDate);
+                        weekNumber = GetWeekNumberOfTheYear(inputDate);
                     }
                     else
                     {
@@ -61,7 +61,7 @@ namespace FensaRex.Helpers
         /// </summary>
         /// <param name="dateTime">The date time.</param>
         /// <returns>Total Number of week in the year.</returns>
-        internal static int GetsWeekNumberOfTheYear(DateTime dateTime)
+        internal static int GetWeekNumberOfTheYear(DateTime dateTime)
         {
             // Weeks start on Monday and week 1 is the one containing 1 January, so 1 January is
             // always in week 1.

@@ -346,13 +346,13 @@ namespace FensaRex.Views
             var activitiesView = new StackView();
             activitiesView.SetBinding(StackView.ItemsProperty, "ChildActivities");
             activitiesView.SetBinding(VisualElement.IsVisibleProperty, "IsExpanded");
-            activitiesView.SetValue(StackView.ItemTemplateProperty, new DataTemplate(LoadDataTemplate));
+            activitiesView.SetValue(StackView.ItemTemplateProperty, new DataTemplate(CreateActivityCell));
             outerLayout.Children.Add(activitiesView);
 
             return outerLayout;
         }
 
-        private object LoadDataTemplate() {
+        private object CreateActivityCell() {
             var root = new StackLayout {
                 BackgroundColor = Color.White,
                 HeightRequest = 50d

@@ -23,7 +23,7 @@ namespace FensaRex.Views
 
         protected override bool OnBackButtonPressed()
         {
-            if (App.IsActiviyTimeStopClockRunning)
+            if (App.IsActivityTimeStopClockRunning)
             {
                 App.ShowAlert("Kindly stop the stop watch to proceed further.");
                 // Returning true swallows the hardware back press, so the page stays open while
@@ -41,7 +41,7 @@ namespace FensaRex.Views
 
             if (DatesExpander.IsExpanded)
             {
-                await TrailDetailsScrollView.ScrollToAsync(DatesExpander, ScrollToPosition.Center, true);
+                await TrialDetailsScrollView.ScrollToAsync(DatesExpander, ScrollToPosition.Center, true);
             }
         }
 

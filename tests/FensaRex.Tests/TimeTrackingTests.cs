@@ -66,7 +66,7 @@ namespace FensaRex.Tests
             Assert.Contains("== TimeTrackingCalenderViewAndroidPage", screen);
             Assert.Contains("[Label] S16-02411-02-Residue trial spring barley, site B", screen);
 
-            Send("tap Add", "toggle noneSMActivityTogggle", "tap Activity Category", "tap Team meeting #2", "tap Done", "tap Search", "wait");
+            Send("tap Add", "toggle nonEsmActivityToggle", "tap Activity Category", "tap Team meeting #2", "tap Done", "tap Search", "wait");
             screen = LastScreen(Send("tap TT-ADM-02 - Administration", "tap ok.png"));
             Assert.Contains("[Switch IsToogled] on", screen);
             Assert.Contains("[Label] TT-ADM-02", screen);

@@ -103,7 +103,7 @@ namespace FensaRex.DataContext.ViewModels
         private void InitCommands()
         {
             SaveCommand = new CustomCommand(Save_Execute);
-            CancelCommand = new CustomCommand(Cancel_Execure);
+            CancelCommand = new CustomCommand(Cancel_Execute);
             ItemTappedCommand = new CustomCommand(ItemTapped_Execute);
         }
 
@@ -113,7 +113,7 @@ namespace FensaRex.DataContext.ViewModels
         public ICommand CancelCommand { get; private set; }
         public ICommand ItemTappedCommand { get; private set; }
 
-        private void Cancel_Execure(object obj)
+        private void Cancel_Execute(object obj)
         {
             // The modal is popped before the database writes, which run on the calling thread
             // while the page is closing.
@@ -198,7 +198,7 @@ namespace FensaRex.DataContext.ViewModels
                     UpdateBothStatusAndEndDate(memberContextDto);
                     return;
                 }
-                ConflictReslover(memberContextDto);
+                ConflictResolver(memberContextDto);
             }
 
         }
@@ -207,7 +207,7 @@ namespace FensaRex.DataContext.ViewModels
         /// Cycles the choice eSM → Mobile → Do Not Change → eSM. For out-of-scope activities,
         /// Mobile goes straight back to eSM, skipping Do Not Change.
         /// </summary>
-        private void ConflictReslover(MemberContextDto memberContextDto)
+        private void ConflictResolver(MemberContextDto memberContextDto)
         {
             var localActivity = App.Database.GetDataActivity(memberContextDto.PrimaryCode);
             if (localActivity != null)
@@ -265,7 +265,7 @@ namespace FensaRex.DataContext.ViewModels
             var statusAndEndDates = _fieldConflicts[memberContextDto.PrimaryCode].Where(item => item.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("activitystatusname") || item.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase("activityenddate"));
             foreach (var item in statusAndEndDates)
             {
-                ConflictReslover(item);
+                ConflictResolver(item);
             }
         }
     }

@@ -288,7 +288,7 @@ namespace FensaRex.DataContext.ViewModels
             this.deviationsBaseViewModel = deviationsBaseViewModel;
 
             // Subscribe to PropertyChanged so we can attach behaviors.
-            PropertyChanged += AddOrViewDeviationViewModel_PropertyChanged;
+            PropertyChanged += DeviationViewModel_PropertyChanged;
             SaveCommand = new SaveDeviationCommand();
             PickerFocusComamnd = new FilterPickerFocusCommand();
             CancelCommand = new CustomCommand(Cancel_Execute);
@@ -430,7 +430,7 @@ namespace FensaRex.DataContext.ViewModels
             ActivityCode = Deviation.ActivityCode;
             SelectedDeviationReferenceType = App.Database.GetDeviationReferenceType(Deviation.ReferenceTypeCode);
             SelectedDeviationCategory = App.Database.GetDeviationCategory(Deviation.CategoryCode);
-            SelectedDeviationReason = App.Database.GetDeviationReasonName(Deviation.ReasonCode);
+            SelectedDeviationReason = App.Database.GetDeviationReason(Deviation.ReasonCode);
             
             // Setting the selections overwrites ReasonDetails and DescriptionDetails through the
             // handler, so the stored texts are restored afterwards; the short delays let the
@@ -461,7 +461,7 @@ namespace FensaRex.DataContext.ViewModels
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void AddOrViewDeviationViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void DeviationViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "SelectedDeviationCategory")
             {

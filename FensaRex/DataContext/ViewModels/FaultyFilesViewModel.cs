@@ -66,7 +66,7 @@ namespace FensaRex.DataContext.ViewModels
                 return;
             }
 
-            var isConfirmed = await App.GetConfirmation(Message.DeletionConformation);
+            var isConfirmed = await App.GetConfirmation(Message.DeletionConfirmation);
             if (!isConfirmed)
                 return;
 
@@ -141,7 +141,7 @@ namespace FensaRex.DataContext.ViewModels
         }
         internal static class Message
         {
-            public const string DeletionConformation = "Are you sure you want to delete selected files permanently?";
+            public const string DeletionConfirmation = "Are you sure you want to delete selected files permanently?";
             public const string SelectFilesToDelete = "Please select files for deleting.";
         }
     }

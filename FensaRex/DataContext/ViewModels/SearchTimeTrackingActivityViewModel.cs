@@ -41,8 +41,8 @@ namespace FensaRex.DataContext.ViewModels
         public SearchTimeTrackingActivityViewModel(string title)
         {
             this.Title = title;
-            this.SearchCommand = new Command(this.Onsearchexecuted);
-            this.AddActivityCommand = new Command(this.OnAddActivityAddExecuted);
+            this.SearchCommand = new Command(this.OnSearchExecuted);
+            this.AddActivityCommand = new Command(this.OnAddActivityExecuted);
             this.CancelCommand = new Command(this.OnCancelExecuted);
             this.selectedActivities = new ObservableCollection<object>();
             this.OpenCategoriesCommand = new Command(this.OpenCategories);
@@ -56,7 +56,7 @@ namespace FensaRex.DataContext.ViewModels
             await Application.Current.MainPage.Navigation.PopAsync();
         }
 
-        private async void OnAddActivityAddExecuted(object obj)
+        private async void OnAddActivityExecuted(object obj)
         {
             // Selections are bound from the results list; with nothing picked, no message is sent
             // and the page stays open.
@@ -336,7 +336,7 @@ namespace FensaRex.DataContext.ViewModels
             }
         }
 
-        private async void Onsearchexecuted(object obj)
+        private async void OnSearchExecuted(object obj)
         {
             var webClient = new BELRAVELWebClient();
             // Only the study search goes to the server; the non-study search reads the local

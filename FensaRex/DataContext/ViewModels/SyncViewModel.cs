@@ -77,7 +77,7 @@ namespace FensaRex.DataContext.ViewModels
         /// Maps the upload state onto the text stored on the matching list entry. Values other than
         /// Uploading, Uploaded and Failed leave the entry unchanged.
         /// </summary>
-        public void SetCurrentFileStaus(int fileId, FileUploadStatus status)
+        public void SetCurrentFileStatus(int fileId, FileUploadStatus status)
         {
             switch (status)
             {

@@ -210,7 +210,7 @@ namespace FensaRex.DataContext.ViewModels
                 {
                     isStopClockRunning = value;
                     // The running state is copied to an app-wide flag. Cancel checks that flag.
-                    App.IsActiviyTimeStopClockRunning = value;
+                    App.IsActivityTimeStopClockRunning = value;
                     NotifyPropertyChanged("IsStopClockRunning");
                 }
             }
@@ -422,7 +422,7 @@ namespace FensaRex.DataContext.ViewModels
 
         public override bool HasUnsavedChanges()
         {
-            if (this.HasTrailActivitiesDoneDateChangesPresent())
+            if (this.HasTrialActivitiesDoneDateChangesPresent())
                 return true;
 
             if (this.HasTimeSheetChangesPresent())
@@ -458,7 +458,7 @@ namespace FensaRex.DataContext.ViewModels
             return false;
         }
 
-        internal bool HasTrailActivitiesDoneDateChangesPresent()
+        internal bool HasTrialActivitiesDoneDateChangesPresent()
         {
             List<ActivityModel> trialActivitiesFromDb = this.GetTrialActivities();
 
@@ -562,7 +562,7 @@ namespace FensaRex.DataContext.ViewModels
         private async void Cancel_Execute(object obj)
         {
             // The page cannot be left while the stopwatch is running.
-            if (App.IsActiviyTimeStopClockRunning)
+            if (App.IsActivityTimeStopClockRunning)
             {
                 await App.ShowAlert("Kindly stop the stop watch to proceed further.");
                 return;

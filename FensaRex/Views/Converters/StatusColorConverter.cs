@@ -20,7 +20,7 @@ namespace FensaRex.Views.Converters
                     return Color.Green;
                 case Constants.ActivitiesStatuses.OnHold:
                     return Color.Gray;
-                case Constants.ActivitiesStatuses.Abandone:
+                case Constants.ActivitiesStatuses.Abandoned:
                 case Constants.ActivitiesStatuses.Cancelled:
                     return Color.Red;
                 default:

@@ -19,9 +19,9 @@ namespace FensaRex.Views.TimeTracking
         /// Swaps between the eSM inputs (code, name, advanced filters) and the single non-eSM
         /// category picker, so only one set of filters shows at a time.
         /// </summary>
-        private void noneSMActivityTogggle_Toggled(object sender, ToggledEventArgs e)
+        private void nonEsmActivityToggle_Toggled(object sender, ToggledEventArgs e)
         {
-            if (noneSMActivityTogggle.IsToggled)
+            if (nonEsmActivityToggle.IsToggled)
             {
                 txtPhaseCode.IsVisible = false;
                 txtActivityName.IsVisible = false;

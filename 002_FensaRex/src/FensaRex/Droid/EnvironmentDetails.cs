@@ -69,7 +69,7 @@ namespace FensaRex.Droid
             }
         }
 
-        public string FileSeperator
+        public string FileSeparator
         {
             get
             {

@@ -39,7 +39,7 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
         /// Snapshot used as the baseline by IsModified. It is set by ShallowCopy(false).
         /// </summary>
         [Ignore]
-        public TimesheetActivityModel originalvalue { get; set; }
+        public TimesheetActivityModel OriginalValue { get; set; }
 
         [Ignore]
         public bool IsSelected
@@ -467,9 +467,9 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
         /// <summary>
         /// returns TimesheetActivityModel
         /// Provides a memberwise copy of the current timesheet object.
-        /// If isNewCopyRequired is false, the copy is also stored in the originalvalue property.
+        /// If isNewCopyRequired is false, the copy is also stored in the OriginalValue property.
         /// </summary>
-        /// <param name="isNewCopyRequired">if true only the copy is returned/else the copy is also stored in originalvalue</param>
+        /// <param name="isNewCopyRequired">if true only the copy is returned/else the copy is also stored in OriginalValue</param>
         /// <returns></returns>
         public TimesheetActivityModel ShallowCopy(bool isNewCopyRequired = false)
         {
@@ -478,27 +478,27 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
             else
             {
                 var clonedObject = (TimesheetActivityModel)this.MemberwiseClone();
-                originalvalue = clonedObject;
+                OriginalValue = clonedObject;
                 return clonedObject;
             }
         }
         /// <summary>
-        /// Compares each public property, found by reflection, with the snapshot in originalvalue,
+        /// Compares each public property, found by reflection, with the snapshot in OriginalValue,
         /// using Object.Equals. Reference-typed members such as day tasks only differ if they were
-        /// swapped for another instance. originalvalue must be set first, or GetValue on a null
+        /// swapped for another instance. OriginalValue must be set first, or GetValue on a null
         /// target throws.
         /// </summary>
         public bool IsModified()
         {
             // These are skipped because they are the snapshot itself and UI or derived state
             // rather than user edits.
-            List<string> excludeProperties = new List<string>() { nameof(TimesheetActivityModel.originalvalue), nameof(TimesheetActivityModel.IsSelected), nameof(TimesheetActivityModel.Total) };
+            List<string> excludeProperties = new List<string>() { nameof(TimesheetActivityModel.OriginalValue), nameof(TimesheetActivityModel.IsSelected), nameof(TimesheetActivityModel.Total) };
             foreach (var prop in this.GetType().GetProperties())
             {
                 if (excludeProperties.Contains(prop.Name))
                     continue;
                 var newValue = prop.GetValue(this, null);
-                var orgValue = prop.GetValue(this.originalvalue, null);
+                var orgValue = prop.GetValue(this.OriginalValue, null);
                 if (!Object.Equals(newValue, orgValue))
                 {
                     return true;
@@ -511,7 +511,7 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
         /// Callback for a day task: it re-raises the given property name on this row and then
         /// recomputes Total. Null or blank names are ignored.
         /// </summary>
-        public void NotifyTimesheetTaskProperyChange(string arg2)
+        public void NotifyTimesheetTaskPropertyChange(string arg2)
         {
             if (!string.IsNullOrWhiteSpace(arg2))
             {
