@@ -39,9 +39,8 @@ namespace FensaRex.Commands
 					{
 						// Stopped checking for Stop clock as checkout activity does not have the stop clock button for all cases.
 						this.trialViewModel.CanCheckForStopClockRunning = false;
-						var status = this.trialViewModel.ExecuteSave();
+						isSaveSuccess = this.trialViewModel.ExecuteSave();
 						this.trialViewModel.CanCheckForStopClockRunning = true;
-						isSaveSuccess = status;
 					});
 
 					if (!isSaveSuccess)

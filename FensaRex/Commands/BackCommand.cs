@@ -1,4 +1,5 @@
 using FensaRex.DataContext.ViewModels;
+using FensaRex.Helpers;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -21,7 +22,7 @@ namespace FensaRex.Commands
 			{
 				if (parameter is TrialViewModel)
 				{
-					await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+					await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
 					return;
 				}
 			}

@@ -47,7 +47,7 @@ namespace FensaRex.Commands
 			
 			await App.ShowBusyIndicator();
 
-			var dependencyServiceContext = DependencyService.Get<IFileAccessService>(); // IOS / Android
+			var fileAccessService = DependencyService.Get<IFileAccessService>(); // IOS / Android
 
 			// Without folder access nothing is downloaded and the busy indicator is hidden.
 			if (!await CommonHelper.IsFolderAccessGranted())
@@ -59,34 +59,32 @@ namespace FensaRex.Commands
 			// The task is not awaited; Execute returns and the continuation handles the result on
 			// a pool thread.
 			Task.Run(() => DownloadFileRunTaskAsync(documentContext))
-					.ContinueWith(task => DownloadFileTaskComplete(task, documentContext, dependencyServiceContext));
+					.ContinueWith(task => DownloadFileTaskComplete(task, documentContext, fileAccessService));
 		}
 
-		private FileDownloadContext GetDocumentContext(DocumentWithStatus documentwithStatus)
+		private FileDownloadContext GetDocumentContext(DocumentWithStatus documentWithStatus)
 		{
 			// IsFileCheckOut true marks this request as a checkout rather than a plain download.
-			FileDownloadContext documentContext = new FileDownloadContext()
+			return new FileDownloadContext()
 			{
-				ElectronicDocumentName = documentwithStatus.Document.ElectronicDocumentName,
+				ElectronicDocumentName = documentWithStatus.Document.ElectronicDocumentName,
 				Creator = CommonHelper.GetStringValueFromAppProperties("UserName"),
-				ElectronicDocumentCode = documentwithStatus.Document.ElectronicDocumentCode,
-				Extension = documentwithStatus.Document.Extension,
-				MimeTypeName = documentwithStatus.Document.MimeTypeName,
-				MimeTypeCode = documentwithStatus.Document.MimeTypeCode,
-				ElectronicDocumentIncId = documentwithStatus.Document.ElectronicDocumentIncId,
-				ElectronicDocumentSqlId = documentwithStatus.Document.ElectronicDocumentSqlId,
-				ModifiedOn = documentwithStatus.Document.ModifiedOn,
-				CheckOutBy = documentwithStatus.Document.CheckOutBy,
+				ElectronicDocumentCode = documentWithStatus.Document.ElectronicDocumentCode,
+				Extension = documentWithStatus.Document.Extension,
+				MimeTypeName = documentWithStatus.Document.MimeTypeName,
+				MimeTypeCode = documentWithStatus.Document.MimeTypeCode,
+				ElectronicDocumentIncId = documentWithStatus.Document.ElectronicDocumentIncId,
+				ElectronicDocumentSqlId = documentWithStatus.Document.ElectronicDocumentSqlId,
+				ModifiedOn = documentWithStatus.Document.ModifiedOn,
+				CheckOutBy = documentWithStatus.Document.CheckOutBy,
 				IsFileCheckOut = true
 			};
-
-			return documentContext;
 		}
 
 		// Handle actions to invoke download file process
 		private async Task<byte[]> DownloadFileRunTaskAsync(FileDownloadContext documentContext)
 		{
-			HttpResponseMessage documentContentResult = new HttpResponseMessage();
+			HttpResponseMessage documentContentResult;
 
 			string userName = CommonHelper.GetStringValueFromAppProperties("UserName");
 			string tokenId = CommonHelper.GetStringValueFromAppProperties("TokenId");
@@ -96,16 +94,16 @@ namespace FensaRex.Commands
 				ActivityCode = filesViewModel.Activity.PrimaryCode
 			};
 
-			JArray databaseContext = new JArray();
-			databaseContext.Add(JsonConvert.SerializeObject(documentContext));
-			databaseContext.Add(JsonConvert.SerializeObject(searchContext));
+			JArray parameters = new JArray();
+			parameters.Add(JsonConvert.SerializeObject(documentContext));
+			parameters.Add(JsonConvert.SerializeObject(searchContext));
 
-			string serviceName = "api/study/downloadDocument";
+			string serviceName = Constants.UriPath.DownloadDocument;
 			BELRAVELWebClient belravelWebClient = new BELRAVELWebClient();
-			documentContentResult = await belravelWebClient.PostDetails(serviceName, databaseContext);
+			documentContentResult = await belravelWebClient.PostDetails(serviceName, parameters);
 			if (documentContentResult != null)
 			{
-				if (documentContentResult.StatusCode == System.Net.HttpStatusCode.OK)
+				if (documentContentResult.StatusCode == HttpStatusCode.OK)
 				{
 					return documentContentResult.Content.ReadAsByteArrayAsync().Result;
 				}
@@ -124,7 +122,7 @@ namespace FensaRex.Commands
 			return null;
 		}
 
-		private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext, IFileAccessService dependencyServiceContext)
+		private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext, IFileAccessService fileAccessService)
 		{
 			// The busy indicator is hidden on every path, including a null result and a faulted
 			// download; a fault goes to ErrorMessageDialog (logged) instead of being rethrown here.
@@ -142,7 +140,7 @@ namespace FensaRex.Commands
 				if (documentToDownload == null)
 					return;				
 
-				var saveResult = await Task.Run(() => dependencyServiceContext.SaveData(documentToDownload.ElectronicDocumentName, filesViewModel.Activity.PrimaryCode, documentContent));
+				var saveResult = await Task.Run(() => fileAccessService.SaveData(documentToDownload.ElectronicDocumentName, filesViewModel.Activity.PrimaryCode, documentContent));
 
 				// Item2 true means the file already exists; declining the replace still records
 				// the checkout below.
@@ -150,7 +148,7 @@ namespace FensaRex.Commands
 				{
 					if (await App.GetConfirmation(string.Format(Messages.FileReplaceConfirmation, documentToDownload.ElectronicDocumentName)))
 					{
-						string writeResult = await dependencyServiceContext.WriteData(saveResult.Item1, filesViewModel.Activity.PrimaryCode, documentContent);
+						string writeResult = await fileAccessService.WriteData(saveResult.Item1, filesViewModel.Activity.PrimaryCode, documentContent);
 						await App.ShowAlert(string.Format(Messages.DownloadSuccess, writeResult));
 					}
 				}

@@ -33,7 +33,7 @@ namespace FensaRex.Commands
 
             var documentWithStatus = (DocumentWithStatus)filesViewModel.SelectedItem;
             var documentContext = GetDocumentContext(documentWithStatus);
-            var accessAndroidService = DependencyService.Get<IFileAccessService>(); // IOS / Android
+            var fileAccessService = DependencyService.Get<IFileAccessService>(); // IOS / Android
             
             if (!await CommonHelper.IsFolderAccessGranted())
             {
@@ -43,32 +43,31 @@ namespace FensaRex.Commands
             
             // The task is not awaited; the continuation gets the bytes or null on failure.
             Task.Run(() => DownloadFileRunTaskAsync(documentContext))
-                .ContinueWith(task => DownloadFileTaskComplete(task, documentContext, accessAndroidService));
+                .ContinueWith(task => DownloadFileTaskComplete(task, documentContext, fileAccessService));
         }
 
-        private FileDownloadContext GetDocumentContext(DocumentWithStatus documentwithStatus)
+        private FileDownloadContext GetDocumentContext(DocumentWithStatus documentWithStatus)
         {
-            FileDownloadContext documentContext = new FileDownloadContext()
+            return new FileDownloadContext()
             {
-                ElectronicDocumentName = documentwithStatus.Document.ElectronicDocumentName,
-                Creator = documentwithStatus.Document.Creator,
-                ElectronicDocumentCode = documentwithStatus.Document.ElectronicDocumentCode,
-                Extension = documentwithStatus.Document.Extension,
-                MimeTypeName = documentwithStatus.Document.MimeTypeName,
-                MimeTypeCode = documentwithStatus.Document.MimeTypeCode,
-                ElectronicDocumentIncId = documentwithStatus.Document.ElectronicDocumentIncId,
-                ElectronicDocumentSqlId = documentwithStatus.Document.ElectronicDocumentSqlId,
-                ModifiedOn = documentwithStatus.Document.ModifiedOn,
-                CheckOutBy = documentwithStatus.Document.CheckOutBy,
+                ElectronicDocumentName = documentWithStatus.Document.ElectronicDocumentName,
+                Creator = documentWithStatus.Document.Creator,
+                ElectronicDocumentCode = documentWithStatus.Document.ElectronicDocumentCode,
+                Extension = documentWithStatus.Document.Extension,
+                MimeTypeName = documentWithStatus.Document.MimeTypeName,
+                MimeTypeCode = documentWithStatus.Document.MimeTypeCode,
+                ElectronicDocumentIncId = documentWithStatus.Document.ElectronicDocumentIncId,
+                ElectronicDocumentSqlId = documentWithStatus.Document.ElectronicDocumentSqlId,
+                ModifiedOn = documentWithStatus.Document.ModifiedOn,
+                CheckOutBy = documentWithStatus.Document.CheckOutBy,
                 IsFileCheckOut = false
             };
-            return documentContext;
         }
 
         // Handle actions to invoke download file process
         private async Task<byte[]> DownloadFileRunTaskAsync(FileDownloadContext documentContext)
         {
-            HttpResponseMessage documentContentResult = new HttpResponseMessage();
+            HttpResponseMessage documentContentResult;
 
             string userName = CommonHelper.GetStringValueFromAppProperties("UserName");
             string tokenId = CommonHelper.GetStringValueFromAppProperties("TokenId");
@@ -83,14 +82,14 @@ namespace FensaRex.Commands
                 ActivityCode = filesViewModel.Activity.PrimaryCode
             };
 
-            JArray databaseContext = new JArray() { JsonConvert.SerializeObject(documentContext), JsonConvert.SerializeObject(searchContext) };
+            JArray parameters = new JArray() { JsonConvert.SerializeObject(documentContext), JsonConvert.SerializeObject(searchContext) };
 
-            string serviceName = "api/study/downloadDocument";
+            string serviceName = Constants.UriPath.DownloadDocument;
             BELRAVELWebClient belravelWebClient = new BELRAVELWebClient();
-            documentContentResult = await belravelWebClient.PostDetails(serviceName, databaseContext);
+            documentContentResult = await belravelWebClient.PostDetails(serviceName, parameters);
             if (documentContentResult != null)
             {
-                if (documentContentResult.StatusCode == System.Net.HttpStatusCode.OK)
+                if (documentContentResult.StatusCode == HttpStatusCode.OK)
                 {
                     return documentContentResult.Content.ReadAsByteArrayAsync().Result.ToArray();
                 }
@@ -107,7 +106,7 @@ namespace FensaRex.Commands
             return null;
         }
 
-        private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext,IFileAccessService accessAndroidService)
+        private async void DownloadFileTaskComplete(Task<byte[]> documentContentTask, FileDownloadContext documentContext,IFileAccessService fileAccessService)
         {
             // The indicator is hidden first so every path below leaves it closed.
             await App.HideBusyIndicator();
@@ -123,7 +122,7 @@ namespace FensaRex.Commands
 
                 // Item1 is the saved path or a status text; Item2 true means the file exists and
                 // needs a replace prompt.
-                var saveResult = await accessAndroidService.SaveData(documentToDownload.ElectronicDocumentName, filesViewModel.Activity.PrimaryCode, documentContent);
+                var saveResult = await fileAccessService.SaveData(documentToDownload.ElectronicDocumentName, filesViewModel.Activity.PrimaryCode, documentContent);
 
                 if (saveResult.Item2)
                 {
@@ -131,7 +130,7 @@ namespace FensaRex.Commands
                     if (!await App.GetConfirmation(string.Format(Messages.FileReplaceConfirmation, documentToDownload.ElectronicDocumentName)))
                         return;
 
-                    writeResult = await accessAndroidService.WriteData(saveResult.Item1, documentToDownload.ElectronicDocumentName, documentContent);
+                    writeResult = await fileAccessService.WriteData(saveResult.Item1, documentToDownload.ElectronicDocumentName, documentContent);
                 }
                 else
                 {
@@ -140,12 +139,12 @@ namespace FensaRex.Commands
 
                 // SaveData or WriteData returns these status strings instead of a path; they are
                 // compared case insensitively.
-                if (writeResult.Equals_InvariantCultureIgnoreCase("NotEnoughSpace"))
+                if (writeResult.Equals_InvariantCultureIgnoreCase(Constants.ErrorMessages.NotEnoughSpace))
                 {
                     await App.ShowAlert(Messages.NotEnoughSpace);
                     return;
                 }
-                if (writeResult.Equals_InvariantCultureIgnoreCase("WriteFailed"))
+                if (writeResult.Equals_InvariantCultureIgnoreCase(Constants.ErrorMessages.WriteFailed))
                 {
                     await App.ShowAlert(Messages.WriteFailed);
                     return;

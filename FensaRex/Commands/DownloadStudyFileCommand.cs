@@ -36,8 +36,7 @@ namespace FensaRex.Commands
 
             // The busy indicator is shown before this check, so every early return must hide it
             // again.
-            var folderPermitted = await CommonHelper.IsFolderAccessGranted();
-            if (!folderPermitted)
+            if (!await CommonHelper.IsFolderAccessGranted())
             {
                 await App.HideBusyIndicator();
                 return;
@@ -75,7 +74,7 @@ namespace FensaRex.Commands
         /// </summary>
         private async Task<byte[]> DownloadFileRunTaskAsync(FileDownloadContext documentContext, string studyCode)
         {
-            var responseMessage = new HttpResponseMessage();
+            HttpResponseMessage responseMessage;
             var userName = CommonHelper.GetStringValueFromAppProperties("UserName");
             var tokenId = CommonHelper.GetStringValueFromAppProperties("TokenId");
             // A missing token returns early because new Guid would throw on an empty string.
@@ -88,7 +87,7 @@ namespace FensaRex.Commands
             var parameters = new JArray();
             parameters.Add(JsonConvert.SerializeObject(documentContext));
             parameters.Add(JsonConvert.SerializeObject(searchContext));
-            var endpoint = "api/study/downloadStudyDocument";
+            var endpoint = Constants.UriPath.DownloadStudyDocument;
 
             var client = new BELRAVELWebClient();
             responseMessage = await client.PostDetails(endpoint, parameters);
@@ -123,7 +122,7 @@ namespace FensaRex.Commands
             // The antecedent task has already finished inside ContinueWith, so Result does not
             // block, but it rethrows any exception from the download.
             var documentContent = documentContentTask.Result;
-            if (documentContent == null || (documentContent != null && documentContent.Length == 0))
+            if (documentContent == null || documentContent.Length == 0)
                 return;
 
             // The document is looked up again by study code and name, and nothing is saved if it
@@ -154,12 +153,12 @@ namespace FensaRex.Commands
 
                 // The file service reports failures as the sentinel strings NotEnoughSpace or
                 // WriteFailed, and anything else is taken as the saved path.
-                if (result.Equals_InvariantCultureIgnoreCase("NotEnoughSpace"))
+                if (result.Equals_InvariantCultureIgnoreCase(Constants.ErrorMessages.NotEnoughSpace))
                 {
                     await App.ShowAlert(Messages.NotEnoughSpace);
                     return;
                 }
-                else if (result.Equals_InvariantCultureIgnoreCase("WriteFailed"))
+                else if (result.Equals_InvariantCultureIgnoreCase(Constants.ErrorMessages.WriteFailed))
                 {
                     await App.ShowAlert(Messages.WriteFailed);
                     return;

@@ -21,20 +21,20 @@ namespace FensaRex.Commands
             if (!string.IsNullOrEmpty(checkOutUser))
             {
                 var user = CommonHelper.UserDetails;
-                bool confirm_view;
+                bool confirmDownload;
                 if (checkOutUser.Contains_InvariantCultureIgnoreCase(user.Email) || checkOutUser.Contains_InvariantCultureIgnoreCase(user.UserName) || (checkOutUser.Contains_InvariantCultureIgnoreCase(user.LastName) && checkOutUser.Contains_InvariantCultureIgnoreCase(user.FirstName)))
                 {
                     // A file checked out to the current user can only be downloaded from here, and
                     // no further check out is offered.
-                    confirm_view = await Application.Current.MainPage.DisplayAlert(string.Empty, Messages.CheckedOutToCurrentUser, FileActions.Download, "Cancel");
+                    confirmDownload = await Application.Current.MainPage.DisplayAlert(string.Empty, Messages.CheckedOutToCurrentUser, FileActions.Download, "Cancel");
                 }
                 else
                 {
                     // Files checked out to someone else are offered only as a read-only download.
-                    confirm_view = await Application.Current.MainPage.DisplayAlert(string.Empty, string.Format(Messages.OnlyDownloadMessage, checkOutUser),
+                    confirmDownload = await Application.Current.MainPage.DisplayAlert(string.Empty, string.Format(Messages.OnlyDownloadMessage, checkOutUser),
                         "Download as Read Only", "Cancel");
                 }
-                if (confirm_view)
+                if (confirmDownload)
                 {
                     var downloadFileCommand = new DownloadFileCommand();
                     downloadFileCommand.Execute(filesViewModel);
@@ -44,16 +44,16 @@ namespace FensaRex.Commands
 
             // DisplayActionSheet returns null or "Cancel" when dismissed, and neither matches the
             // actions below.
-            var actions = await App.Current.MainPage.DisplayActionSheet(string.Empty, "Cancel", string.Empty, FileActions.Checkout,
+            var selectedAction = await App.Current.MainPage.DisplayActionSheet(string.Empty, "Cancel", string.Empty, FileActions.Checkout,
                 FileActions.Download);
-            if (actions != null)
+            if (selectedAction != null)
             {
-                if (actions.Contains(FileActions.Checkout))
+                if (selectedAction.Contains(FileActions.Checkout))
                 {
                     var checkOutFileCommand = new CheckoutFileCommand();
                     checkOutFileCommand.Execute(filesViewModel);
                 }
-                else if (actions.Contains(FileActions.Download))
+                else if (selectedAction.Contains(FileActions.Download))
                 {
                     var downloadFileCommand = new DownloadFileCommand();
                     downloadFileCommand.Execute(filesViewModel);

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -133,7 +132,7 @@ namespace FensaRex.Commands
             var toUploadElectronicDocument = filesViewModel.ElectronicDocuments.FirstOrDefault(f => f.Document.ElectronicDocumentName.Equals_InvariantCultureIgnoreCase(fileName));
             // A document that is already changed locally and not waiting for sync is reported as
             // success without inserting a new record.
-            if (toUploadElectronicDocument != null && (DocumentStatus)toUploadElectronicDocument.DocumentStatus == DocumentStatus.Changed && !toUploadElectronicDocument.Document.IsSyncPending)
+            if (toUploadElectronicDocument != null && toUploadElectronicDocument.DocumentStatus == DocumentStatus.Changed && !toUploadElectronicDocument.Document.IsSyncPending)
                 return true;
 
             var filesList = filesViewModel.ElectronicDocuments.ToList();
@@ -142,13 +141,13 @@ namespace FensaRex.Commands
             {
                 if (IsFileCheckedOut(filesList, fileName))
                 {
-                    var data = await GetWindowsADUser();
+                    var adUserResult = await GetWindowsADUser();
                     // A null result, meaning no credentials or an unexpected status, still
                     // continues, and only an explicit false result stops the upload.
-                    if(data != null&& !data.Item2)
+                    if(adUserResult != null&& !adUserResult.Item2)
                         return false;
 
-                    string user = data?.Item1;                      
+                    string user = adUserResult?.Item1;                      
                    
                     var adUserName = string.Empty;
                     if (!string.IsNullOrEmpty(user))
@@ -238,16 +237,12 @@ namespace FensaRex.Commands
             var tokenId = CommonHelper.GetStringValueFromAppProperties("TokenId");
             if (!string.IsNullOrEmpty(userName) && !string.IsNullOrEmpty(tokenId))
             {
-                var responseMessage = new HttpResponseMessage();
-                var searchContext = new DataContext.Models.SearchContext(userName, App.DeviceId, new Guid(tokenId));
-                {
-                    searchContext.ActivityCode = filesViewModel.Activity.PrimaryCode;
-                }
+                var searchContext = new SearchContext(userName, App.DeviceId, new Guid(tokenId)) { ActivityCode = filesViewModel.Activity.PrimaryCode };
 
-                var endpoint = "api/study/getSharepointUserName";
+                var endpoint = Constants.UriPath.GetSharePointName;
                 var parameters = JsonConvert.SerializeObject(searchContext);
                 var client = new BELRAVELWebClient();
-                responseMessage = await client.PostDetails(endpoint, parameters);
+                var responseMessage = await client.PostDetails(endpoint, parameters);
                 if(responseMessage != null)
                 {
                     if (responseMessage.StatusCode == HttpStatusCode.NonAuthoritativeInformation)

@@ -9,8 +9,8 @@ namespace FensaRex.Commands
         /// </summary>
         public override void Execute(object parameter)
         {
-            var calendarView = (DatePicker)parameter;
-            calendarView.Focus();
+            var datePicker = (DatePicker)parameter;
+            datePicker.Focus();
         }
     }
 }

@@ -9,8 +9,8 @@ namespace FensaRex.Commands
         /// </summary>
         public override void Execute(object parameter)
         {
-            var calendarView = (Picker)parameter;
-            calendarView.Focus();
+            var picker = (Picker)parameter;
+            picker.Focus();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace FensaRex.Commands
         public override async void Execute(object parameter)
         {
             // The reset link depends on a zone, so the user must pick one first.
-            if (string.IsNullOrWhiteSpace(CommonHelper.GetStringValueFromAppProperties("LastLoggedInZone")))
+            if (string.IsNullOrWhiteSpace(CommonHelper.GetStringValueFromAppProperties(Constants.LastSelectedZone)))
             {
                 await App.ShowAlert("Please select a zone.");
                 return;

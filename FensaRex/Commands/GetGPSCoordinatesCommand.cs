@@ -19,12 +19,10 @@ namespace FensaRex.Commands
     /// </summary>
     public class GetGPSCoordinatesCommand : CommandBase
     {
-        private string tooltip = string.Empty;
-
         public override async void Execute(object parameter)
         {
             // On UWP, devices without GPS support stop here before any permission prompt.
-            if (Device.RuntimePlatform == "UWP" && !App.IsGPSSupported)
+            if (Device.RuntimePlatform == Device.UWP && !App.IsGPSSupported)
             {
                 ErrorMessageDialog.ShowMessage(Messages.GPSNotSupported);
                 return;
@@ -135,9 +133,9 @@ namespace FensaRex.Commands
                         place.FeatureName.Trim().ToLower() != place.PostalCode.Trim().ToLower())
                     {
                         int r;
-                        var _internal = Regex.Replace(place.FeatureName, "[^\\w\\d]", "");
-                        bool _IsNumeric = int.TryParse(_internal, out r);
-                        if (!_IsNumeric)
+                        var strippedFeatureName = Regex.Replace(place.FeatureName, "[^\\w\\d]", "");
+                        bool isNumeric = int.TryParse(strippedFeatureName, out r);
+                        if (!isNumeric)
                         {
                             town = place.FeatureName;
                         }

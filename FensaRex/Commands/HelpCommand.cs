@@ -11,7 +11,7 @@ namespace FensaRex.Commands
             // Help cannot be opened while the activity stop watch is running.
             if (App.IsActivityTimeStopClockRunning)
             {
-                await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                 return;
             }
             // Temporary users get the timesheet help page instead of the full help page.

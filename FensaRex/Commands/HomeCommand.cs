@@ -26,7 +26,7 @@ namespace FensaRex.Commands
             // unsaved-changes prompt.
             if (App.IsActivityTimeStopClockRunning)
             {
-                await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                 return;
             }
 
@@ -54,12 +54,12 @@ namespace FensaRex.Commands
                         if (currentPage.GetType() != typeof(Views.TimeTracking.TimeTrackingCalenderViewAndroidPage))
                         {
                             var viewModel = new TimeTrackingViewModel();
-                            var pages = new Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
-                            pages.BindingContext = viewModel;
+                            var timeTrackingPage = new Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
+                            timeTrackingPage.BindingContext = viewModel;
 
                             // Inserting the target below the current root and then popping to root
                             // makes the target the only page left on the stack.
-                            navigation.InsertPageBefore(pages, navigation.NavigationStack[0]);
+                            navigation.InsertPageBefore(timeTrackingPage, navigation.NavigationStack[0]);
                             navigation.PopToRootAsync();
                         }
                     }
@@ -73,7 +73,7 @@ namespace FensaRex.Commands
                         else
                         {
                             // Already on the home page: it is refreshed in place and not rebuilt.
-                            MessagingCenter.Send(Application.Current, "RefreshHome");
+                            MessagingCenter.Send(Application.Current, Constants.RefreshHome);
 
                             var listView = currentPage.FindByName<ListView>("listView");
                             if (listView != null)

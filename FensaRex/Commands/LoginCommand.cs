@@ -223,10 +223,10 @@ namespace FensaRex.Commands
             if (Device.RuntimePlatform == Device.Android)
             {
                 var viewModel = new TimeTrackingViewModel();
-                var pages = new Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
-                pages.BindingContext = viewModel;
+                var page = new Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
+                page.BindingContext = viewModel;
 
-                currentNavigation.InsertPageBefore(pages, currentNavigation.NavigationStack[0]);
+                currentNavigation.InsertPageBefore(page, currentNavigation.NavigationStack[0]);
                 currentNavigation.PopToRootAsync();
 
                 App.HideBusyIndicator();
@@ -320,15 +320,14 @@ namespace FensaRex.Commands
 
             // The body is a JSON array that holds the search context as a serialized string, not
             // as a nested object.
-            var reqparm = new JArray
+            var jsonDataArray = new JArray
             {
                 JsonConvert.SerializeObject(search),
             };
 
-            var url = "api/user/loginUser";
+            var url = Constants.UriPath.LogInUser;
             var webClient = new BELRAVELWebClient();
-            var result = await webClient.PostDetails<LoginResultContext>(url, reqparm);
-            return result;
+            return await webClient.PostDetails<LoginResultContext>(url, jsonDataArray);
         }
 
         internal static class Messages

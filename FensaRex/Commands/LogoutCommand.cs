@@ -10,11 +10,11 @@ namespace FensaRex.Commands
             // The stopwatch flag is cleared so that later commands are not blocked after logout.
             App.IsActivityTimeStopClockRunning = false;
             isExecuting = true;
-            var activityLastSyncTime = FensaRex.Helpers.CommonHelper.GetDateTimeValueFromAppProperties("LastSyncronizedTime");
-            if (activityLastSyncTime != null)
+            var lastSyncTime = FensaRex.Helpers.CommonHelper.GetDateTimeValueFromAppProperties(FensaRex.Helpers.Constants.LastSyncronizedTime);
+            if (lastSyncTime != null)
             {
                 // The last sync time read from properties is written back unchanged.
-                FensaRex.Helpers.CommonHelper.PutDateTimeValueToAppProperties("LastSyncronizedTime",  (DateTime)activityLastSyncTime);
+                FensaRex.Helpers.CommonHelper.PutDateTimeValueToAppProperties(FensaRex.Helpers.Constants.LastSyncronizedTime,  (DateTime)lastSyncTime);
             }
             Application.Current.MainPage.Navigation.InsertPageBefore(new Views.LoginPage(), Application.Current.MainPage.Navigation.NavigationStack[0]);
             Application.Current.MainPage.Navigation.PopToRootAsync();

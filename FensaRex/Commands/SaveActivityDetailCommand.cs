@@ -66,7 +66,7 @@ namespace FensaRex.Commands
                     if (result)
                     {
                         await App.ShowAlert(Messages.SavedSuccessfully);
-                        MessagingCenter.Send(this, "ActivitySaved", activity);
+                        MessagingCenter.Send(this, Constants.ActivitySaved, activity);
 
                     }
                     else
@@ -93,11 +93,11 @@ namespace FensaRex.Commands
             SaveAdditionalField(activity, activityStatus, "activitystatusname");
         }
 
-        private static void SaveAdditionalField(ActivityModel activity, object newValue, string extractName)
+        private static void SaveAdditionalField(ActivityModel activity, object newValue, string fieldCode)
         {
             // SingleOrDefault throws if two fields share the code, which is compared without
             // regard to case.
-            var originalField = activity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase(extractName));
+            var originalField = activity.AvailableFields.SingleOrDefault(a => a.DataSourceFieldCode.Equals_InvariantCultureIgnoreCase(fieldCode));
             // The values are compared as strings, so a field is rewritten only when its text
             // changes, and a missing field is skipped.
             if (originalField != null && Convert.ToString(originalField.Value) != Convert.ToString(newValue))

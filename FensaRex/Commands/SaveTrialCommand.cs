@@ -38,7 +38,7 @@ namespace FensaRex.Commands
                 // include, so saving waits until it is stopped.
                 if (trialViewModel.CanCheckForStopClockRunning && App.IsActivityTimeStopClockRunning)
                 {
-                    await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                    await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                     return;
                 }
 
@@ -163,7 +163,7 @@ namespace FensaRex.Commands
                 {
                     // Other screens listen for "ActivitySaved" to refresh the activity that was
                     // just stored.
-                    MessagingCenter.Send(new SaveActivityDetailCommand(), "ActivitySaved",
+                    MessagingCenter.Send(new SaveActivityDetailCommand(), Constants.ActivitySaved,
                         activityDto);
                 }
                 else
@@ -194,8 +194,8 @@ namespace FensaRex.Commands
             {
                 // Values are compared as strings, so a bool true and the text "True" count as
                 // equal and nothing is written.
-                var val = Convert.ToString(memberContext.Value);
-                if (val != (Convert.ToString(newValue)))
+                var currentValue = Convert.ToString(memberContext.Value);
+                if (currentValue != (Convert.ToString(newValue)))
                 {
                     // Check if the additional field value exists and has changed
                     // If the values has changed

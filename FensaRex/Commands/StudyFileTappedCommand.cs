@@ -19,11 +19,11 @@ namespace FensaRex.Commands
             if (studyFilesViewModel == null || studyFilesViewModel.SelectedItem == null)
                 return;
 
-            var studyElectoricDocument = (StudyElectronicDocument)studyFilesViewModel.SelectedItem;
+            var studyElectronicDocument = (StudyElectronicDocument)studyFilesViewModel.SelectedItem;
             // An empty title is passed, so the dialog shows only the question.
-            var tapresult=await   Application.Current.MainPage.DisplayAlert(string.Empty, Messages.DownloadMessage, "Yes", "No");
+            var confirmDownload=await   Application.Current.MainPage.DisplayAlert(string.Empty, Messages.DownloadMessage, "Yes", "No");
 
-            if(tapresult)
+            if(confirmDownload)
             {
                 // The download command receives the whole view model and reads the selected item
                 // from it itself.

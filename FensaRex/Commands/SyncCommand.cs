@@ -23,7 +23,7 @@ namespace FensaRex.Commands
     public class SyncCommand : CommandBase
     {
         bool isSyncOperationInProgress;
-        ContentPage SyncPageInstance;
+        ContentPage syncPageInstance;
         private SyncViewModel syncPageInstanceSyncViewModel;
         internal static class Messages
         {
@@ -41,7 +41,7 @@ namespace FensaRex.Commands
         {
             if (App.IsActivityTimeStopClockRunning)
             {
-                await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                 return;
             }
 
@@ -76,7 +76,7 @@ namespace FensaRex.Commands
                     if (viewModel.HasUnsavedChanges())
                     {
                         isExecuting = false;
-                        if (await App.GetConfirmation("You have unsaved changes, do you want to save and continue?"))
+                        if (await App.GetConfirmation(Messages.UnsavedChangesMessage))
                         {
                             var result = viewModel.ExecuteSave();
                             if (!result)
@@ -181,11 +181,11 @@ namespace FensaRex.Commands
 
                 var currentNavigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
 
-                if (SyncPageInstance != null && !currentNavigation.NavigationStack.Contains(SyncPageInstance))
+                if (syncPageInstance != null && !currentNavigation.NavigationStack.Contains(syncPageInstance))
                 {
                     // Inserting before index 0 and then popping to root makes the given page the
                     // only page left on the stack.
-                    currentNavigation.InsertPageBefore(SyncPageInstance, currentNavigation.NavigationStack[0]);
+                    currentNavigation.InsertPageBefore(syncPageInstance, currentNavigation.NavigationStack[0]);
                     currentNavigation.PopToRootAsync();
                 }
             });
@@ -238,19 +238,19 @@ namespace FensaRex.Commands
                     }
                     App.UpdateLastSynchronizedTime();
                     isSyncOperationInProgress = false;
-                    MessagingCenter.Send(Application.Current, "RefreshHome");
+                    MessagingCenter.Send(Application.Current, Constants.RefreshHome);
                     return true;
                 }
 
                 // Both posts run at the same time. Each one returns null when it had nothing to
                 // send.
-                var setActivitiesSync = SyncTimesheet(updateContext, searchContext, webclient);
-                var deviationContextSync = SyncDeviations(updateContext, searchContext, webclient);
+                var timesheetSyncTask = SyncTimesheet(updateContext, searchContext, webclient);
+                var deviationSyncTask = SyncDeviations(updateContext, searchContext, webclient);
 
-                Task.WaitAll(setActivitiesSync, deviationContextSync);
+                Task.WaitAll(timesheetSyncTask, deviationSyncTask);
 
-                timesheetSyncResult = setActivitiesSync.Result;
-                deviationSyncResult = deviationContextSync.Result;
+                timesheetSyncResult = timesheetSyncTask.Result;
+                deviationSyncResult = deviationSyncTask.Result;
 
                 // Activities whose update models have no field changes are not counted, so an
                 // empty activity list skips the activity post.
@@ -261,7 +261,7 @@ namespace FensaRex.Commands
                     var jsonDataArray = new JArray();
                     jsonDataArray.Add(JsonConvert.SerializeObject(updateContext.UpdatedActivityContexts));
                     jsonDataArray.Add(JsonConvert.SerializeObject(searchContext));
-                    result = await webclient.PostDetails<SyncResultModel>("api/dataSync/syncActivities", jsonDataArray);
+                    result = await webclient.PostDetails<SyncResultModel>(Constants.UriPath.SyncActivitiesUri, jsonDataArray);
 
                     if (result != null && result.InvalidTokenId)
                     {
@@ -290,7 +290,7 @@ namespace FensaRex.Commands
                             {
                                 ErrorMessageDialog.ShowError("Sync failed.Please try again");
                                 isSyncOperationInProgress = false;
-                                MessagingCenter.Send(Application.Current, "RefreshHome");
+                                MessagingCenter.Send(Application.Current, Constants.RefreshHome);
                                 return false;
                             }
 
@@ -360,7 +360,7 @@ namespace FensaRex.Commands
                             }
 
                             isSyncOperationInProgress = false;
-                            MessagingCenter.Send(Application.Current, "RefreshHome");
+                            MessagingCenter.Send(Application.Current, Constants.RefreshHome);
                             return false;
                         }
 
@@ -414,7 +414,7 @@ namespace FensaRex.Commands
                             // the files stay pending in SQLite.
                             updateContext.FileUploadContexts.Clear();
                             isSyncOperationInProgress = false;
-                            MessagingCenter.Send(Application.Current, "RefreshHome");
+                            MessagingCenter.Send(Application.Current, Constants.RefreshHome);
                             return false;
                         }
                         else if (GetSqliteDataToSync().UpdatedActivityContexts.Any())
@@ -466,7 +466,7 @@ namespace FensaRex.Commands
                     }
                 }
                 isSyncOperationInProgress = false;
-                MessagingCenter.Send(Application.Current, "RefreshHome");
+                MessagingCenter.Send(Application.Current, Constants.RefreshHome);
 
                 // Conflicts count as a failed sync for the caller, even though the sync page or
                 // conflict page has already been shown.
@@ -553,7 +553,7 @@ namespace FensaRex.Commands
                 deviationJsonDataArray.Add(JsonConvert.SerializeObject(updateContext.DeviationContexts));
                 deviationJsonDataArray.Add(JsonConvert.SerializeObject(searchContext));
 
-                deviationSyncResult = await belravelWebClient.PostDetails<SyncResultModel>("api/dataSync/syncDeviations", deviationJsonDataArray);
+                deviationSyncResult = await belravelWebClient.PostDetails<SyncResultModel>(Constants.UriPath.SyncDeviations, deviationJsonDataArray);
 
                 if (deviationSyncResult != null && deviationSyncResult.InvalidTokenId)
                 {
@@ -580,7 +580,7 @@ namespace FensaRex.Commands
                         }
 
                         var syncLogMessage = new StringBuilder();
-                        string activitySyncMessage = string.Empty;
+                        string deviationSyncMessage = string.Empty;
                         if (deviationSyncResult.SyncLogs != null)
                         {
                             foreach (var synclog in deviationSyncResult.SyncLogs)
@@ -591,9 +591,9 @@ namespace FensaRex.Commands
                                 }
                                 else
                                 {
-                                    // activitySyncMessage is still empty here, so lines that do
+                                    // deviationSyncMessage is still empty here, so lines that do
                                     // not mention "deviation" add nothing.
-                                    syncLogMessage.Append(activitySyncMessage);
+                                    syncLogMessage.Append(deviationSyncMessage);
                                 }
                             }
                         }
@@ -603,10 +603,10 @@ namespace FensaRex.Commands
                             syncLogMessage.Append(deviationSyncResult.SyncMessage);
                         }
 
-                        activitySyncMessage = syncLogMessage.ToString().Trim();
-                        if (activitySyncMessage.Length > 0)
+                        deviationSyncMessage = syncLogMessage.ToString().Trim();
+                        if (deviationSyncMessage.Length > 0)
                         {
-                            Logger.AddRecordToLog(activitySyncMessage);
+                            Logger.AddRecordToLog(deviationSyncMessage);
                         }
                     }
                 }
@@ -624,7 +624,7 @@ namespace FensaRex.Commands
                 timesheetJsonDataArray.Add(JsonConvert.SerializeObject(updateContext.TimesheetActivitiesContexts));
                 timesheetJsonDataArray.Add(JsonConvert.SerializeObject(searchContext));
 
-                timesheetSyncResultModel = await belravelWebClient.PostDetails<SyncResultModel>("api/dataSync/syncTimesheetActivities", timesheetJsonDataArray);
+                timesheetSyncResultModel = await belravelWebClient.PostDetails<SyncResultModel>(Constants.UriPath.SyncTimesheets, timesheetJsonDataArray);
 
                 if (timesheetSyncResultModel != null && timesheetSyncResultModel.InvalidTokenId)
                 {
@@ -643,7 +643,7 @@ namespace FensaRex.Commands
                     else
                     {
                         var syncLogMessage = new StringBuilder();
-                        string activitySyncMessage = string.Empty;
+                        string timesheetSyncMessage = string.Empty;
                         if (timesheetSyncResultModel.SyncLogs != null)
                         {
                             foreach (var synclog in timesheetSyncResultModel.SyncLogs)
@@ -654,17 +654,17 @@ namespace FensaRex.Commands
                                 }
                                 else
                                 {
-                                    // activitySyncMessage is still empty here, so lines that do
+                                    // timesheetSyncMessage is still empty here, so lines that do
                                     // not mention "activity" add nothing.
-                                    syncLogMessage.Append(activitySyncMessage);
+                                    syncLogMessage.Append(timesheetSyncMessage);
                                 }
                             }
                         }
 
-                        activitySyncMessage = syncLogMessage.ToString().Trim();
-                        if (activitySyncMessage.Length > 0)
+                        timesheetSyncMessage = syncLogMessage.ToString().Trim();
+                        if (timesheetSyncMessage.Length > 0)
                         {
-                            Logger.AddRecordToLog(activitySyncMessage);
+                            Logger.AddRecordToLog(timesheetSyncMessage);
                         }
                     }
                 }
@@ -727,8 +727,8 @@ namespace FensaRex.Commands
                 var dates = new List<TimeSheetDates>();
                 foreach (var timeSheetActivity in timeSheetActivities)
                 {
-                    var syncLogMsg = dates.Find(x => x.FromDate == timeSheetActivity.FromDate && x.ToDate == timeSheetActivity.ToDate);
-                    if (syncLogMsg == null)
+                    var existingPeriod = dates.Find(x => x.FromDate == timeSheetActivity.FromDate && x.ToDate == timeSheetActivity.ToDate);
+                    if (existingPeriod == null)
                     {
                         dates.Add(new TimeSheetDates
                         {
@@ -742,7 +742,6 @@ namespace FensaRex.Commands
                 //fail
                 if (!timesheetSyncResult.SyncSuccess && timesheetSyncResult.SyncLogs != null)
                 {
-                    timeSheetActivitySyncLogs = new List<Log>();
                     foreach (var log in timesheetSyncResult.SyncLogs)
                     {
                         if (!log.IsSuccess)
@@ -752,12 +751,12 @@ namespace FensaRex.Commands
                                 // OwnerCode is expected to be a JSON object with FromDate and
                                 // ToDate. First() throws when that period was not sent, and the
                                 // catch below then returns the rows built so far.
-                                var jtokenObj = JsonConvert.DeserializeObject<JToken>(log.OwnerCode);
-                                var fromdate = jtokenObj["FromDate"].Value<DateTime>();
-                                var todate = jtokenObj["ToDate"].Value<DateTime>();
-                                var syncLogs = dates.Where(x => x.FromDate == fromdate && x.ToDate == todate).First();
+                                var ownerCodeToken = JsonConvert.DeserializeObject<JToken>(log.OwnerCode);
+                                var fromDate = ownerCodeToken["FromDate"].Value<DateTime>();
+                                var toDate = ownerCodeToken["ToDate"].Value<DateTime>();
+                                var failedPeriod = dates.Where(x => x.FromDate == fromDate && x.ToDate == toDate).First();
 
-                                syncLogs.IsPassed = false;
+                                failedPeriod.IsPassed = false;
                                 Logger.AddRecordToLog(log.Message + log.OwnerCode);
                             }
                             else
@@ -851,11 +850,11 @@ namespace FensaRex.Commands
             {
                 deviationSyncLogs = new List<Log>();
 
-                foreach (var deviationSync in deviationsSentForSync)
+                foreach (var deviation in deviationsSentForSync)
                 {
-                    var preExistingLog = new Log();
-                    preExistingLog.OwnerCode = deviationSync.ActivityCode;
-                    deviationSyncLogs.Add(preExistingLog);
+                    var deviationLog = new Log();
+                    deviationLog.OwnerCode = deviation.ActivityCode;
+                    deviationSyncLogs.Add(deviationLog);
                 }
             }
 
@@ -922,17 +921,17 @@ namespace FensaRex.Commands
             }
 
             var syncCommandHelper = new SyncCommandHelper(fileUploadContexts, searchContext, syncPageInstanceSyncViewModel);
-            var fileSyncStatusModel = syncCommandHelper.TrySendFilesToServer();
+            var allFilesSent = syncCommandHelper.TrySendFilesToServer();
 
             // When files fail while online, the user is shown the faulty file page and the result
             // of that page is returned. When offline, the failure is returned as it is.
-            if (!fileSyncStatusModel && CrossConnectivity.Current.IsConnected)
+            if (!allFilesSent && CrossConnectivity.Current.IsConnected)
             {
                 var faultyFilesFromSqlite = App.Database.GetFilesPendingToSync();
                 return await CommonHelper.ShowFaultyFilesPage(faultyFilesFromSqlite, syncPageInstanceSyncViewModel);
             }
 
-            return fileSyncStatusModel;
+            return allFilesSent;
         }
 
         async private Task<bool> GetServerData(SyncResultModel result)
@@ -956,11 +955,11 @@ namespace FensaRex.Commands
         {
             if (fieldConflicts != null)
             {
-                foreach (var eSqlId in fieldConflicts)
+                foreach (var activityConflicts in fieldConflicts)
                 {
-                    foreach (var conflictItem in eSqlId.Value)
+                    foreach (var conflictItem in activityConflicts.Value)
                     {
-                        var fieldToUpdate = DataProvider.GetOfflineAdditionalField(eSqlId.Key, conflictItem.DataSourceFieldCode);
+                        var fieldToUpdate = DataProvider.GetOfflineAdditionalField(activityConflicts.Key, conflictItem.DataSourceFieldCode);
                         if (fieldToUpdate != null)
                         {
                             fieldToUpdate.DoNotUpdate = true;
@@ -995,23 +994,23 @@ namespace FensaRex.Commands
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                SyncPageInstance = new SyncPage();
+                syncPageInstance = new SyncPage();
 
-                SyncPageInstance.BindingContext = syncPageInstanceSyncViewModel;
+                syncPageInstance.BindingContext = syncPageInstanceSyncViewModel;
                 var currentNavigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
 
-                currentNavigation.InsertPageBefore(SyncPageInstance, currentNavigation.NavigationStack[0]);
+                currentNavigation.InsertPageBefore(syncPageInstance, currentNavigation.NavigationStack[0]);
                 currentNavigation.PopToRootAsync();
             });
         }
 
-        private async Task GetServerDataForConflictsTaskComplete(Dictionary<string, IEnumerable<MemberContextDto>> fieldConflicts, IEnumerable<ActivityModel> ConflictActivities, IEnumerable<Log> deviationSyncLogs = null, IEnumerable<Log> timesheetSyncLogs = null)
+        private async Task GetServerDataForConflictsTaskComplete(Dictionary<string, IEnumerable<MemberContextDto>> fieldConflicts, IEnumerable<ActivityModel> conflictActivities, IEnumerable<Log> deviationSyncLogs = null, IEnumerable<Log> timesheetSyncLogs = null)
         {
             await App.HideBusyIndicator();
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                var conflictViewModel = new ConflictViewModel(fieldConflicts, ConflictActivities, deviationSyncLogs, timesheetSyncLogs);
+                var conflictViewModel = new ConflictViewModel(fieldConflicts, conflictActivities, deviationSyncLogs, timesheetSyncLogs);
 
                 var conflictPage = new ConflictPage();
                 conflictPage.BindingContext = conflictViewModel;
@@ -1054,7 +1053,7 @@ namespace FensaRex.Commands
             }
             else
             {
-                MessagingCenter.Send(Application.Current, "RefreshHome");
+                MessagingCenter.Send(Application.Current, Constants.RefreshHome);
             }
         }
 
@@ -1128,10 +1127,7 @@ namespace FensaRex.Commands
 
         List<TimeSheetActivity> GetTimesheetContexts()
         {
-            var timeSheetActivities = new List<TimeSheetActivity>();
-            timeSheetActivities = App.Database.GetPendingTimesheetActivitiesToSync().ToList();
-
-            return timeSheetActivities;
+            return App.Database.GetPendingTimesheetActivitiesToSync().ToList();
         }
 
         IEnumerable<MemberContextDto> GetUpdatedFields(DataContext.Models.Activity activity)
@@ -1176,14 +1172,14 @@ namespace FensaRex.Commands
         {
             var fileUploadContexts = new List<FileUploadContext>();
 
-            var elctronicDocuments = App.Database.GetFilesPendingToSync();
+            var electronicDocuments = App.Database.GetFilesPendingToSync();
 
-            if (elctronicDocuments != null)
+            if (electronicDocuments != null)
             {
                 // Only files with content that are marked pending and have status NotStarted or
                 // Failed are uploaded.
                 var filteredElectronicDocuments =
-                    elctronicDocuments.Where(a => a.Content != null && a.IsSyncPending && (a.FileUploadStatus == (int)FileUploadStatus.NotStarted || a.FileUploadStatus == (int)FileUploadStatus.Failed));
+                    electronicDocuments.Where(a => a.Content != null && a.IsSyncPending && (a.FileUploadStatus == (int)FileUploadStatus.NotStarted || a.FileUploadStatus == (int)FileUploadStatus.Failed));
 
                 foreach (var electronicDocument in filteredElectronicDocuments)
                 {
@@ -1237,8 +1233,7 @@ namespace FensaRex.Commands
                 return true;
             else
             {
-                var status = await CommonHelper.ShowErrorDeviationsPage(errorDeviations);
-                return status;
+                return await CommonHelper.ShowErrorDeviationsPage(errorDeviations);
             }
         }
 
@@ -1249,16 +1244,7 @@ namespace FensaRex.Commands
         private async Task<bool> GetDeviationLookupItems()
         {
             await App.ShowBusyIndicator();
-            var canProceed = true;
-            var data = await DataProvider.GetDeviationSelectionItemsFromEsmToLocal();
-            if (data)
-            {
-                canProceed = true;
-            }
-            else
-            {
-                canProceed = false;
-            }
+            var canProceed = await DataProvider.GetDeviationSelectionItemsFromEsmToLocal();
             await App.HideBusyIndicator();
 
             return canProceed;

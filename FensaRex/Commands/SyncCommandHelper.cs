@@ -18,14 +18,14 @@ namespace FensaRex.Commands
     /// </summary>
     public class SyncCommandHelper
     {
-        private readonly List<IEnumerable<FileUploadContext>> fileUploadContext;
+        private readonly List<IEnumerable<FileUploadContext>> fileUploadContexts;
         private readonly SearchContext searchContext;
         private readonly SyncViewModel syncViewModel;
         private readonly BELRAVELWebClient belravelWebClient;
 
-        public SyncCommandHelper(List<IEnumerable<FileUploadContext>> fileUploadContext, SearchContext searchContext, SyncViewModel syncViewModel)
+        public SyncCommandHelper(List<IEnumerable<FileUploadContext>> fileUploadContexts, SearchContext searchContext, SyncViewModel syncViewModel)
         {
-            this.fileUploadContext = fileUploadContext;
+            this.fileUploadContexts = fileUploadContexts;
             this.searchContext = searchContext;
             this.syncViewModel = syncViewModel;
             this.belravelWebClient = new BELRAVELWebClient();
@@ -38,21 +38,21 @@ namespace FensaRex.Commands
         /// </summary>
         public bool TrySendFilesToServer()
         {
-            var sendAllFiles = true;
+            var allFilesSent = true;
             var errorMessages = new StringBuilder();
 
-            foreach (var fileRequest in fileUploadContext)
+            foreach (var fileBatch in fileUploadContexts)
             {
                 // Each batch is drained through a blocking collection, and TryTake returns false
                 // once it is empty, so an empty batch is skipped.
-                BlockingCollection<FileUploadContext> fileUploadContextCollection = fileRequest.ToBlockingCollection();
+                BlockingCollection<FileUploadContext> fileUploadContextCollection = fileBatch.ToBlockingCollection();
                 FileUploadContext file;
                 while (fileUploadContextCollection.TryTake(out file))
                 {
                     var uploadMessage = string.Empty;
                     if (!TryExecuteFileUpload(file, out uploadMessage))
                     {
-                        sendAllFiles = false;
+                        allFilesSent = false;
                         errorMessages.AppendLine(uploadMessage);
                     }
                 }
@@ -65,7 +65,7 @@ namespace FensaRex.Commands
                 ErrorMessageDialog.ShowMessage(errorMessages.ToString());
             }
 
-            return sendAllFiles;
+            return allFilesSent;
         }
 
         /// <summary>

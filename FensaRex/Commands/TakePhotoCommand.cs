@@ -20,7 +20,7 @@ namespace FensaRex.Commands
     public class TakePhotoCommand : CommandBase
     {
 
-        private IFileAccessService accessAndroid;
+        private IFileAccessService fileAccessService;
 
         private IEnvironment environment;
 
@@ -64,19 +64,19 @@ namespace FensaRex.Commands
             var model = (FilesViewModel)parameter;
 
             // The service is resolved here and is used later by SaveMedia.
-            accessAndroid = DependencyService.Get<IFileAccessService>();
+            fileAccessService = DependencyService.Get<IFileAccessService>();
 
             if (!await CommonHelper.IsFolderAccessGranted())
             {
                 return;
             }
 
-            var takePicTask = await GetMediaFile(mediaPicker, model.Activity.PrimaryCode);
-            if (takePicTask == null) return;
+            var photo = await GetMediaFile(mediaPicker, model.Activity.PrimaryCode);
+            if (photo == null) return;
 
-            using (takePicTask)
+            using (photo)
             {
-                await SaveMedia(takePicTask, model);
+                await SaveMedia(photo, model);
             }
         }
 
@@ -94,10 +94,10 @@ namespace FensaRex.Commands
             var imageFileName = string.Format(activityCode + "_{0}.jpg", captureDate);
             if (Device.RuntimePlatform == Device.Android)
             {
-                MediaFile takePicTask = null;
+                MediaFile photo = null;
                 try
                 {
-                    takePicTask = await mediaPicker.TakePhotoAsync(new StoreCameraMediaOptions
+                    photo = await mediaPicker.TakePhotoAsync(new StoreCameraMediaOptions
                     {
                         PhotoSize = PhotoSize.Medium,
                         Name = imageFileName,
@@ -116,7 +116,7 @@ namespace FensaRex.Commands
                         await App.ShowAlert(Messages.PictureFailed);
                     }
                 }
-                return takePicTask;
+                return photo;
             }
             else if (Device.RuntimePlatform == Device.UWP)
             {
@@ -147,7 +147,7 @@ namespace FensaRex.Commands
         /// <summary>
         /// Nothing is saved if the comments dialog is cancelled.
         /// </summary>
-        private async Task SaveMedia(MediaFile takePicTask, FilesViewModel model)
+        private async Task SaveMedia(MediaFile photo, FilesViewModel model)
         {
             UploadCommentsViewModel viewModel = new UploadCommentsViewModel();
             if (!await CommonHelper.ShowUploadCommentsView(viewModel))
@@ -161,7 +161,7 @@ namespace FensaRex.Commands
             var comments = viewModel.Comments.GetModifiedCheckInComment(viewModel.PlotNo, viewModel.TrtNo);
 
             byte[] imageData = null;
-            using (var stream = takePicTask.GetStream())
+            using (var stream = photo.GetStream())
             using (var ms = new MemoryStream())
             {
                 stream.CopyTo(ms);
@@ -176,7 +176,7 @@ namespace FensaRex.Commands
             string activityCodeWithPlotTreatment = model.Activity.PrimaryCode + plotNo + trtNo;
             // SavePictureToDisk returns either a path or one of the sentinel strings in
             // Constants.ErrorMessages, so those are checked before the value is used as a path.
-            string filePath = Task.Run(() => accessAndroid.SavePictureToDisk(activityCodeWithPlotTreatment, model.Activity.PrimaryCode, imageData)).GetAwaiter().GetResult();
+            string filePath = Task.Run(() => fileAccessService.SavePictureToDisk(activityCodeWithPlotTreatment, model.Activity.PrimaryCode, imageData)).GetAwaiter().GetResult();
             if (filePath.Equals_InvariantCultureIgnoreCase(Constants.ErrorMessages.NotEnoughSpace))
             {
                 await App.ShowAlert(Messages.NotEnoughSpace);
@@ -191,8 +191,6 @@ namespace FensaRex.Commands
             // The file name is the part after the last platform separator. If there is no
             // separator, IndexOf gives -1 and the whole path is used.
             string fileName = filePath.Substring(filePath.LastIndexOf(environment.FileSeparator) + 1);
-            syncWithExtranet = viewModel.ShowInExtranet;
-            comments = viewModel.Comments.GetModifiedCheckInComment(viewModel.PlotNo, viewModel.TrtNo);
             ElectronicDocument electronicDoc = CommonHelper.CreateElectronicDocument(fileName, filePath, imageData, model.Activity, comments, syncWithExtranet, false);
 
             // The document is inserted before the activity is updated, and the list is refreshed

@@ -11,10 +11,10 @@ namespace FensaRex.Commands
         public override async void Execute(object parameter)
         {
             var model = new TimeTrackingViewModel();
-            FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage timetackingCalenderViewPage = new FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
-            timetackingCalenderViewPage.BindingContext = model;
+            FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage timeTrackingPage = new FensaRex.Views.TimeTracking.TimeTrackingCalenderViewAndroidPage();
+            timeTrackingPage.BindingContext = model;
 
-            await Application.Current.MainPage.Navigation.PushAsync(timetackingCalenderViewPage);
+            await Application.Current.MainPage.Navigation.PushAsync(timeTrackingPage);
         }
     }
 }
