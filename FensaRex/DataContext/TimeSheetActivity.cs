@@ -5,6 +5,7 @@ namespace FensaRex.DataContext
     using System.Runtime.Serialization;
     using Newtonsoft.Json;
     using SQLite;
+    using FensaRex.Helpers;
 
     /// <summary>
     /// Activity rendered in Timesheet
@@ -253,9 +254,9 @@ namespace FensaRex.DataContext
         {
             // Only the original statuses TD, IP and OH allow a change to done; any other value, or
             // null, gives false.
-            if (OriginalActivityStatus == "TD" ||
-                OriginalActivityStatus == "IP" ||
-                OriginalActivityStatus == "OH")
+            if (OriginalActivityStatus == Constants.ActivitiesStatuses.ToDo ||
+                OriginalActivityStatus == Constants.ActivitiesStatuses.InProgress ||
+                OriginalActivityStatus == Constants.ActivitiesStatuses.OnHold)
             {
                 return true;
             }

@@ -1,3 +1,5 @@
+using FensaRex.Helpers;
+
 namespace FensaRex.DataContext.Models
 {
     /// <summary>
@@ -5,7 +7,7 @@ namespace FensaRex.DataContext.Models
     /// </summary>
     public class FileSyncStatusModel : ModelBase
     {
-        string fileUploadStatus = "Waiting";
+        string fileUploadStatus = Constants.FileUploadStatusText.Waiting;
         string fileName;
 
         public int Id { get; set; }
@@ -41,7 +43,7 @@ namespace FensaRex.DataContext.Models
         /// <summary>
         /// Exact, case-sensitive match on "Uploading".
         /// </summary>
-        public bool IsUploading { get { return fileUploadStatus == "Uploading"; } }
+        public bool IsUploading { get { return fileUploadStatus == Constants.FileUploadStatusText.Uploading; } }
 
     }
 }

@@ -24,7 +24,7 @@ namespace FensaRex.DataContext.ViewModels
         private IEnumerable<Log> timesheetSyncLogs;
 
         public ConflictViewModel(Dictionary<string, IEnumerable<MemberContextDto>> fieldConflicts,
-            IEnumerable<ActivityModel> ConflictActivities, IEnumerable<Log> deviationSyncLogs = null, IEnumerable<Log> timesheetSyncLogs = null)
+            IEnumerable<ActivityModel> conflictActivities, IEnumerable<Log> deviationSyncLogs = null, IEnumerable<Log> timesheetSyncLogs = null)
         {
             InitCommands();
             this.deviationSyncLogs = deviationSyncLogs;
@@ -35,7 +35,7 @@ namespace FensaRex.DataContext.ViewModels
             activitiesOutOfBusinessScope = new List<ActivityModel>();
 
             var applicationSettings = CommonHelper.ApplicationSettingData;
-            foreach (var activity in ConflictActivities)
+            foreach (var activity in conflictActivities)
             {
                 // An activity counts as out of business scope when it is null or its scheduled or
                 // earliest start is 29 days or more from now. For example, with today as the 1st,
@@ -47,12 +47,12 @@ namespace FensaRex.DataContext.ViewModels
             foreach (var fieldConflict in fieldConflicts)
             {
                 // The flag is true for activities outside the window or missing from
-                // ConflictActivities, which then default to "Keep eSM Version"; in-window
+                // conflictActivities, which then default to "Keep eSM Version"; in-window
                 // activities default to "Do Not Change" and are marked edited.
-                bool isActivityInBusinessScope = false;
-                var selectedActivity = ConflictActivities.FirstOrDefault(item => item.PrimaryCode == fieldConflict.Key);
+                bool isActivityOutOfBusinessScope = false;
+                var selectedActivity = conflictActivities.FirstOrDefault(item => item.PrimaryCode == fieldConflict.Key);
                 if (selectedActivity == null || selectedActivity.ActivityScheduledStartDate >= System.DateTime.Now.AddDays(29) || selectedActivity.ActivityEarliestStartDate >= System.DateTime.Now.AddDays(29))
-                    isActivityInBusinessScope = true;
+                    isActivityOutOfBusinessScope = true;
                 if (fieldConflict.Value != null)
                 {
                     Activity activity = null;
@@ -63,8 +63,8 @@ namespace FensaRex.DataContext.ViewModels
                         memberContext.Name = applicationSettings.FirstOrDefault(b => b.FieldCode.Equals_InvariantCultureIgnoreCase(memberContext.DataSourceFieldCode)).Description;
                         memberContext.PrimaryCode = fieldConflict.Key;
                         memberContext.IgnoreConflict = false;
-                        memberContext.SelectionData = isActivityInBusinessScope ? "Keep eSM Version" : "Do Not Change";
-                        memberContext.IsEdited = isActivityInBusinessScope ? false : true;
+                        memberContext.SelectionData = isActivityOutOfBusinessScope ? "Keep eSM Version" : "Do Not Change";
+                        memberContext.IsEdited = !isActivityOutOfBusinessScope;
                         memberContext.DoNotUpdate = false;
 
                         // The activity is fetched for each field but only the last one fetched is
@@ -179,9 +179,9 @@ namespace FensaRex.DataContext.ViewModels
             Application.Current.MainPage.Navigation.PopModalAsync();
             // The sync runs on a background thread and is not awaited; any exception thrown there
             // stays on the unobserved task.
-            var t = Task.Run(() =>
+            _ = Task.Run(() =>
             {
-                var syncCommand = CommonToolbarCommands.Instance.SyncCommand as SyncCommand;
+                var syncCommand = CommonToolbarCommands.Instance.SyncCommand;
                 syncCommand?.StartDataSync(this.deviationSyncLogs, this.timesheetSyncLogs);
             });
         }

@@ -343,7 +343,7 @@ namespace FensaRex.DataContext.ViewModels
         }
 
         /// <summary>
-        /// Event handler for the <see cref="View.DeviationPage"/>'s Cancel Command.
+        /// Event handler for the <see cref="Views.DeviationDetailPage"/>'s Cancel Command.
         /// </summary>
         /// <param name="obj">
         /// Parameter not used.
@@ -385,10 +385,10 @@ namespace FensaRex.DataContext.ViewModels
             }
             else
             {
-                var act = App.Database.GetDataActivity(selectedDeviation.ActivityCode);
-                activity = CommonHelper.CreateActivityModel(act);
+                var dataActivity = App.Database.GetDataActivity(selectedDeviation.ActivityCode);
+                activity = CommonHelper.CreateActivityModel(dataActivity);
             }
-            var IsTrialRelatedToGEP = activity.IsTrialRelatedToGEP;
+            var isTrialRelatedToGEP = activity.IsTrialRelatedToGEP;
 
             // A new deviation starts editable, stamped with the current time and the upper-cased
             // signed-in user name; descriptions load only once a category is chosen.
@@ -397,7 +397,7 @@ namespace FensaRex.DataContext.ViewModels
                 Deviation = new Models.DeviationModels.Deviation();
                 Deviation.ActivityCode = activity.PrimaryCode;
                 Deviation.ActivitySqlId = activity.Key.SqlId;
-                Deviation.ActivityIncId = activity.Key.IncId; ;
+                Deviation.ActivityIncId = activity.Key.IncId;
                 ActivityCode = Deviation.ActivityCode;
 
                 Deviation.CreatedDate = DateTime.Now;
@@ -405,7 +405,7 @@ namespace FensaRex.DataContext.ViewModels
 
                 IsEditable = true;
 
-                Categories = new ObservableCollection<Models.DeviationModels.DeviationCategory>(App.Database.GetDeviationCategoriesWithDescriptions(IsTrialRelatedToGEP));
+                Categories = new ObservableCollection<Models.DeviationModels.DeviationCategory>(App.Database.GetDeviationCategoriesWithDescriptions(isTrialRelatedToGEP));
                 return;
             }
 
@@ -416,9 +416,9 @@ namespace FensaRex.DataContext.ViewModels
             // Capture un synced deviation which doesn't have a number.
             if (Deviation == null || (!Deviation.Number.HasValue && Deviation.IsSyncPending))
             {
-                Categories = new ObservableCollection<Models.DeviationModels.DeviationCategory>(App.Database.GetDeviationCategoriesWithDescriptions(IsTrialRelatedToGEP));
+                Categories = new ObservableCollection<Models.DeviationModels.DeviationCategory>(App.Database.GetDeviationCategoriesWithDescriptions(isTrialRelatedToGEP));
 
-                Descriptions = new ObservableCollection<Models.DeviationModels.DeviationDescription>(App.Database.GetDeviationCategoryDescriptions(Deviation.CategoryCode, IsTrialRelatedToGEP));
+                Descriptions = new ObservableCollection<Models.DeviationModels.DeviationDescription>(App.Database.GetDeviationCategoryDescriptions(Deviation.CategoryCode, isTrialRelatedToGEP));
             }
             else
             {
@@ -471,10 +471,10 @@ namespace FensaRex.DataContext.ViewModels
                     // An empty selection is stored as key (0, 0) with null codes.
                     Deviation.CategoryKey = ModelKey.NewFrom(SelectedDeviationCategory.CategorySqlId, SelectedDeviationCategory.CategoryIncId);
 
-                    var actObj = App.Database.GetDataActivity(Deviation.ActivityCode);
-                    var IsTrialRelatedToGEP = actObj.IsTrialRelatedToGEP;
+                    var dataActivity = App.Database.GetDataActivity(Deviation.ActivityCode);
+                    var isTrialRelatedToGEP = dataActivity.IsTrialRelatedToGEP;
 
-                    var descriptionsToVerify = new ObservableCollection<Models.DeviationModels.DeviationDescription>(App.Database.GetDeviationCategoryDescriptions(Deviation.CategoryCode, IsTrialRelatedToGEP));
+                    var descriptionsToVerify = new ObservableCollection<Models.DeviationModels.DeviationDescription>(App.Database.GetDeviationCategoryDescriptions(Deviation.CategoryCode, isTrialRelatedToGEP));
 
                     // The description list and its selection are replaced only when the current
                     // list lacks any description of the new category, so a restored selection
@@ -482,7 +482,7 @@ namespace FensaRex.DataContext.ViewModels
                     if (Descriptions == null || !descriptionsToVerify.All(Descriptions.Contains))
                     {
                         Descriptions = new ObservableCollection<DeviationDescription>(
-                        App.Database.GetDeviationCategoryDescriptions(SelectedDeviationCategory.CategoryCode, IsTrialRelatedToGEP));
+                        App.Database.GetDeviationCategoryDescriptions(SelectedDeviationCategory.CategoryCode, isTrialRelatedToGEP));
 
                         SelectedDeviationDescription = null;
                     }

@@ -39,9 +39,9 @@ namespace FensaRex.DataContext.ViewModels
             }
         }
 
-        public ErrorDeviationsViewModel(IEnumerable<Deviation> faultedDeviation)
+        public ErrorDeviationsViewModel(IEnumerable<Deviation> faultedDeviations)
         {
-            this.Deviations = new ObservableCollection<Deviation>(faultedDeviation);
+            this.Deviations = new ObservableCollection<Deviation>(faultedDeviations);
             ProceedCommand = new CustomCommand(Proceed_Execute);
             CancelCommand = new CustomCommand(Cancel_Execute);
             DeleteCommand = new DeleteDeviationCommand();
@@ -49,7 +49,7 @@ namespace FensaRex.DataContext.ViewModels
         }
 
         /// <summary>
-        /// Event handler for the <see cref="View.ErrorsPage"/>'s Cancel Command.
+        /// Event handler for the <see cref="Views.ErrorDeviationsPage"/>'s Cancel Command.
         /// </summary>
         /// <param name="obj">
         /// Parameter not used.
@@ -60,7 +60,7 @@ namespace FensaRex.DataContext.ViewModels
         }
 
         /// <summary>
-        /// Event handler for the <see cref="View.ErrorsPage"/>'s Proceed button.
+        /// Event handler for the <see cref="Views.ErrorDeviationsPage"/>'s Proceed button.
         /// </summary>
         /// <param name="obj">
         /// Parameter not used.

@@ -91,21 +91,21 @@ namespace FensaRex.DataContext.ViewModels
         {
             await Task.Run(() =>
             {
-                var transactionData = new ObservableCollection<DocumentWithStatus>();
-                foreach (ElectronicDocument data in App.Database.GetFilesPendingToSync())
+                var documents = new ObservableCollection<DocumentWithStatus>();
+                foreach (ElectronicDocument document in App.Database.GetFilesPendingToSync())
                 {
-                    var documentWithStatus = new DocumentWithStatus() { Document = data };
-                    transactionData.Add(documentWithStatus);
+                    var documentWithStatus = new DocumentWithStatus() { Document = document };
+                    documents.Add(documentWithStatus);
                 }
                 // The list is assigned twice; the second assignment wraps the same items in a new
                 // collection and raises another change.
-                this.ElectronicDocuments = transactionData;
-                this.ElectronicDocuments = new ObservableCollection<DocumentWithStatus>(transactionData);
+                this.ElectronicDocuments = documents;
+                this.ElectronicDocuments = new ObservableCollection<DocumentWithStatus>(documents);
             });
         }
         
         /// <summary>
-        /// Event handler for the <see cref="FaultedFilesPage"/>'s Cancel Command.
+        /// Event handler for the <see cref="Views.FaultyFilesPage"/>'s Cancel Command.
         /// </summary>
         /// <param name="obj">
         /// Parameter not used.
@@ -116,7 +116,7 @@ namespace FensaRex.DataContext.ViewModels
         }
 
         /// <summary>
-        /// Event handler for the <see cref="FaultedFilesPage"/>'s Proceed button.
+        /// Event handler for the <see cref="Views.FaultyFilesPage"/>'s Proceed button.
         /// </summary>
         /// <param name="obj">
         /// Parameter not used.

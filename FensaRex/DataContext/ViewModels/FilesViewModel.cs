@@ -87,16 +87,16 @@ namespace FensaRex.DataContext.ViewModels
         /// </summary>
         public void GetElectronicDocuments()
         {
-            var transactionData = new ObservableCollection<DocumentWithStatus>();
+            var documents = new ObservableCollection<DocumentWithStatus>();
 
-            foreach (ElectronicDocument data in GetOfflineDocumentsByActivityId(Activity.Key.IncId, Activity.Key.SqlId))
+            foreach (ElectronicDocument document in GetOfflineDocumentsByActivityId(Activity.Key.IncId, Activity.Key.SqlId))
             {
-                var documentWithStatus = new DocumentWithStatus() { Document = data };
-                transactionData.Add(documentWithStatus);
+                var documentWithStatus = new DocumentWithStatus() { Document = document };
+                documents.Add(documentWithStatus);
             }
 
             // The whole collection is replaced so the bound list refreshes with one change.
-            this.ElectronicDocuments = transactionData;
+            this.ElectronicDocuments = documents;
         }
         private IEnumerable<ElectronicDocument> GetOfflineDocumentsByActivityId(int activityIncId, int activitySqlId)
         {

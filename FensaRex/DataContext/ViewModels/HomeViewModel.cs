@@ -19,12 +19,11 @@ namespace FensaRex.DataContext.ViewModels
     public class HomeViewModel : ViewModelBase
     {
         List<ActivityModel> activitiesList;
-        ObservableCollection<Trial> trials = new ObservableCollection<Trial>();
         ObservableCollection<StudyModel> studies = new ObservableCollection<StudyModel>();
         string time24HoursFormat = "dd MMM yyyy HH:mm";
         string time12HoursFormat = "dd MMM yyyy hh:mm tt";
         string currentTimeFormat;
-        IFileAccessService dependencyServiceContext;
+        IFileAccessService fileAccessService;
 
         public HomeViewModel()
         {
@@ -34,11 +33,11 @@ namespace FensaRex.DataContext.ViewModels
             ExpandCollapseCommand = new ExpandCollapseCommand();
             SearchEsmActivitiesCommand = new Command(SearchEsmActivities, () => true);
             GetActivitiesFromLocal();
-            MessagingCenter.Subscribe<Application>(this, "RefreshHome", RefreshHomeData);
-            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved", OnActivitySaved);
-            MessagingCenter.Subscribe<SaveTrialCommand, ActivityModel>(this, "ActivitySaved", OnActivitySaved);
-            MessagingCenter.Subscribe<Application>(this, "RefreshLastSynchronizedTime", RefreshLastSynchronized);
-            dependencyServiceContext = DependencyService.Get<IFileAccessService>();
+            MessagingCenter.Subscribe<Application>(this, Constants.RefreshHome, RefreshHomeData);
+            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved, OnActivitySaved);
+            MessagingCenter.Subscribe<SaveTrialCommand, ActivityModel>(this, Constants.ActivitySaved, OnActivitySaved);
+            MessagingCenter.Subscribe<Application>(this, Constants.RefreshLastSynchronizedTime, RefreshLastSynchronized);
+            fileAccessService = DependencyService.Get<IFileAccessService>();
             Task.Run(async () => { await RefreshLastSynchronizedTime(); });
         }
 
@@ -90,15 +89,15 @@ namespace FensaRex.DataContext.ViewModels
             get
             {
                 // Stays empty until a sync time has been stored in the app properties.
-                var LastSyncronizedTimeTmp = CommonHelper.GetDateTimeValueFromAppProperties("LastSyncronizedTime");
-                if (!LastSyncronizedTimeTmp.HasValue)
+                var lastSyncronizedTime = CommonHelper.GetDateTimeValueFromAppProperties(Constants.LastSyncronizedTime);
+                if (!lastSyncronizedTime.HasValue)
                 {
                     return string.Empty;
                 }
 
                 // currentTimeFormat is set asynchronously after construction; until then it is
                 // null and ToString falls back to the general date format.
-                return LastSyncronizedTimeTmp.Value.ToString(currentTimeFormat);
+                return lastSyncronizedTime.Value.ToString(currentTimeFormat);
             }
         }
 
@@ -188,12 +187,9 @@ namespace FensaRex.DataContext.ViewModels
 
         private async Task RefreshLastSynchronizedTime()
         {
-            // The captured variable is also written inside the task, but only task.Result decides
-            // the format.
-            var isvalid = true;
             await Task.Run(() =>
             {
-                return isvalid = dependencyServiceContext.IsDevice24HourFormat();
+                return fileAccessService.IsDevice24HourFormat();
             }).ContinueWith((task) =>
             {
                 currentTimeFormat = task.Result ? time24HoursFormat : time12HoursFormat;
@@ -204,10 +200,10 @@ namespace FensaRex.DataContext.ViewModels
         public override void Dispose()
         {
             base.Dispose();
-            MessagingCenter.Unsubscribe<Application>(this, "RefreshHome");
-            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved");
-            MessagingCenter.Unsubscribe<SaveTrialCommand, ActivityModel>(this, "ActivitySaved");
-            MessagingCenter.Unsubscribe<Application>(this, "RefreshLastSynchronizedTime");
+            MessagingCenter.Unsubscribe<Application>(this, Constants.RefreshHome);
+            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved);
+            MessagingCenter.Unsubscribe<SaveTrialCommand, ActivityModel>(this, Constants.ActivitySaved);
+            MessagingCenter.Unsubscribe<Application>(this, Constants.RefreshLastSynchronizedTime);
         }
 
         private async void SearchEsmActivities()

@@ -27,7 +27,7 @@ namespace FensaRex.DataContext.ViewModels
 
             applicationZones = App.ApplicationZones;
 
-            var lastLoggedInZone = CommonHelper.GetStringValueFromAppProperties("LastLoggedInZone");
+            var lastLoggedInZone = CommonHelper.GetStringValueFromAppProperties(Constants.LastSelectedZone);
             if (!string.IsNullOrWhiteSpace(lastLoggedInZone))
             {
                 // If the stored code no longer matches any zone, LoginZone is set to null, which
@@ -129,7 +129,7 @@ namespace FensaRex.DataContext.ViewModels
                 if (loginZone != value)
                 {
                     loginZone = value;
-                    CommonHelper.PutStringToAppProperties("LastLoggedInZone", loginZone.ApplicationZoneCode);
+                    CommonHelper.PutStringToAppProperties(Constants.LastSelectedZone, loginZone.ApplicationZoneCode);
                     App.SetUserLoginZone(loginZone.ApplicationZoneCode);
                     NotifyPropertyChanged(nameof(LoginZone));
                 }

@@ -38,7 +38,7 @@ namespace FensaRex.DataContext.ViewModels
             PickerFocusComamnd = new FilterPickerFocusCommand();
             ActivityTappedCommand = new ActivityTappedCommand();
             GetActivities();
-            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved", OnActivitySaved);
+            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved, OnActivitySaved);
         }
 
         public List<string> FilterOptions { get; private set; }
@@ -168,9 +168,9 @@ namespace FensaRex.DataContext.ViewModels
                 Activities = DataProvider.GetActivitiesDataOffline().Where(a => a.PrimaryCode.Contains("/")).ToList();
 
                 // The load applies the role and date chosen while it ran.
-                var filteredActivityIds = GetActivitiesFilteredByRole().Where(a => IsFallsOnFilteredDate(a));
+                var activitiesOnFilterDate = GetActivitiesFilteredByRole().Where(a => IsFallsOnFilteredDate(a));
 
-                FilteredActivities = new ObservableCollection<ActivityModel>(SortActivities(filteredActivityIds));
+                FilteredActivities = new ObservableCollection<ActivityModel>(SortActivities(activitiesOnFilterDate));
             });
         }
 
@@ -180,8 +180,8 @@ namespace FensaRex.DataContext.ViewModels
                 return;
 
             var activitiesFilteredOnRole = GetActivitiesFilteredByRole();
-            var filteredActivityIds = activitiesFilteredOnRole.Where(a => IsFallsOnFilteredDate(a));
-            FilteredActivities = new ObservableCollection<ActivityModel>(SortActivities(filteredActivityIds));
+            var activitiesOnFilterDate = activitiesFilteredOnRole.Where(a => IsFallsOnFilteredDate(a));
+            FilteredActivities = new ObservableCollection<ActivityModel>(SortActivities(activitiesOnFilterDate));
         }
 
         private IEnumerable<ActivityModel> SortActivities(IEnumerable<ActivityModel> filteredList)
@@ -203,19 +203,19 @@ namespace FensaRex.DataContext.ViewModels
         {
             // The scheduled date takes precedence over the earliest date; with neither present the
             // activity never appears.
-            var earliestStartDate = activity.ActivityScheduledStartDate ?? activity.ActivityEarliestStartDate;
+            var startDate = activity.ActivityScheduledStartDate ?? activity.ActivityEarliestStartDate;
 
-            if (earliestStartDate != null)
+            if (startDate != null)
             {
                 if (!ShowAll)
                 {
                     // An exact DateTime comparison, so a start date carrying a time of day never
                     // equals the midnight FilterDate.
-                    return earliestStartDate == FilterDate;
+                    return startDate == FilterDate;
                 }
                 else
                 {
-                    return earliestStartDate <= FilterDate;
+                    return startDate <= FilterDate;
                 }
             }
             return false;
@@ -250,7 +250,7 @@ namespace FensaRex.DataContext.ViewModels
         public override void Dispose()
         {
             base.Dispose();
-            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved");
+            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved);
         }
 
     }

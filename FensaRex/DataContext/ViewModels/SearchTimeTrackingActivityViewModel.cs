@@ -26,10 +26,10 @@ namespace FensaRex.DataContext.ViewModels
         private const string studyCodeRegExp = @"S\d{2}\-\d{5}";
         private LookupItem[] selectedActivityCategories;
         private LookupItem[] selectedActivityTypes;
-        private LookupItem[] selectedNonActivities;
-        private string strActivityCategories;
-        private string strActivityTypes;
-        private string strNonActivities;
+        private LookupItem[] selectedNonEsmActivities;
+        private string selectedActivityCategoriesNames;
+        private string selectedActivityTypesNames;
+        private string selectedNonEsmActivitiesNames;
         private bool isNonEsmActivities;
         private ITimeTrackingDataService timeTrackingDataService;
         /// <summary>
@@ -69,7 +69,7 @@ namespace FensaRex.DataContext.ViewModels
             // Subscribers must register with this exact sender type, argument type and "AddTask"
             // key to receive the list. Cast throws if the bound selection holds anything other
             // than TimeSheetActivity.
-            MessagingCenter.Send<SearchTimeTrackingActivityViewModel, List<TimeSheetActivity>>(this, "AddTask", this.SelectedActivities.Cast<TimeSheetActivity>().ToList());
+            MessagingCenter.Send<SearchTimeTrackingActivityViewModel, List<TimeSheetActivity>>(this, Constants.AddActivityTask, this.SelectedActivities.Cast<TimeSheetActivity>().ToList());
             await Application.Current.MainPage.Navigation.PopAsync();
         }
 
@@ -88,11 +88,11 @@ namespace FensaRex.DataContext.ViewModels
         {
             get
             {
-                return strActivityCategories;
+                return selectedActivityCategoriesNames;
             }
             set
             {
-                SetValue(ref strActivityCategories, value);
+                SetValue(ref selectedActivityCategoriesNames, value);
             }
         }
 
@@ -100,11 +100,11 @@ namespace FensaRex.DataContext.ViewModels
         {
             get
             {
-                return strActivityTypes;
+                return selectedActivityTypesNames;
             }
             set
             {
-                SetValue(ref strActivityTypes, value);
+                SetValue(ref selectedActivityTypesNames, value);
             }
         }
 
@@ -112,11 +112,11 @@ namespace FensaRex.DataContext.ViewModels
         {
             get
             {
-                return strNonActivities;
+                return selectedNonEsmActivitiesNames;
             }
             set
             {
-                SetValue(ref strNonActivities, value);
+                SetValue(ref selectedNonEsmActivitiesNames, value);
             }
         }
 
@@ -170,7 +170,7 @@ namespace FensaRex.DataContext.ViewModels
             // Passing null to GetTimeTrackingCategories is the same call the non-study search
             // uses, so the popup offers the same set that search filters.
             var items = App.Database.GetTimeTrackingCategories(null).Select(item => new LookupItem(item.Code, item.TimeSheetCategoryName)).OrderBy(o => o.Name).ToArray();
-            PreSelectedLookUpItems(selectedNonActivities, items);
+            PreSelectedLookUpItems(selectedNonEsmActivities, items);
             await OpenMultiSelectPopup(items, OnNonEsmActivitiesSelected, "Select TimeSheet Categories");
         }
 
@@ -217,15 +217,12 @@ namespace FensaRex.DataContext.ViewModels
                     try
                     {
                         this.SelectedActivityCategoriesNames = string.Join(";", this.selectedActivityCategories.Select(item => item.Name));
-
-                        await Task.CompletedTask;
                     }
                     catch (Exception e)
                     {
                         Logger.AddRecordToLog(e.ToString());
                     }
                 });
-                await Task.CompletedTask;
             }
         }
 
@@ -246,16 +243,12 @@ namespace FensaRex.DataContext.ViewModels
                     {
                         this.SelectedActivityTypesNames = string.Join(";", this.selectedActivityTypes.Select(item => item.Name));
                         this.SelectedActivityCategoriesNames = string.Join(";", this.selectedActivityCategories.Select(item => item.Name));
-
-                        await Task.CompletedTask;
                     }
                     catch (Exception e)
                     {
                         Logger.AddRecordToLog(e.ToString());
                     }
                 });
-
-                await Task.CompletedTask;
             }
         }
 
@@ -263,25 +256,22 @@ namespace FensaRex.DataContext.ViewModels
         {
             // Reset before applying, so a null result from the popup drops any earlier non-study
             // filter.
-            this.selectedNonActivities = new LookupItem[] { };
+            this.selectedNonEsmActivities = new LookupItem[] { };
             if (selectedItems != null)
             {
-                this.selectedNonActivities = selectedItems.Select(item => new LookupItem(item.Code, item.Name)).ToArray();
+                this.selectedNonEsmActivities = selectedItems.Select(item => new LookupItem(item.Code, item.Name)).ToArray();
 
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     try
                     {
-                        this.SelectedNonEsmActivitiesNames = string.Join(";", this.selectedNonActivities.Select(item => item.Name));
-
-                        await Task.CompletedTask;
+                        this.SelectedNonEsmActivitiesNames = string.Join(";", this.selectedNonEsmActivities.Select(item => item.Name));
                     }
                     catch (Exception e)
                     {
                         Logger.AddRecordToLog(e.ToString());
                     }
                 });
-                await Task.CompletedTask;
             }
         }
 
@@ -401,16 +391,16 @@ namespace FensaRex.DataContext.ViewModels
                 else
                 {
                     // With no categories chosen, every local category becomes one result row.
-                    var results = App.Database.GetTimeTrackingCategories(null);
+                    var categories = App.Database.GetTimeTrackingCategories(null);
 
-                    IEnumerable<TimeTrackingCategory> selectedTypes = results;
-                    if (selectedNonActivities != null && selectedNonActivities.Any())
+                    IEnumerable<TimeTrackingCategory> selectedCategories = categories;
+                    if (selectedNonEsmActivities != null && selectedNonEsmActivities.Any())
                     {
-                        selectedTypes = results.Where(item => selectedNonActivities.Any(lookup => item.Code == lookup.Code));
+                        selectedCategories = categories.Where(item => selectedNonEsmActivities.Any(lookup => item.Code == lookup.Code));
                     }
 
                     var activities = new List<TimeSheetActivity>();
-                    foreach (var type in selectedTypes)
+                    foreach (var category in selectedCategories)
                     {
                         // Each category becomes one activity. Its code serves as both the activity
                         // code and the category code, and its core activity type name serves as
@@ -419,12 +409,12 @@ namespace FensaRex.DataContext.ViewModels
                         var activity = new TimeSheetActivity();
                         activity.OriginalActivityStatus = string.Empty;
                         activity.ActivityStatus = string.Empty;
-                        activity.ActivityCode = type.Code;
-                        activity.ActivityName = type.TimeSheetCoreActivityTypeName;
-                        activity.CoreActivityTypeCode = type.TimeSheetCoreActivityTypeCode;
-                        activity.CoreActivityTypeName = type.TimeSheetCoreActivityTypeName;
-                        activity.TimeSheetCategoryCode = type.Code;
-                        activity.TimeSheetCategoryName = type.TimeSheetCategoryName;
+                        activity.ActivityCode = category.Code;
+                        activity.ActivityName = category.TimeSheetCoreActivityTypeName;
+                        activity.CoreActivityTypeCode = category.TimeSheetCoreActivityTypeCode;
+                        activity.CoreActivityTypeName = category.TimeSheetCoreActivityTypeName;
+                        activity.TimeSheetCategoryCode = category.Code;
+                        activity.TimeSheetCategoryName = category.TimeSheetCategoryName;
                         activity.IsEsmActivity = false;
                         activities.Add(activity);
                     }

@@ -82,13 +82,13 @@ namespace FensaRex.DataContext.ViewModels
             switch (status)
             {
                 case FileUploadStatus.Uploading:
-                    SetFileUploadStatus(fileId, "Uploading");
+                    SetFileUploadStatus(fileId, Constants.FileUploadStatusText.Uploading);
                     break;
                 case FileUploadStatus.Uploaded:
-                    SetFileUploadStatus(fileId, "Uploaded");
+                    SetFileUploadStatus(fileId, Constants.FileUploadStatusText.Uploaded);
                     break;
                 case FileUploadStatus.Failed:
-                    SetFileUploadStatus(fileId, "Failed");
+                    SetFileUploadStatus(fileId, Constants.FileUploadStatusText.Failed);
                     break;
             }
         }
@@ -100,8 +100,8 @@ namespace FensaRex.DataContext.ViewModels
         /// </summary>
         public void RemoveDeletedFileFromUi(int fileId)
         {
-            var list = SyncFiles.Select(x => x.Id).ToList();
-            if (list.Contains(fileId))
+            var fileIds = SyncFiles.Select(x => x.Id).ToList();
+            if (fileIds.Contains(fileId))
             {
                 // First is safe here because the Contains check above shows a matching Id exists.
                 // With duplicate Ids only the first match is removed.

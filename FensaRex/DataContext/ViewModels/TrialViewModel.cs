@@ -319,19 +319,19 @@ namespace FensaRex.DataContext.ViewModels
 
             // An existing timesheet entry is reused only if it has the trial's primary code and is
             // marked as an ESM activity. Otherwise a new entry is built and flagged for sync.
-            TimeSheetActivity timesheetActivities = App.Database.GetTimesheetsActivitiesWithTasks(timesheetInterval)
+            TimeSheetActivity timesheetActivity = App.Database.GetTimesheetsActivitiesWithTasks(timesheetInterval)
                 .FirstOrDefault(x => x.ActivityCode == this.trial.TrialActivity.PrimaryCode && x.IsEsmActivity);
 
-            if (timesheetActivities != null)
+            if (timesheetActivity != null)
             {
-                this.GenerateTimesheetTasks(timesheetActivities);
-                this.TrialActivityTimeSheetTasks = new ObservableCollection<TimeSheetActivityTask>(timesheetActivities.Tasks);
+                this.GenerateTimesheetTasks(timesheetActivity);
+                this.TrialActivityTimeSheetTasks = new ObservableCollection<TimeSheetActivityTask>(timesheetActivity.Tasks);
                 // This deep copy is the baseline for HasTimeSheetChangesPresent. That check
                 // compares by index, so TrialActivityTimeSheetTasks must keep the same order as
                 // this copy. Both are built from the same Tasks list.
-                this.originalActivityTasks = timesheetActivities.Tasks.DeepClone();
-                this.trialTimeSheetActivity = timesheetActivities;
-                return timesheetActivities;
+                this.originalActivityTasks = timesheetActivity.Tasks.DeepClone();
+                this.trialTimeSheetActivity = timesheetActivity;
+                return timesheetActivity;
             }
             else
             {
@@ -364,10 +364,10 @@ namespace FensaRex.DataContext.ViewModels
             if (TrialActivityTimeSheetTaskForToday.WorkingHours.HasValue)
             {
                 elapsedSeconds = TimeSpan.FromHours(TrialActivityTimeSheetTaskForToday.WorkingHours.Value).TotalSeconds;
-                TimeSpan elapasedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
+                TimeSpan elapsedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    ActivityStopWatchTime = String.Format("{0:00}:{1:00}:{2:00}", elapasedTimeSpan.Hours, elapasedTimeSpan.Minutes, elapasedTimeSpan.Seconds);
+                    ActivityStopWatchTime = String.Format("{0:00}:{1:00}:{2:00}", elapsedTimeSpan.Hours, elapsedTimeSpan.Minutes, elapsedTimeSpan.Seconds);
                 });
             }
             else
@@ -377,13 +377,13 @@ namespace FensaRex.DataContext.ViewModels
 
             // This records the seconds already worked, so each tick only adds the time that has
             // passed since lastStopWatchStartTime.
-            actitivityWorkingHoursValueOnStopWatchStart = elapsedSeconds;
+            workedSecondsOnStopWatchStart = elapsedSeconds;
             lastStopWatchStartTime = DateTime.Now;
             IsStopClockRunning = true;
             activityTimer.Start();
         }
 
-        private double actitivityWorkingHoursValueOnStopWatchStart;
+        private double workedSecondsOnStopWatchStart;
 
         internal void StopActivityTimer()
         {
@@ -564,7 +564,7 @@ namespace FensaRex.DataContext.ViewModels
             // The page cannot be left while the stopwatch is running.
             if (App.IsActivityTimeStopClockRunning)
             {
-                await App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                await App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                 return;
             }
             Xamarin.Forms.Application.Current.MainPage.Navigation.PopAsync();
@@ -610,7 +610,7 @@ namespace FensaRex.DataContext.ViewModels
             timeSheetActivity.Tasks = tasksToBeAdded.ToList();
         }
 
-        private void ActivityViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void ChildActivity_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "ActivityEndDate" && sender is ActivityModel)
             {
@@ -657,8 +657,8 @@ namespace FensaRex.DataContext.ViewModels
             // time since then. It is not a count of ticks, so late or missed timer events never
             // add drift. For example, 1.5 stored hours gives 5400 s at start, and 90 s later this
             // is 5490 s, shown as 01:31:30.
-            elapsedSeconds = actitivityWorkingHoursValueOnStopWatchStart + span.TotalSeconds;
-            TimeSpan elapasedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
+            elapsedSeconds = workedSecondsOnStopWatchStart + span.TotalSeconds;
+            TimeSpan elapsedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
             TimeSpan currentlyElapsedTime = DateTime.Now.Subtract(lastStopWatchStartTime);
             // A single run may last at most 10 hours and must not cross midnight. Past either
             // limit the run is dropped: elapsedSeconds goes back to today's stored hours and the
@@ -673,25 +673,25 @@ namespace FensaRex.DataContext.ViewModels
                 {
                     elapsedSeconds = 0;
                 }
-                elapasedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
+                elapsedTimeSpan = TimeSpan.FromSeconds(elapsedSeconds);
                 IsStopClockRunning = false;
                 activityTimer.Stop();
             }
             Device.BeginInvokeOnMainThread(() =>
             {
-                ActivityStopWatchTime = String.Format("{0:00}:{1:00}:{2:00}", elapasedTimeSpan.Hours, elapasedTimeSpan.Minutes, elapasedTimeSpan.Seconds);
+                ActivityStopWatchTime = String.Format("{0:00}:{1:00}:{2:00}", elapsedTimeSpan.Hours, elapsedTimeSpan.Minutes, elapsedTimeSpan.Seconds);
             });
         }
 
         private void SubscribeToEvents()
         {
-            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved", this.OnActivityDoneDateUpdated);
+            MessagingCenter.Subscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved, this.OnActivityDoneDateUpdated);
             SubscribeToActivityModelPropertyChanges();
         }
 
         private void UnSubscribeToEvents()
         {
-            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, "ActivitySaved");
+            MessagingCenter.Unsubscribe<SaveActivityDetailCommand, ActivityModel>(this, Constants.ActivitySaved);
             UnSubscribeToActivityModelPropertyChanges();
         }
         private void SubscribeToActivityModelPropertyChanges()
@@ -702,7 +702,7 @@ namespace FensaRex.DataContext.ViewModels
             }
             foreach (ActivityModel childActivity in ChildActivities)
             {
-                childActivity.PropertyChanged += ActivityViewModel_PropertyChanged;
+                childActivity.PropertyChanged += ChildActivity_PropertyChanged;
             }
         }
         private void UnSubscribeToActivityModelPropertyChanges()
@@ -713,7 +713,7 @@ namespace FensaRex.DataContext.ViewModels
             }
             foreach (ActivityModel childActivity in ChildActivities)
             {
-                childActivity.PropertyChanged -= ActivityViewModel_PropertyChanged;
+                childActivity.PropertyChanged -= ChildActivity_PropertyChanged;
             }
         }
         /// <summary>

@@ -30,11 +30,11 @@ namespace FensaRex.DataContext.Models.DeviationModels
                 deviationCode = value;
                 if (!string.IsNullOrWhiteSpace(deviationCode))
                 {
-                    int num;
-                    int.TryParse(deviationCode.Substring(deviationCode.Length - 2), out num);
+                    int parsedNumber;
+                    int.TryParse(deviationCode.Substring(deviationCode.Length - 2), out parsedNumber);
 
-                    if (num > 0)
-                        Number = num;
+                    if (parsedNumber > 0)
+                        Number = parsedNumber;
                 }
 
                 NotifyPropertyChanged(nameof(DeviationCode));

@@ -511,11 +511,11 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
         /// Callback for a day task: it re-raises the given property name on this row and then
         /// recomputes Total. Null or blank names are ignored.
         /// </summary>
-        public void NotifyTimesheetTaskPropertyChange(string arg2)
+        public void NotifyTimesheetTaskPropertyChange(string propertyName)
         {
-            if (!string.IsNullOrWhiteSpace(arg2))
+            if (!string.IsNullOrWhiteSpace(propertyName))
             {
-                NotifyPropertyChanged(arg2);
+                NotifyPropertyChanged(propertyName);
                 CalculateTotal();
             }
         }

@@ -234,10 +234,10 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
                     SetCategory(sender);
                     break;
                 case ("Effort"):
-                    MessagingCenter.Send(Application.Current, "TimeSheetEffortChanged", (TimesheetTaskModel_Droid)sender);
+                    MessagingCenter.Send(Application.Current, Constants.TimeSheetEffortChanged, (TimesheetTaskModel_Droid)sender);
                     break;
                 case ("TravelTime"):
-                    MessagingCenter.Send(Application.Current, "TimeSheetTravelTimeChanged", (TimesheetTaskModel_Droid)sender);
+                    MessagingCenter.Send(Application.Current, Constants.TimeSheetTravelTimeChanged, (TimesheetTaskModel_Droid)sender);
                     break;
             }
         }
@@ -265,7 +265,7 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
                 this.ActivityCode = source.Category.Code;
             }
 
-            MessagingCenter.Send(Application.Current, "TimeSheetCategoryChanged", (TimesheetTaskModel_Droid)sender);
+            MessagingCenter.Send(Application.Current, Constants.TimeSheetCategoryChanged, source);
         }
 
         #region Internal Methods
@@ -301,7 +301,6 @@ namespace FensaRex.DataContext.Models.TimeTrackingModels
             IsDeleted = model.IsDeleted;
             // A timesheet category code takes precedence over the activity's own category code.
             categoryCode = !string.IsNullOrEmpty(model.TimeSheetCategoryCode) ? model.TimeSheetCategoryCode : model.ActivityCategoryCode;
-            date = task.Date;
 
             IsFromEsm = model.IncID > 0;
 
