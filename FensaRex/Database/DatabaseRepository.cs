@@ -227,8 +227,7 @@ namespace FensaRex.Database
             try
             {
                 // Only the first row is ever read. Any extra login rows are ignored.
-                var loginDetails = database.Table<LoginResultContext>().FirstOrDefault();
-                return loginDetails;
+                return database.Table<LoginResultContext>().FirstOrDefault();
             }
             catch (Exception)
             {
@@ -492,8 +491,7 @@ namespace FensaRex.Database
 
                     database.Insert(timesheetActivityModel);
 
-                    // Runs after the parent insert so the tasks point at the Id written on line
-                    // 416.
+                    // Runs after the parent insert so the tasks point at the Id written above.
                     timesheetActivityModel.Tasks.ForEach(x => x.TimesheetId = timesheetActivityModel.Id);
 
                     database.InsertAll(timesheetActivityModel.Tasks);
@@ -607,10 +605,7 @@ namespace FensaRex.Database
         {
             try
             {
-                Activity dataRow;
-                dataRow = database.Table<Activity>().FirstOrDefault(x => x.ActivityIncId == incId && x.ActivitySqlId == sqlId);
-
-                return dataRow;
+                return database.Table<Activity>().FirstOrDefault(x => x.ActivityIncId == incId && x.ActivitySqlId == sqlId);
             }
             catch (Exception ex)
             {
@@ -629,9 +624,7 @@ namespace FensaRex.Database
         {
             try
             {
-                User user = database.Table<User>().Where(x => x.DeviceId == deviceId).FirstOrDefault();
-
-                return user;
+                return database.Table<User>().Where(x => x.DeviceId == deviceId).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -649,9 +642,7 @@ namespace FensaRex.Database
         {
             try
             {
-                User user = database.Table<User>().Where(x => x.Email == loginResultContext.Email).FirstOrDefault();
-
-                return user;
+                return database.Table<User>().Where(x => x.Email == loginResultContext.Email).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -670,9 +661,7 @@ namespace FensaRex.Database
         {
             try
             {
-                ActivitiesAdditionalFields dataRow = database.Table<ActivitiesAdditionalFields>().ToList().Where(a => a.ActivityIncId == activityIncId && a.ActivitySqlId == activitySqlId && a.ExtractName.Equals_InvariantCultureIgnoreCase(additionalFieldCode)).FirstOrDefault();
-
-                return dataRow;
+                return database.Table<ActivitiesAdditionalFields>().ToList().Where(a => a.ActivityIncId == activityIncId && a.ActivitySqlId == activitySqlId && a.ExtractName.Equals_InvariantCultureIgnoreCase(additionalFieldCode)).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -739,12 +728,12 @@ namespace FensaRex.Database
             {
                 Guard.ArgumentNotNull(deviationReasonCode, nameof(deviationReasonCode));
 
-                var deviation = GetDeviationReasons()
+                var deviationReason = GetDeviationReasons()
                     .Where(x => x.ReasonCode == deviationReasonCode).FirstOrDefault();
 
-                if (deviation != null)
+                if (deviationReason != null)
                 {
-                    return deviation;
+                    return deviationReason;
                 }
             }
             catch (Exception ex)
@@ -786,8 +775,7 @@ namespace FensaRex.Database
                 // Activity ids are matched against the document's own IncId and SqlId. The query
                 // is deferred, so it runs and can throw when the caller enumerates it, outside
                 // this catch.
-                IEnumerable<ElectronicDocument> dataRow = database.Table<ElectronicDocument>().Where(x => x.ElectronicDocumentIncId == activityIncId && x.ElectronicDocumentSqlId == activitySqlId);
-                return dataRow;
+                return database.Table<ElectronicDocument>().Where(x => x.ElectronicDocumentIncId == activityIncId && x.ElectronicDocumentSqlId == activitySqlId);
             }
             catch (Exception ex)
             {
@@ -805,8 +793,7 @@ namespace FensaRex.Database
             try
             {
                 // Deferred query. It runs each time the result is enumerated.
-                IEnumerable<StudyElectronicDocument> dataRow = database.Table<StudyElectronicDocument>().Where(n => n.StudyCode == studyCode);
-                return dataRow;
+                return database.Table<StudyElectronicDocument>().Where(n => n.StudyCode == studyCode);
             }
             catch (Exception ex)
             {
@@ -823,8 +810,7 @@ namespace FensaRex.Database
             {
                 // Returns the live table query, not a snapshot. Each enumeration reads the
                 // database again.
-                IEnumerable<Activity> dataRow = database.Table<Activity>();
-                return dataRow;
+                return database.Table<Activity>();
             }
             catch (Exception ex)
             {
@@ -843,8 +829,7 @@ namespace FensaRex.Database
         {
             try
             {
-                Activity dataRow = database.Table<Activity>().AsEnumerable().Where(item => item.PrimaryCode == activityCode).FirstOrDefault();
-                return dataRow;
+                return database.Table<Activity>().AsEnumerable().Where(item => item.PrimaryCode == activityCode).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -859,8 +844,7 @@ namespace FensaRex.Database
         {
             try
             {
-                IEnumerable<ApplicationSettingModel> dataRow = database.Table<ApplicationSettingModel>();
-                return dataRow;
+                return database.Table<ApplicationSettingModel>();
             }
             catch (Exception ex)
             {
@@ -881,8 +865,7 @@ namespace FensaRex.Database
 
             try
             {
-                IEnumerable<ActivitiesAdditionalFields> dataRow = database.Table<ActivitiesAdditionalFields>().Where(a => a.ActivityIncId == activityIncId && a.ActivitySqlId == activitySqlId);
-                return dataRow;
+                return database.Table<ActivitiesAdditionalFields>().Where(a => a.ActivityIncId == activityIncId && a.ActivitySqlId == activitySqlId);
             }
             catch (Exception ex)
             {
@@ -934,10 +917,8 @@ namespace FensaRex.Database
         {
             try
             {
-                var filteredCategoryCodes = GetDeviationCategories()
+                return GetDeviationCategories()
                     .Where(category => GetDeviationCategoryDescriptions(category.CategoryCode, isTrialTypeGEP).Count() > 0);
-
-                return filteredCategoryCodes;
             }
             catch (Exception ex)
             {
@@ -1188,9 +1169,7 @@ namespace FensaRex.Database
 
                     var timesheetActivityTasks = database.Table<TimeSheetActivityTask>().ToList();
 
-                    var timesheetActivityModels = timeTrackingDataService.GetTimesheetActivities(timesheetActivities, isDeletedActivitiesRequired, timesheetInterval, timesheetActivityTasks);
-
-                    return timesheetActivityModels;
+                    return timeTrackingDataService.GetTimesheetActivities(timesheetActivities, isDeletedActivitiesRequired, timesheetInterval, timesheetActivityTasks);
                 }
 
                 // An empty table gives an empty list. Null means the read failed.
@@ -1240,15 +1219,13 @@ namespace FensaRex.Database
         {
             try
             {
-                var tasks = new List<TimeSheetActivityTask>();
-
                 // Only timesheets flagged IsModified are considered. Unmodified ones never sync
                 // from here.
-                var existingTimeSheetActivity = new List<TimeSheetActivity>(database.Table<TimeSheetActivity>().ToList().Where(x => x.IsModified).ToList());
+                var modifiedTimeSheetActivities = new List<TimeSheetActivity>(database.Table<TimeSheetActivity>().ToList().Where(x => x.IsModified).ToList());
 
                 var pendingTimesheetActivitiesToSync = new List<TimeSheetActivity>();
 
-                foreach(var timeSheetActivity in existingTimeSheetActivity)
+                foreach(var timeSheetActivity in modifiedTimeSheetActivities)
                 {
                     // A group already represented is skipped. The first timesheet met in each
                     // group stands for it, and the others add only their tasks.
@@ -1262,7 +1239,7 @@ namespace FensaRex.Database
                         continue;
                     }
 
-                    var repeatedActivities = existingTimeSheetActivity.Where(x => x.FromDate == timeSheetActivity.FromDate &&
+                    var repeatedActivities = modifiedTimeSheetActivities.Where(x => x.FromDate == timeSheetActivity.FromDate &&
                                                                                   x.ToDate == timeSheetActivity.ToDate &&
                                                                                   x.ActivityCode == timeSheetActivity.ActivityCode &&
                                                                                   x.TimeSheetCategoryCode == timeSheetActivity.TimeSheetCategoryCode).ToList();
@@ -1270,7 +1247,7 @@ namespace FensaRex.Database
                     // A unique timesheet carries all of its own modified tasks.
                     if(repeatedActivities.Any() && repeatedActivities.Count == 1)
                     {
-                        tasks = database.Table<TimeSheetActivityTask>().ToList().Where(x => x.TimesheetId == timeSheetActivity.Id && x.IsModified == true).ToList();
+                        var tasks = database.Table<TimeSheetActivityTask>().ToList().Where(x => x.TimesheetId == timeSheetActivity.Id && x.IsModified == true).ToList();
                         timeSheetActivity.Tasks = tasks;
                         pendingTimesheetActivitiesToSync.Add(timeSheetActivity);
                     }
@@ -1316,8 +1293,7 @@ namespace FensaRex.Database
                 }
 
                 // Oldest edits go first.
-                pendingTimesheetActivitiesToSync = pendingTimesheetActivitiesToSync.OrderBy(x => x.ModifiedOn).ToList();
-                return pendingTimesheetActivitiesToSync;
+                return pendingTimesheetActivitiesToSync.OrderBy(x => x.ModifiedOn).ToList();
             }
             catch (Exception ex)
             {
@@ -1676,7 +1652,7 @@ namespace FensaRex.Database
                     }
 
                     // existingActivity is dereferenced here. A task can only exist for a timesheet
-                    // row found on line 1416.
+                    // row found above.
                     if (existingTask != null && !CommonHelper.AreTimesheetTasksEqual(existingTask, timesheetTaskModelDroid.Task))
                     {
                         existingTask.WorkingHours = timesheetTaskModelDroid.Task.WorkingHours;
@@ -1795,8 +1771,8 @@ namespace FensaRex.Database
                 {
                     #region "Update TimesheetActivity"
 
-                    // A non-zero Id that is not stored gives null here. The dereference on line
-                    // 1558 then makes the method return false.
+                    // A non-zero Id that is not stored gives null here. The dereference of dataRow
+                    // below then makes the method return false.
                     var dataRow = database.Table<TimeSheetActivity>().FirstOrDefault(x => x.Id == timeSheetActivity.Id);
                     var existingTasks = database.Table<TimeSheetActivityTask>().Where(x => x.TimesheetId == timeSheetActivity.Id).ToList();
 
@@ -1819,10 +1795,10 @@ namespace FensaRex.Database
                     }
 
                     // Incoming tasks whose Id is not among the stored ones count as new.
-                    List<int> existingTimeTaskId = existingTasks.Select(x => x.Id).ToList();
+                    List<int> existingTaskIds = existingTasks.Select(x => x.Id).ToList();
 
                     // Inserts new tasks that have working hours, travel time or comments
-                    var newTasks = timeSheetActivity.Tasks.ToList().Where(x => !existingTimeTaskId.Contains(x.Id)).ToList()
+                    var newTasks = timeSheetActivity.Tasks.ToList().Where(x => !existingTaskIds.Contains(x.Id)).ToList()
                     .Where(x => x.WorkingHours != null || (x.TravelTime != null || !String.IsNullOrWhiteSpace(x.Comments))).ToList();
 
                     newTasks.ForEach(x => x.TimesheetId = timeSheetActivity.Id);
@@ -2060,8 +2036,8 @@ namespace FensaRex.Database
 
                 // Names are built into the SQL text because SQLite cannot bind identifiers.
                 // Callers must pass fixed names.
-                var sbSql = $"ALTER TABLE {typeof(T).Name} ADD COLUMN {columnName} {columnType}";
-                connection.Execute(sbSql);
+                var alterTableSql = $"ALTER TABLE {typeof(T).Name} ADD COLUMN {columnName} {columnType}";
+                connection.Execute(alterTableSql);
                 return true;
             }
             catch(Exception ex)
@@ -2084,10 +2060,10 @@ namespace FensaRex.Database
 
         void UpgradeDatabaseIfNecessary()
         {
-            var v = GetDatabaseVersion();
+            var currentVersion = GetDatabaseVersion();
 
             // Only moves the version forward. A file with a higher user_version is left as it is.
-            if (v < databaseVersion)
+            if (currentVersion < databaseVersion)
             {
                 SetDatabaseToVersion(databaseVersion);
             }
@@ -2150,8 +2126,7 @@ namespace FensaRex.Database
         {
             try
             {
-                var resultPeriod = database.Table<TimeSheetActivity>().ToList().Where(x => x.FromDate == timesheetInterval.StartDate && x.ToDate == timesheetInterval.EndDate);
-                return resultPeriod;
+                return database.Table<TimeSheetActivity>().ToList().Where(x => x.FromDate == timesheetInterval.StartDate && x.ToDate == timesheetInterval.EndDate);
             }
             catch (Exception ex)
             {
@@ -2170,8 +2145,7 @@ namespace FensaRex.Database
             try
             {
 
-                var resultPeriod = database.Table<TimeSheetActivityTask>().ToList().Where(x => x.Date.HasValue && x.Date.Value.Date == date.Date);
-                return resultPeriod.ToList();
+                return database.Table<TimeSheetActivityTask>().ToList().Where(x => x.Date.HasValue && x.Date.Value.Date == date.Date).ToList();
             }
             catch (Exception ex)
             {
@@ -2188,10 +2162,10 @@ namespace FensaRex.Database
             {
                 Guard.ArgumentNotNull(timesheetInterval, nameof(timesheetInterval));
 
-                var resultPeriod = database.Table<TimeSheetActivity>().ToList().Where(x => x.FromDate == timesheetInterval.StartDate && x.ToDate == timesheetInterval.EndDate).ToList();
+                var timesheetActivities = database.Table<TimeSheetActivity>().ToList().Where(x => x.FromDate == timesheetInterval.StartDate && x.ToDate == timesheetInterval.EndDate).ToList();
                 // Each timesheet reloads the whole task table to find its own tasks.
-                resultPeriod.ForEach(x => x.Tasks = GetTimesheetTasks(x).ToList());
-                return resultPeriod;
+                timesheetActivities.ForEach(x => x.Tasks = GetTimesheetTasks(x).ToList());
+                return timesheetActivities;
             }
             catch (Exception ex)
             {

@@ -16,7 +16,6 @@ using FensaRex.DataContext.Models.DeviationModels;
 using FensaRex.DataContext.Models.TimeTrackingModels;
 using FensaRex.Services.Contexts;
 using FensaRex.Services;
-using TimesheetActivity = FensaRex.DataContext.TimeSheetActivity;
 
 namespace FensaRex.Helpers
 {
@@ -517,12 +516,12 @@ namespace FensaRex.Helpers
         /// Prepares server timesheet rows before insert. Must run after the old timesheet tables
         /// are cleared and before InsertTimesheetData.
         /// </summary>
-        private static void MapTimesheetActivities(List<TimesheetActivity> timeTrackingActivities)
+        private static void MapTimesheetActivities(List<TimeSheetActivity> timeTrackingActivities)
         {
             if (timeTrackingActivities != null && timeTrackingActivities.Any())
             {
                 //Move activity status if there is no task assigned.
-                foreach (TimesheetActivity timesheetActivityModel in timeTrackingActivities)
+                foreach (TimeSheetActivity timesheetActivityModel in timeTrackingActivities)
                 {
                     // The status is kept, as OriginalActivityStatus, only for rows without a
                     // timesheet category. Rows with a category get both status fields cleared.
@@ -541,7 +540,7 @@ namespace FensaRex.Helpers
             }
         }
 
-        private static void AssignActivityTasks(TimesheetActivity timesheetActivityModel)
+        private static void AssignActivityTasks(TimeSheetActivity timesheetActivityModel)
         {
             if (timesheetActivityModel.Tasks == null)
             {
@@ -564,7 +563,7 @@ namespace FensaRex.Helpers
         /// Spans tasks over the part of the timesheet period that lies inside the activity's start
         /// and end dates. Nothing happens unless both FromDate and ToDate are set.
         /// </summary>
-        internal static void AssignActivityTaskForEntireWeek(TimesheetActivity timesheetActivityModel,bool canCreateForEntireWeek)
+        internal static void AssignActivityTaskForEntireWeek(TimeSheetActivity timesheetActivityModel,bool canCreateForEntireWeek)
         {
             if (timesheetActivityModel.FromDate != default(DateTime) && timesheetActivityModel.ToDate != default(DateTime))
             {
@@ -626,10 +625,9 @@ namespace FensaRex.Helpers
 
                 foreach (DateTime date in spanDates)
                 {
-                    TimeSheetActivityTask existingActivityTimesheetTask = null;
                     // Every task must already have a Date. x.Date.Value throws on a task whose
                     // Date is null.
-                    existingActivityTimesheetTask = timesheetActivityModel.Tasks.Where(x => x.Date.Value == date)
+                    TimeSheetActivityTask existingActivityTimesheetTask = timesheetActivityModel.Tasks.Where(x => x.Date.Value == date)
                       .FirstOrDefault();
 
                     // Without canCreateForEntireWeek, only tasks already on a span date are
@@ -683,9 +681,9 @@ namespace FensaRex.Helpers
 
                 Logger.AddRecordToLog($"Error occurred from What3Word API, Error Code:{addressResponse.Error.Code}, Error: {addressResponse.Error.Error}, Error Message: {addressResponse.Error.Message}");
             }
-            catch (Exception w3WordExp)
+            catch (Exception ex)
             {
-                Logger.AddRecordToLog("Error occurred while fetching 3words from What3Word API, Error: " + w3WordExp.ToString());
+                Logger.AddRecordToLog("Error occurred while fetching 3words from What3Word API, Error: " + ex.ToString());
             }
 
             return string.Empty;
@@ -699,18 +697,18 @@ namespace FensaRex.Helpers
         {
             if (string.IsNullOrWhiteSpace(url))
             {
-                return await Task.FromResult(false);
+                return false;
             }
 
             try
             {
                 Xamarin.Forms.Device.OpenUri(new Uri(url));
-                return await Task.FromResult(true);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.AddRecordToLog($"Error occurred while trying to open url {url} , Error: {ex}");
-                return await Task.FromResult(false);
+                return false;
             }
         }
 
@@ -719,13 +717,13 @@ namespace FensaRex.Helpers
         /// is replaced only when its own fetch returned its lists. Returns true even when both
         /// fetches failed. Returns false only on an exception.
         /// </summary>
-        public static async Task<bool> GetTimeSheetDataFromEsmToLocal(int numberOfWeeeks)
+        public static async Task<bool> GetTimeSheetDataFromEsmToLocal(int numberOfWeeks)
         {
             try
             {
                 //Get lookup and timesheet Data in parallel
                 Task<TimeTrackingLookupContext> timeTrackingLookupContextTask = Task.Run(async () => await GetTimeTrackingLookupContext());
-                Task<TimeTrackingDataContext> timeTrackingDataContextTask = Task.Run(async () => await GetTimeTrackingTimeSheets(numberOfWeeeks));
+                Task<TimeTrackingDataContext> timeTrackingDataContextTask = Task.Run(async () => await GetTimeTrackingTimeSheets(numberOfWeeks));
 
                 // Blocks until both calls finish. A fault in either one surfaces as an
                 // AggregateException, which the catch below logs by message only.
@@ -756,7 +754,7 @@ namespace FensaRex.Helpers
                 {
                     // All three timesheet tables are cleared together, so tasks never outlive
                     // their parent rows.
-                    App.Database.DeleteAllData<TimesheetActivity>();
+                    App.Database.DeleteAllData<TimeSheetActivity>();
                     App.Database.DeleteAllData<TimesheetActivityModel>();
                     App.Database.DeleteAllData<TimeSheetActivityTask>();
 
@@ -777,7 +775,7 @@ namespace FensaRex.Helpers
             }
         }
 
-        private static async Task<TimeTrackingDataContext> GetTimeTrackingTimeSheets(int numberOfWeeeks)
+        private static async Task<TimeTrackingDataContext> GetTimeTrackingTimeSheets(int numberOfWeeks)
         {
             TimeTrackingDataContext result = null;
 
@@ -793,7 +791,7 @@ namespace FensaRex.Helpers
                 TimeTrackingDataContext timeTrackingData = new TimeTrackingDataContext
                 {
                     CurrentDate = currentDate,
-                    NumberOfWeeks = numberOfWeeeks
+                    NumberOfWeeks = numberOfWeeks
                 };
 
                 // The payload is a JSON array of two JSON strings: the request data first, then
@@ -1015,41 +1013,41 @@ namespace FensaRex.Helpers
         /// </summary>
         private static void NormalizeDateFields(ActivityModel activityModel)
         {
-            DateTime maxDateLimitForSQLite = new DateTime(1900, 1, 1);
-            DateTime defaultDateTimeValueAfterSetting = new DateTime();
+            DateTime minDateLimitForSQLite = new DateTime(1900, 1, 1);
+            DateTime defaultDateTime = new DateTime();
 
             // If Schedule End Date<1/1/1900> or Schedule End Date<01-01-0001>
-            if (activityModel.ActivityScheduledEndDate == maxDateLimitForSQLite || activityModel.ActivityScheduledEndDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityScheduledEndDate == minDateLimitForSQLite || activityModel.ActivityScheduledEndDate == defaultDateTime)
             {
                 activityModel.ActivityScheduledEndDate = null;
             }
 
             // If Schedule Start Date<1/1/1900> or Schedule Start Date<01-01-0001>
-            if (activityModel.ActivityScheduledStartDate == maxDateLimitForSQLite || activityModel.ActivityScheduledStartDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityScheduledStartDate == minDateLimitForSQLite || activityModel.ActivityScheduledStartDate == defaultDateTime)
             {
                 activityModel.ActivityScheduledStartDate = null;
             }
 
             // If End Date<1/1/1900> or End Date<01-01-0001>
-            if (activityModel.ActivityEndDate == maxDateLimitForSQLite || activityModel.ActivityEndDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityEndDate == minDateLimitForSQLite || activityModel.ActivityEndDate == defaultDateTime)
             {
                 activityModel.ActivityEndDate = null;
             }
 
             // If Earliest Start Date<1/1/1900> or Earliest Start Date<01-01-0001>
-            if (activityModel.ActivityEarliestStartDate == maxDateLimitForSQLite || activityModel.ActivityEarliestStartDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityEarliestStartDate == minDateLimitForSQLite || activityModel.ActivityEarliestStartDate == defaultDateTime)
             {
                 activityModel.ActivityEarliestStartDate = null;
             }
 
             // If Latest End Date<1/1/1900> or Latest End Date<01-01-0001>
-            if (activityModel.ActivityLatestEndDate == maxDateLimitForSQLite || activityModel.ActivityLatestEndDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityLatestEndDate == minDateLimitForSQLite || activityModel.ActivityLatestEndDate == defaultDateTime)
             {
                 activityModel.ActivityLatestEndDate = null;
             }
 
             // If Start Date<1/1/1900> or Start Date<01-01-0001>
-            if (activityModel.ActivityStartDate == maxDateLimitForSQLite || activityModel.ActivityStartDate == defaultDateTimeValueAfterSetting)
+            if (activityModel.ActivityStartDate == minDateLimitForSQLite || activityModel.ActivityStartDate == defaultDateTime)
             {
                 activityModel.ActivityStartDate = null;
             }
@@ -1201,11 +1199,8 @@ namespace FensaRex.Helpers
                 ErrorMessageDialog.ShowMessage(errorMessage.ToString());
             }
 
-            Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>> edocs =
-                new Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>>
+            return new Tuple<IEnumerable<ElectronicDocument>, IEnumerable<StudyElectronicDocument>>
                 (electronicDocuments, studyElectronicDocuments);
-
-            return edocs;
         }
 
         /// <summary>
@@ -1235,8 +1230,7 @@ namespace FensaRex.Helpers
             }
 
 
-            if (syncResultModel != null && syncResultModel.Deviations != null
-                && syncResultModel.Deviations != null)
+            if (syncResultModel != null && syncResultModel.Deviations != null)
             {
                 App.UpdateLastSynchronizedTime();
 
@@ -1285,7 +1279,7 @@ namespace FensaRex.Helpers
         /// so callers must empty it first. When hasEditedActivities is true, rows with DoNotUpdate
         /// fields are marked IsEdited so local edits are kept.
         /// </summary>
-        internal static async Task InsertActivityDataOffline(IEnumerable<ActivityModel> activitiesToInsert, bool hasEditedActivities, bool CanDeleteAllAdditionalFieldsValue = true)
+        internal static async Task InsertActivityDataOffline(IEnumerable<ActivityModel> activitiesToInsert, bool hasEditedActivities, bool canDeleteAllAdditionalFields = true)
         {
             List<Activity> activityList = new List<Activity>();
             List<ActivitiesAdditionalFields> activitiesAdditionalFieldsList = new List<ActivitiesAdditionalFields>();
@@ -1337,10 +1331,10 @@ namespace FensaRex.Helpers
                             // A locally locked status with an end date stored as dd-MM-yyyy keeps
                             // that local end date over the server's. If the date does not parse,
                             // the end-date field loses its lock and takes the server value.
-                            if (alreadyDoneStatus!=null && doneDate != null && DateTime.TryParseExact(Convert.ToString(doneDate.FieldValue), "dd-MM-yyyy",CultureInfo.InvariantCulture,DateTimeStyles.None, out DateTime v_done))
+                            if (alreadyDoneStatus!=null && doneDate != null && DateTime.TryParseExact(Convert.ToString(doneDate.FieldValue), "dd-MM-yyyy",CultureInfo.InvariantCulture,DateTimeStyles.None, out DateTime parsedEndDate))
                             {
                                 // So the  Activity is Done Now
-                                activity.ActivityEndDate = v_done;
+                                activity.ActivityEndDate = parsedEndDate;
                             }
                             else if (doneDate != null)
                             {
@@ -1353,13 +1347,13 @@ namespace FensaRex.Helpers
                 }
 
                 activityList.Add(activity);
-                IEnumerable<ActivitiesAdditionalFields> activitiesAdditionalFieldsFromDB = InsertActivityAdditionalFields(activity, activityViewModel, applicationSettingsModels, hasEditedActivities);
-                activitiesAdditionalFieldsList.AddRange(activitiesAdditionalFieldsFromDB);
+                IEnumerable<ActivitiesAdditionalFields> activityAdditionalFields = BuildActivityAdditionalFields(activity, activityViewModel, applicationSettingsModels, hasEditedActivities);
+                activitiesAdditionalFieldsList.AddRange(activityAdditionalFields);
             }
 
-            // The clear runs after all rows are built, because InsertActivityAdditionalFields
+            // The clear runs after all rows are built, because BuildActivityAdditionalFields
             // reads existing locked fields from the table during the loop.
-            if (CanDeleteAllAdditionalFieldsValue)
+            if (canDeleteAllAdditionalFields)
             {
                 // delete existing records based on boolean parameter "deleteAll" 
                 // parameter value not equal true, means selectively delete BELRAVEL related activities
@@ -1406,8 +1400,8 @@ namespace FensaRex.Helpers
 
                 activityList.Add(activity);
 
-                IEnumerable<ActivitiesAdditionalFields> activitiesAdditionalFieldsFromDB = InsertActivityAdditionalFields(activity, activityViewModel, applicationSettingsModels, true);
-                activitiesAdditionalFieldsList.AddRange(activitiesAdditionalFieldsFromDB);
+                IEnumerable<ActivitiesAdditionalFields> activityAdditionalFields = BuildActivityAdditionalFields(activity, activityViewModel, applicationSettingsModels, true);
+                activitiesAdditionalFieldsList.AddRange(activityAdditionalFields);
             }
 
             App.Database.InsertAllActivities(activityList);
@@ -1419,17 +1413,17 @@ namespace FensaRex.Helpers
         /// checkExisting, fields locked locally by DoNotUpdate are left out so local values are not
         /// overwritten. ExtractName takes the settings' FieldCode spelling, not the server's.
         /// </summary>
-        private static IEnumerable<ActivitiesAdditionalFields> InsertActivityAdditionalFields(Activity activity, ActivityModel activityViewModel, IEnumerable<ApplicationSettingModel> applicationSettings, bool checkExisting)
+        private static IEnumerable<ActivitiesAdditionalFields> BuildActivityAdditionalFields(Activity activity, ActivityModel activityViewModel, IEnumerable<ApplicationSettingModel> applicationSettings, bool checkExisting)
         {
             IEnumerable<MemberContextDto> fields = activityViewModel.AvailableFields.Where(a => applicationSettings.Any(b => b.FieldCode.Equals(a.DataSourceFieldCode, StringComparison.OrdinalIgnoreCase)));
 
-            List<ActivitiesAdditionalFields> activitiesAdditionalFYieldsList = new List<ActivitiesAdditionalFields>();
+            List<ActivitiesAdditionalFields> activitiesAdditionalFieldsList = new List<ActivitiesAdditionalFields>();
             if (checkExisting)
             {
-                var existingAdditionFields = App.Database.GetDataActivityAdditionalFields(activity.ActivityIncId, activity.ActivitySqlId).Where(a => a.DoNotUpdate);
-                if (existingAdditionFields != null && existingAdditionFields.Any())
+                var existingAdditionalFields = App.Database.GetDataActivityAdditionalFields(activity.ActivityIncId, activity.ActivitySqlId).Where(a => a.DoNotUpdate);
+                if (existingAdditionalFields != null && existingAdditionalFields.Any())
                 {
-                    fields = fields.Where(a => !existingAdditionFields.Any(b => b.ExtractName.Equals(a.DataSourceFieldCode, StringComparison.OrdinalIgnoreCase)));
+                    fields = fields.Where(a => !existingAdditionalFields.Any(b => b.ExtractName.Equals(a.DataSourceFieldCode, StringComparison.OrdinalIgnoreCase)));
 
                 }
             }
@@ -1447,11 +1441,11 @@ namespace FensaRex.Helpers
                         OldValue = Convert.ToString(availableField.OldValue),
                         TypeOfValue = applicationSettingField.TypeOfValue
                     };
-                    activitiesAdditionalFYieldsList.Add(activitiesAdditionalFields);
+                    activitiesAdditionalFieldsList.Add(activitiesAdditionalFields);
                 }
             }
 
-            return activitiesAdditionalFYieldsList;
+            return activitiesAdditionalFieldsList;
         }
         /// <summary>
         /// Refreshes both document tables from the server. Each table is replaced only if its own
@@ -1501,7 +1495,7 @@ namespace FensaRex.Helpers
                 return;
             }
 
-            if (electronicDocuments != null && electronicDocuments != null && electronicDocuments.Any())
+            if (electronicDocuments != null && electronicDocuments.Any())
             {
                 List<ElectronicDocument> electronicDocList = new List<ElectronicDocument>();
 
@@ -1518,7 +1512,7 @@ namespace FensaRex.Helpers
                     electronicDocument.IsSyncPending = false;
                     electronicDocument.ElectronicDocumentIncId = electronicDocument.OwnerKey.IncId;
                     electronicDocument.ElectronicDocumentSqlId = electronicDocument.OwnerKey.SqlId;
-                    // Every server document starts as Init and not pending, so
+                    // Every server document starts as NotStarted and not pending, so
                     // GetFileToSyncOffline reports fresh documents as "Waiting".
                     electronicDocument.FileUploadStatus = (int)FileUploadStatus.NotStarted;
 
@@ -1541,14 +1535,14 @@ namespace FensaRex.Helpers
         /// <summary>
         /// A null or empty input is a no-op.
         /// </summary>
-        public static async Task InsertActivityDeviationsIntoSqlite(IEnumerable<Deviation> actvityDeviations)
+        public static async Task InsertActivityDeviationsIntoSqlite(IEnumerable<Deviation> activityDeviations)
         {
-            if (actvityDeviations == null || !actvityDeviations.Any())
+            if (activityDeviations == null || !activityDeviations.Any())
             {
                 return;
             }
 
-            App.Database.InsertDataIntoTable(actvityDeviations);
+            App.Database.InsertDataIntoTable(activityDeviations);
         }
 
         /// <summary>
@@ -1556,7 +1550,7 @@ namespace FensaRex.Helpers
         /// </summary>
         /// <param name="timesheetActivityModel">timesheet activity model.</param>
         /// <param name="canCreateForEntireWeek">if set to <c>true</c> missing tasks are created.</param>
-        private static void AssignTimeSheetActivityTasks(TimesheetActivity timesheetActivityModel,bool canCreateForEntireWeek)
+        private static void AssignTimeSheetActivityTasks(TimeSheetActivity timesheetActivityModel,bool canCreateForEntireWeek)
         {
             List<DateTime> timesheetActivityDates = new List<DateTime>();
 
@@ -1579,9 +1573,7 @@ namespace FensaRex.Helpers
 
             foreach (DateTime date in timesheetActivityDates)
             {
-                TimeSheetActivityTask existingActivityTimesheetTask = null;
-
-                existingActivityTimesheetTask = timesheetActivityModel.Tasks.Where(x => x.Date.Value == date)
+                TimeSheetActivityTask existingActivityTimesheetTask = timesheetActivityModel.Tasks.Where(x => x.Date.Value == date)
                     .FirstOrDefault();
 
                 // Missing tasks are created only when canCreateForEntireWeek is true. Otherwise
