@@ -9,11 +9,11 @@ namespace FensaRex.Helpers
         /// <summary>
         /// One shared client is created in the static constructor and used for every check.
         /// </summary>
-        static ISCEWebClient iBELRAVELWebClient;
+        static ISCEWebClient webClient;
 
         static AndroidActvityHelper()
         {
-            iBELRAVELWebClient = new BELRAVELWebClient();
+            webClient = new BELRAVELWebClient();
         }
         /// <summary>
         /// Blocks the calling thread until the server answers. True only when the call succeeds and
@@ -21,13 +21,12 @@ namespace FensaRex.Helpers
         /// </summary>
         public static bool NetworkCheckOnline()
             {
-            HttpResponseMessage isConnectedToNetwork = iBELRAVELWebClient.GetDetails("api/user/isConnected").Result;
-            if (isConnectedToNetwork != null && isConnectedToNetwork.IsSuccessStatusCode)
+            HttpResponseMessage response = webClient.GetDetails(Constants.UriPath.IsConnected).Result;
+            if (response != null && response.IsSuccessStatusCode)
             {
                 // Reading the body also blocks via Result, so running this on the UI thread stalls
                 // it.
-                bool flag = isConnectedToNetwork.Content.ReadAsAsync<bool>().Result;
-                return flag;
+                return response.Content.ReadAsAsync<bool>().Result;
                 
             }
             return false;
@@ -38,8 +37,8 @@ namespace FensaRex.Helpers
         /// </summary>
         public static string GetIMEINumber()
         {
-            var ienvironment = DependencyService.Get<FensaRex.Contracts.IEnvironment>();
-            return ienvironment.GetUniqueId();
+            var environment = DependencyService.Get<FensaRex.Contracts.IEnvironment>();
+            return environment.GetUniqueId();
         }
     }
 }

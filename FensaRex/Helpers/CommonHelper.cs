@@ -125,8 +125,7 @@ namespace FensaRex.Helpers
                 var mimeType = Environment.GetMimeTypeExtension(electronicDocument.Extension);
                 // Falls back to the generic binary type when the platform has no mapping for the
                 // extension.
-                var cmsMimeType = string.IsNullOrEmpty(mimeType) ? "application/octet-stream" : mimeType;
-                electronicDocument.MimeTypeName = cmsMimeType;
+                electronicDocument.MimeTypeName = string.IsNullOrEmpty(mimeType) ? Constants.FallbackMimeType : mimeType;
             }
             return electronicDocument;
         }
@@ -242,7 +241,7 @@ namespace FensaRex.Helpers
         /// </summary>
         public static void PutDateTimeValueToAppProperties(string key, DateTime value)
         {
-            if (key == "LastSyncronizedTime" && App.Database != null)
+            if (key == Constants.LastSyncronizedTime && App.Database != null)
             {
                 App.Database.UpdateLastSynchronizationTimeOfLoggedInUser(value);
             }
@@ -261,7 +260,7 @@ namespace FensaRex.Helpers
         /// </summary>
         public static DateTime? GetDateTimeValueFromAppProperties(string key)
         {
-            if (key == "LastSyncronizedTime" && App.Database != null)
+            if (key == Constants.LastSyncronizedTime && App.Database != null)
             {
                 return App.Database.GetLastSynchronizationTimeOfLoggedInUser();
             }
@@ -449,17 +448,17 @@ namespace FensaRex.Helpers
         public static async Task<bool> IsFolderAccessGranted()
         {
             const string uiCommunicationMessage = "If you have recently updated Mobile version please select the eSM Mobile folder to use on the next screen.If this is a 1st time installation then please create a folder called eSM Mobile and then select that folder.";
-            IFileAccessService accessAndroidService = DependencyService.Get<IFileAccessService>();
-            var grantAccessToFilePath = accessAndroidService.IsBaseFolderSetup();
+            IFileAccessService fileAccessService = DependencyService.Get<IFileAccessService>();
+            var isAccessGranted = fileAccessService.IsBaseFolderSetup();
 
-            if (!grantAccessToFilePath)
+            if (!isAccessGranted)
             {
                 await App.ShowAlert("File folder not configured", uiCommunicationMessage);
 
-                grantAccessToFilePath = await accessAndroidService.SetupBaseFolder();
+                isAccessGranted = await fileAccessService.SetupBaseFolder();
             }
 
-            return grantAccessToFilePath;
+            return isAccessGranted;
         }
 
         /// <summary>
@@ -528,9 +527,9 @@ namespace FensaRex.Helpers
 
             await Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(faultyFilesPage);
 
-            var pageClosedWithSuccessTask = await faultyFilesViewModel.PageClosedTask;
+            var isClosedWithSuccess = await faultyFilesViewModel.PageClosedTask;
 
-            tcs.SetResult(pageClosedWithSuccessTask);
+            tcs.SetResult(isClosedWithSuccess);
         }
 
         private static async Task OpenDeviationErrorPage(ErrorDeviationsViewModel deviationErrorLogViewModel, TaskCompletionSource<bool> tcs)
@@ -541,9 +540,9 @@ namespace FensaRex.Helpers
 
             await Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(deviationErrorLogPage);
 
-            var pageClosedWithSuccessTask = await deviationErrorLogViewModel.PageClosedTask;
+            var isClosedWithSuccess = await deviationErrorLogViewModel.PageClosedTask;
 
-            tcs.SetResult(pageClosedWithSuccessTask);
+            tcs.SetResult(isClosedWithSuccess);
         }
 
         /// <summary>
@@ -664,13 +663,13 @@ namespace FensaRex.Helpers
             return false;
         }
 
-        public static bool AreTimesheetTasksEqual(this TimeSheetActivityTask timesheetTaskModelDroid1,
-         TimeSheetActivityTask timesheetTaskModelDroid2)
+        public static bool AreTimesheetTasksEqual(this TimeSheetActivityTask task1,
+         TimeSheetActivityTask task2)
         {
-            if (timesheetTaskModelDroid1.WorkingHours == timesheetTaskModelDroid2.WorkingHours
-                && timesheetTaskModelDroid1.TravelTime == timesheetTaskModelDroid2.TravelTime
-                && timesheetTaskModelDroid1.Comments == timesheetTaskModelDroid2.Comments
-                && timesheetTaskModelDroid1.IsDeletedFromMobile == timesheetTaskModelDroid2.IsDeletedFromMobile)
+            if (task1.WorkingHours == task2.WorkingHours
+                && task1.TravelTime == task2.TravelTime
+                && task1.Comments == task2.Comments
+                && task1.IsDeletedFromMobile == task2.IsDeletedFromMobile)
             {
                 return true;
             }
@@ -715,7 +714,7 @@ namespace FensaRex.Helpers
             {
                 if (!loginResultContext.IsTempUser)
                 {
-                    databaseName = string.Format("BELRAVELMobSQLite_{0}.db3", loginResultContext.UserName);
+                    databaseName = string.Format(Constants.UserSpecificDatabaseName, loginResultContext.UserName);
                 }
                 else
                 {
@@ -739,26 +738,26 @@ namespace FensaRex.Helpers
             {
                 if (!loginResultContext.IsTempUser)
                 {
-                    databaseName = string.Format("BELRAVELMobSQLite_{0}_{1}.db3", loginResultContext.UserName, loginResultContext.LoggedInZoneCode);
+                    databaseName = string.Format(Constants.UserZoneSpecificDatabaseName, loginResultContext.UserName, loginResultContext.LoggedInZoneCode);
                 }
                 else
                 {
                     var emailPrefix = loginResultContext.Email.Split('@').First();
                     Regex rgex = new Regex("[^a-z0-9]",
                         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-                    databaseName = string.Format("BELRAVELMobSQLite_{0}_{1}.db3",
+                    databaseName = string.Format(Constants.UserZoneSpecificDatabaseName,
                         rgex.Replace(emailPrefix, string.Empty), loginResultContext.LoggedInZoneCode);
                 }
             }
             return databaseName;
         }
 
-        public static List<string> GetPropertiesNameOfClass(object pObject)
+        public static List<string> GetPropertiesNameOfClass(object target)
         {
             var propertyList = new List<string>();
-            if (pObject != null)
+            if (target != null)
             {
-                foreach (var property in pObject.GetType().GetProperties())
+                foreach (var property in target.GetType().GetProperties())
                 {
                     propertyList.Add(property.Name);
                 }

@@ -17,7 +17,7 @@ namespace FensaRex.Helpers
         {
             // Stays -1 when the sequence is empty or holds no match, and only the first match's
             // zero-based position is returned.
-            int indx = -1;
+            int index = -1;
 
             // A fresh enumerator already starts before the first element, so it needs no Reset
             // (which iterator blocks and LINQ queries do not support).
@@ -30,13 +30,13 @@ namespace FensaRex.Helpers
                 // objects are found too.
                 if (Equals(enumerator.Current, obj))
                 {
-                    indx = i;
+                    index = i;
                     break;
                 }
                 i++;
             }
 
-            return indx;
+            return index;
         }
     }
 }

@@ -57,9 +57,8 @@ namespace FensaRex.Helpers
                 JArray jsonObj = new JArray();
                 jsonObj.Add(JsonConvert.SerializeObject(context));
                 jsonObj.Add(JsonConvert.SerializeObject(searchContext));
-                JArray reqJson = jsonObj;
 
-                System.Net.Http.HttpResponseMessage response = await belravelWebClient.PostDetails("api/dataSync/uploadMobErrorLog", reqJson);
+                System.Net.Http.HttpResponseMessage response = await belravelWebClient.PostDetails(Constants.UriPath.UploadMobErrorLog, jsonObj);
 
                 if (response != null)
                 {

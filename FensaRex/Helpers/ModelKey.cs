@@ -39,8 +39,7 @@ namespace FensaRex.Helpers
         /// <returns><c>true</c> if both objects are equal, <c>false</c> otherwise.</returns>
         public bool Equals(ModelKey obj)
         {
-            // Equality uses both parts of the key; an Equals(object) or GetHashCode override, if
-            // needed for dictionary keys, is not shown here.
+            // Equality uses both parts of the key.
             return SqlId == obj.SqlId && IncId == obj.IncId;
         }
     }

@@ -28,7 +28,7 @@ namespace FensaRex.Helpers
             }
 
             // The comparison is ordinal ignoring case, not culture-aware despite the method name.
-            return value.IndexOf(searchedValue, StringComparison.OrdinalIgnoreCase) == -1 ? false : true;
+            return value.IndexOf(searchedValue, StringComparison.OrdinalIgnoreCase) != -1;
         }
 
         /// <summary>
@@ -58,8 +58,8 @@ namespace FensaRex.Helpers
             }
 
             // Single quotes are doubled for SQL literals, e.g. O'Neil becomes 'O''Neil'.
-            IEnumerable<string> quotedString = keys.Select(s => string.Format("'{0}'", s.ToString().Replace("'", "''")));
-            return string.Join(",", quotedString);
+            IEnumerable<string> quotedStrings = keys.Select(s => string.Format("'{0}'", s.Replace("'", "''")));
+            return string.Join(",", quotedStrings);
         }
     }
 }

@@ -10,19 +10,18 @@ namespace FensaRex.Helpers
         #region Methods For Week Dates
 
         /// <summary>
-        /// Returns noOfweeks weeks, counting back from the week holding inputDate, newest first;
+        /// Returns noOfWeeks weeks, counting back from the week holding inputDate, newest first;
         /// zero or negative gives an empty list.
         /// </summary>
-        internal static List<TimesheetInterval> GetTimesheetWeeks(DateTime inputDate, int noOfweeks)
+        internal static List<TimesheetInterval> GetTimesheetWeeks(DateTime inputDate, int noOfWeeks)
         {
-            List<TimesheetInterval> timesheetInterval = new List<TimesheetInterval>();
-            int counter = noOfweeks;
+            List<TimesheetInterval> timesheetIntervals = new List<TimesheetInterval>();
 
-            if (counter > 0)
+            if (noOfWeeks > 0)
             {
                 int weekNumber = GetWeekNumberOfTheYear(inputDate);
 
-                for (int i = 0; i < counter; i++)
+                for (int i = 0; i < noOfWeeks; i++)
                 {
                     DateTime startOfWeek;
                     DateTime endOfWeek;
@@ -30,13 +29,13 @@ namespace FensaRex.Helpers
                     // Weeks that cross a year boundary are cut at the year edge, so the first and
                     // last weeks can be shorter than seven days.
                     GetStartAndEndOfWeek(inputDate.Year, weekNumber, out startOfWeek, out endOfWeek);
-                    TimesheetInterval timesheetIntervalObj = new TimesheetInterval();
-                    timesheetInterval.Add(timesheetIntervalObj);
+                    TimesheetInterval timesheetInterval = new TimesheetInterval();
+                    timesheetIntervals.Add(timesheetInterval);
 
-                    timesheetIntervalObj.StartDate = startOfWeek;
-                    timesheetIntervalObj.EndDate = endOfWeek;
-                    timesheetIntervalObj.WeekNumber = weekNumber;
-                    timesheetIntervalObj.Year = inputDate.Year;
+                    timesheetInterval.StartDate = startOfWeek;
+                    timesheetInterval.EndDate = endOfWeek;
+                    timesheetInterval.WeekNumber = weekNumber;
+                    timesheetInterval.Year = inputDate.Year;
 
                     // For new year
                     if (weekNumber == 1)
@@ -53,7 +52,7 @@ namespace FensaRex.Helpers
                 }
             }
 
-            return timesheetInterval;
+            return timesheetIntervals;
         }
 
         /// <summary>
@@ -211,13 +210,13 @@ namespace FensaRex.Helpers
             }
             else
             {
-                double dblTimeInString = 0.0;
-                if (double.TryParse(timeInString, out dblTimeInString))
+                double parsedHours = 0.0;
+                if (double.TryParse(timeInString, out parsedHours))
                 {
-                    if (dblTimeInString >= 0 && dblTimeInString <= 24)
+                    if (parsedHours >= 0 && parsedHours <= 24)
                     {
                         // Decimals are rounded to two places, e.g. "7.456" becomes 7.46.
-                        double decimalVal = Math.Round(dblTimeInString, 2);
+                        double decimalVal = Math.Round(parsedHours, 2);
                         if (decimalVal <= 24)
                         {
                             return decimalVal;
@@ -236,21 +235,20 @@ namespace FensaRex.Helpers
         /// <returns>Value(Time) in hours and minutes.</returns>
         public static string GetTimeStringFromDecimal(double time)
         {
-            //// in 1.75 format
-            double d = time;
-            ////// hours = 1
-            double hours = Math.Truncate(d);
-            ////////// .75 * 60 = 45 minutes
-            double minutes = (d - hours) * 60;
+            // in 1.75 format
+            // hours = 1
+            double hours = Math.Truncate(time);
+            // .75 * 60 = 45 minutes
+            double minutes = (time - hours) * 60;
 
             // Minutes are rounded; 59.6 minutes rounds up to 60 and carries into the hour.
-            double seconds = Math.Round(minutes);
+            double roundedMinutes = Math.Round(minutes);
 
-            if (seconds >= 60)
+            if (roundedMinutes >= 60)
             {
                 hours++;
                 // For example 1.999 gives 59.94 minutes, rounds to 60, and becomes "02:00".
-                minutes = seconds - 60;
+                minutes = roundedMinutes - 60;
             }
 
             string hourString = string.Format("{0:00}", hours);
@@ -272,9 +270,9 @@ namespace FensaRex.Helpers
             List<DateTime> dates = new List<DateTime>();
 
             // Both ends are included; if EndDate is before StartDate the list is empty.
-            for (DateTime calendarDateObj = timesheetInterval.StartDate; calendarDateObj <= timesheetInterval.EndDate; calendarDateObj = calendarDateObj.AddDays(1))
+            for (DateTime date = timesheetInterval.StartDate; date <= timesheetInterval.EndDate; date = date.AddDays(1))
             {
-                dates.Add(calendarDateObj);
+                dates.Add(date);
             }
 
             return dates;

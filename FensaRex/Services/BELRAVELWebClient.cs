@@ -20,7 +20,6 @@ namespace FensaRex.Services
     {
         #region Private Members
 
-        private bool isConnected = false;
         internal class Message
         {
             public const string ServerResponseFailedText = "Server not responding, please retry after some time";
@@ -56,7 +55,7 @@ namespace FensaRex.Services
                 httpClient.BaseAddress = new Uri(App.ServiceUrl);
                 httpClient.DefaultRequestHeaders.Accept.Clear();
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(mediaType));
-                HttpResponseMessage response = new HttpResponseMessage();
+                HttpResponseMessage response;
                 try
                 {
                     response = await httpClient.GetAsync(url).ConfigureAwait(false);
@@ -81,7 +80,7 @@ namespace FensaRex.Services
         /// </summary>
         public async Task<T> PostDetails<T>(string url, object JData) where T : BELRAVELWebResultBase
         {
-            var response = new HttpResponseMessage();             
+            HttpResponseMessage response;             
             T serverResult = default(T);
             
             if (!await CheckIsNetworkConnected())

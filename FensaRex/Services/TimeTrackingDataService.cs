@@ -15,12 +15,12 @@ namespace FensaRex.Services
         /// activity's category list. With the save flag the rows are saved as well. Any exception
         /// stops the loop and returns the rows built so far.
         /// </summary>
-        public List<TimesheetTaskModel_Droid> GetTimeSheetTasks(List<DataContext.TimeSheetActivity> models, bool saveGeneratedTasks)
+        public List<TimesheetTaskModel_Droid> GetTimeSheetTasks(List<TimeSheetActivity> models, bool saveGeneratedTasks)
         {
             var taskslist = new List<TimesheetTaskModel_Droid>();
             try
             {
-                foreach (DataContext.TimeSheetActivity model in models)
+                foreach (TimeSheetActivity model in models)
                 {
                     // Categories are read once per activity and shared by all of its tasks.
                     var categories =
@@ -94,15 +94,15 @@ namespace FensaRex.Services
                     for (int index = 0; index < timesheetActivityModels.Count; index++)
                     {
                         var timesheetActivityModel = timesheetActivityModels[index];
-                        List<TimeSheetActivityTask> timeSheetActivityTask = new List<TimeSheetActivityTask>();
+                        List<TimeSheetActivityTask> activityTasks = new List<TimeSheetActivityTask>();
                         if (!isDeletedActivitiesRequired)
-                            timeSheetActivityTask = timeSheetActivityTasks.Where(x => x.TimesheetId == timesheetActivityModel.Id && !x.IsDeletedFromMobile).ToList();
+                            activityTasks = timeSheetActivityTasks.Where(x => x.TimesheetId == timesheetActivityModel.Id && !x.IsDeletedFromMobile).ToList();
                         else
-                            timeSheetActivityTask = timeSheetActivityTasks.Where(x => x.TimesheetId == timesheetActivityModel.Id).ToList();
+                            activityTasks = timeSheetActivityTasks.Where(x => x.TimesheetId == timesheetActivityModel.Id).ToList();
 
                         // Overwrites any tasks already set on the activity, leaving an empty list
                         // where none match.
-                        timesheetActivityModel.Tasks = timeSheetActivityTask;
+                        timesheetActivityModel.Tasks = activityTasks;
                     }
                 }
 
@@ -124,13 +124,13 @@ namespace FensaRex.Services
         /// </summary>
         public IEnumerable<TimeSheetActivityTask> MapTimeSheetActivityTasks(TimesheetActivityModel timesheetActivityModel)
         {
-            var timesheetActivities = timesheetActivityModel.Tasks;
-            if (timesheetActivities != null)
-                foreach (var timesheetActivity in timesheetActivities)
+            var tasks = timesheetActivityModel.Tasks;
+            if (tasks != null)
+                foreach (var task in tasks)
                 {
-                    timesheetActivity.TimesheetId = timesheetActivityModel.Id;
+                    task.TimesheetId = timesheetActivityModel.Id;
                 }
-            return timesheetActivities;
+            return tasks;
         }
     }
 }

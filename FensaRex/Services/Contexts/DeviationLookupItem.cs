@@ -21,9 +21,6 @@ namespace FensaRex.Services.Contexts
 
         public string LinkedItemContractName { get; set; }
 
-        /// <summary>
-        /// ModelKey is defined in Helpers.
-        /// </summary>
         public ModelKey Key { get; set; }
        
     }
