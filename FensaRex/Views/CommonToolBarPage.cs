@@ -102,7 +102,7 @@ namespace FensaRex.Views
             }
         }
 
-        private void OnHomeIconClicked(Xamarin.Forms.Application arg1)
+        private void OnHomeIconClicked(Xamarin.Forms.Application sender)
         {
             // Honours the same flag that hides the Home item, so a page built without Home also
             // ignores the home-icon message.
@@ -127,9 +127,9 @@ namespace FensaRex.Views
         {
             // Both checks run independently, so a context that matches both base types gets
             // Dispose called twice. A null or unrelated context is left alone.
-            if (this.BindingContext is ViewModelBase viewmodelBase)
+            if (this.BindingContext is ViewModelBase viewModelBase)
             {
-                viewmodelBase.Dispose();
+                viewModelBase.Dispose();
             }
             if (this.BindingContext is BindingModelBase bindingModelBase)
             {

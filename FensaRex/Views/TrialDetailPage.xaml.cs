@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using FensaRex.Helpers;
 using FensaRex.Views.Components;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -25,7 +26,7 @@ namespace FensaRex.Views
         {
             if (App.IsActivityTimeStopClockRunning)
             {
-                App.ShowAlert("Kindly stop the stop watch to proceed further.");
+                App.ShowAlert(Constants.ErrorMessages.StopWatchRunning);
                 // Returning true swallows the hardware back press, so the page stays open while
                 // the stopwatch runs.
                 return true;

@@ -36,26 +36,25 @@ namespace FensaRex.Views.TimeTracking
             {
                 // Items are matched by Code, and the first match wins, so duplicate Codes always
                 // toggle the earliest entry.
-                var indexChanging = data.ToList().FindIndex(val =>
+                var tappedIndex = data.ToList().FindIndex(val =>
                 {
                     return val.Code.Equals(((sender as StackLayout).BindingContext as LookupItem).Code);
                 });
-                data[indexChanging].IsChecked = !data[indexChanging].IsChecked;
+                data[tappedIndex].IsChecked = !data[tappedIndex].IsChecked;
                 // This finds the same item in originalItems by Code so the tick survives later
                 // filtering, which rebuilds the list from originalItems.
-                var originalIndex = originalItems.FirstOrDefault(item => item.Code == data[indexChanging].Code);
-                if (originalIndex != null)
-                    originalIndex.IsChecked = data[indexChanging].IsChecked;
+                var originalItem = originalItems.FirstOrDefault(item => item.Code == data[tappedIndex].Code);
+                if (originalItem != null)
+                    originalItem.IsChecked = data[tappedIndex].IsChecked;
             }
         }
 
         async void Submit(object sender, EventArgs e)
         {
-            (BindingContext as LookupItem[]).Clone();
             // Where is lazy: the caller sees IsChecked as it stands when it enumerates, not when
             // Done is pressed.
-            var originalData = originalItems.Where(item => item.IsChecked);
-            action(originalData);
+            var checkedItems = originalItems.Where(item => item.IsChecked);
+            action(checkedItems);
             await Application.Current.MainPage.Navigation.PopAsync();
         }
 

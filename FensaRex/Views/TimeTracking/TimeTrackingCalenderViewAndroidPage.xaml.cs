@@ -1,5 +1,6 @@
 using System;
 using FensaRex.DataContext.ViewModels;
+using FensaRex.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -42,13 +43,13 @@ namespace FensaRex.Views.TimeTracking
             // unsaved changes exist.
             if (viewModel != null && viewModel.HasUnsavedChanges())
             {
-                App.ShowAlert("You have unsaved changes, please save and continue.");
+                App.ShowAlert(Messages.UnsavedChangesMessage);
                 return true;
             }
             else
             {
                 // Home is told to refresh only when the page is actually left.
-                MessagingCenter.Send(Application.Current, "RefreshHome");
+                MessagingCenter.Send(Application.Current, Constants.RefreshHome);
                 return base.OnBackButtonPressed();
             }
         }
