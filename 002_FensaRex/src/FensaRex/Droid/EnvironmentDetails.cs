@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Preferences;
@@ -15,9 +13,9 @@ namespace FensaRex.Droid
 {
     public class EnvironmentDetails : IEnvironment
     {
-        private static User _UserDetails;
-        private static ISharedPreferences _Preferences;
-        private static IEnumerable<ApplicationSettingModel> _ApplicationSettingData;
+        private static User _userDetails;
+        private static ISharedPreferences _preferences;
+        private static IEnumerable<ApplicationSettingModel> _applicationSettingData;
         private static LoginResultContext _loginResultContext;
 
         public User UserDetails
@@ -27,7 +25,7 @@ namespace FensaRex.Droid
                 // Cached statically across instances until ResetApplicationDataForMultiUserLogin
                 // clears it; stays null and retries on the next read while no login context can be
                 // loaded.
-                if (_UserDetails == null)
+                if (_userDetails == null)
                 {
                     // The login context is fetched only once, so a later login needs a reset
                     // before a new user is picked up.
@@ -38,11 +36,11 @@ namespace FensaRex.Droid
 
                     if (_loginResultContext != null)
                     {
-                        _UserDetails = App.Database.GetDataUserByLoginContext(_loginResultContext);
+                        _userDetails = App.Database.GetDataUserByLoginContext(_loginResultContext);
                     }
                 }
 
-                return _UserDetails;
+                return _userDetails;
             }
         }
         public ISharedPreferences Preferences
@@ -50,8 +48,8 @@ namespace FensaRex.Droid
             get
             {
                 // Fetched fresh on every read, so the cached field never serves stale preferences.
-                _Preferences = PreferenceManager.GetDefaultSharedPreferences(global::Android.App.Application.Context);
-                return _Preferences;
+                _preferences = PreferenceManager.GetDefaultSharedPreferences(global::Android.App.Application.Context);
+                return _preferences;
             }
         }
 
@@ -60,12 +58,12 @@ namespace FensaRex.Droid
             get
             {
                 // Loaded once per login; needs App.Database to be set by the first read.
-                if (_ApplicationSettingData == null)
+                if (_applicationSettingData == null)
                 {
-                    _ApplicationSettingData = App.Database.GetDataApplicationSettingModels();
+                    _applicationSettingData = App.Database.GetDataApplicationSettingModels();
                 }
 
-                return _ApplicationSettingData;
+                return _applicationSettingData;
             }
         }
 
@@ -107,9 +105,9 @@ namespace FensaRex.Droid
         /// </summary>
         public void ResetApplicationDataForMultiUserLogin()
         {
-            _ApplicationSettingData = null;
-            _UserDetails = null;
-            _Preferences = null;
+            _applicationSettingData = null;
+            _userDetails = null;
+            _preferences = null;
             _loginResultContext = null;
         }
     }

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
-using Android.OS;
 using Android.Provider;
 using Android.Webkit;
 using AndroidX.DocumentFile.Provider;
 using Plugin.CurrentActivity;
-using Plugin.Media;
-using FensaRex.Contracts;
 using FensaRex.Droid.Helpers;
 using FensaRex.Helpers;
 using Xamarin.Essentials;
@@ -74,8 +71,7 @@ namespace FensaRex.Droid
             intent.PutExtra(DocumentsContract.ExtraInitialUri, uri);
             mainActivity.StartActivityForResult(intent, folderAccessRequestCode);
             // Completes only when BrowsePathResult sets a result.
-            var result = await rootFolderTask.Task;
-            return result;
+            return await rootFolderTask.Task;
         }
         public string SavePictureToDisk(string activityCodeWithPlotTreatment,string activityCode, byte[] imageData)
         {
@@ -88,7 +84,7 @@ namespace FensaRex.Droid
             {
                 // Status strings like this stand in for a path, so callers must check for them
                 // before using the result.
-                return "WriteFailed";
+                return Constants.ErrorMessages.WriteFailed;
             }
             DocumentFile file = folder.CreateFile("image/jpeg", imageFileName);
            
@@ -113,7 +109,7 @@ namespace FensaRex.Droid
             DocumentFile folder = CreateFolder(activityCode);
             if (folder == null)
             {
-                return new Tuple<string, bool>("WriteFailed", false);
+                return new Tuple<string, bool>(Constants.ErrorMessages.WriteFailed, false);
             }
             // Existing files are never overwritten here. The bool in the result reports whether
             // the file was already there, and in that case the full URI string is returned instead
@@ -261,10 +257,10 @@ namespace FensaRex.Droid
             if (ex is IOException && !string.IsNullOrEmpty(ex.Message) && ex.Message.Contains_InvariantCultureIgnoreCase("Disk full"))
             {
                 Logger.AddRecordToLog(ex.Message);
-                return "NotEnoughSpace";
+                return Constants.ErrorMessages.NotEnoughSpace;
             }
             Logger.AddRecordToLog(ex.ToString());
-            return "WriteFailed";
+            return Constants.ErrorMessages.WriteFailed;
         }
 
         public async Task<Tuple<string, byte[]>> GetSelectedFileData()

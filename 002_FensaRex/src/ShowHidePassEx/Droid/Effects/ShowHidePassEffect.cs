@@ -1,4 +1,3 @@
-using System;
 using Android.Text.Method;
 using Android.Views;
 using Android.Widget;
